@@ -5,6 +5,7 @@ using FluentValidation;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Nop.Core;
+using Nop.Core.Caching;
 using Nop.Core.Configuration;
 using Nop.Core.Data;
 using Nop.Core.Domain.Customers;
@@ -36,6 +37,8 @@ namespace Nop.Web.Infrastructure
             services.AddScoped<IWebHelper, WebHelper>();
             services.AddScoped<IThemeContext, ThemeContext>();
             services.AddSingleton<INopFileProvider, NopFileProvider>();
+            services.AddSingleton<IStaticCacheManager, MemoryCacheManager>();
+            services.AddSingleton<ICacheManager>(sp => sp.GetRequiredService<IStaticCacheManager>());
             services.AddScoped<ISettingService, SettingService>();
             services.AddScoped<ILocalizationService, LocalizationService>();
             services.AddScoped<IPermissionService, PermissionService>();
