@@ -38,17 +38,15 @@ namespace Nop.Plugin.LorviFen.StyleEditor.Controllers
             this._themeContext = themeContext;
             this._styleEditorRecordsRepository = styleEditorRecordsRepository;
 
-            // The install root is everything before the first "presentation" in the lower-cased
-            // base directory, so every later path comparison is lower-case; a base directory
-            // without that word leaves the whole path as the root.
-            _projectMainPath = AppDomain.CurrentDomain.BaseDirectory.ToLower().Split("presentation")[0];
+            // The install root is everything before the first "Presentation" in the base
+            // directory; a base directory without that word leaves the whole path as the root.
+            _projectMainPath = AppDomain.CurrentDomain.BaseDirectory.Split("Presentation")[0];
             // The web project folder is the base directory cut at the first "bin", e.g.
-            // "c:\\shop\\presentation\\nop.web\\bin\\debug\\" gives
-            // "c:\\shop\\presentation\\nop.web\\".
-            _projectNopWebPath = AppDomain.CurrentDomain.BaseDirectory.ToLower().Split("bin")[0];
+            // "/shop/src/Presentation/Nop.Web/bin/Debug/" gives "/shop/src/Presentation/Nop.Web/".
+            _projectNopWebPath = AppDomain.CurrentDomain.BaseDirectory.Split("bin")[0];
 
-            _projectPluginPath = _projectMainPath + "plugins\\";
-            _projectThemePath = _projectNopWebPath + "themes\\";
+            _projectPluginPath = _projectMainPath + "Plugins" + Path.DirectorySeparatorChar;
+            _projectThemePath = _projectNopWebPath + "Themes" + Path.DirectorySeparatorChar;
         }
 
         #endregion
@@ -70,10 +68,9 @@ namespace Nop.Plugin.LorviFen.StyleEditor.Controllers
                 if (!IsEditableStyleFile(model.FolderPath))
                     throw new UnauthorizedAccessException();
 
-                // Stored paths replace the install-root prefix with "src\\", so history lookups
-                // only match when FolderPath starts with the same lower-cased root the constructor
-                // derived.
-                var count = _styleEditorRecordsRepository.Table.Where(x => x.FilePath == (model.FolderPath.Replace(_projectMainPath, "src\\"))).OrderByDescending(x => x.Id).FirstOrDefault();
+                // Stored paths replace the install-root prefix with "src/", so history lookups
+                // only match when FolderPath starts with the same root the constructor derived.
+                var count = _styleEditorRecordsRepository.Table.Where(x => x.FilePath == (model.FolderPath.Replace(_projectMainPath, "src" + Path.DirectorySeparatorChar))).OrderByDescending(x => x.Id).FirstOrDefault();
 
                 StyleEditorRecord log = new StyleEditorRecord();
                 int versionNumber = 1;
@@ -88,7 +85,7 @@ namespace Nop.Plugin.LorviFen.StyleEditor.Controllers
                 // The saved version holds the file as it was on disk before this save, not the new
                 // content, so restoring a version returns the previous text.
                 log.FileContent = System.IO.File.ReadAllText(model.FolderPath);
-                log.FilePath = model.FolderPath.Replace(_projectMainPath, "src\\");
+                log.FilePath = model.FolderPath.Replace(_projectMainPath, "src" + Path.DirectorySeparatorChar);
 
                 string pathToUpdateFile = GetPathToUpdateFile(model.FolderPath);
 
@@ -96,14 +93,14 @@ namespace Nop.Plugin.LorviFen.StyleEditor.Controllers
                 log.CreatedDate = DateTime.Now;
                 _styleEditorRecordsRepository.Insert(log);
 
-                var ids = _styleEditorRecordsRepository.Table.Where(x => x.FilePath == (model.FolderPath.Replace(_projectMainPath, "src\\"))).OrderByDescending(x => x.Id).ToList();
+                var ids = _styleEditorRecordsRepository.Table.Where(x => x.FilePath == (model.FolderPath.Replace(_projectMainPath, "src" + Path.DirectorySeparatorChar))).OrderByDescending(x => x.Id).ToList();
 
                 //Max Save 10 versions of soruce code for each file
                 if (ids.Count > 10)
                 {
                     // Records are ordered by Id descending, so Skip(10) removes everything older
                     // than the ten newest, including the one just inserted when counting.
-                    ids = _styleEditorRecordsRepository.Table.Where(x => x.FilePath == (model.FolderPath.Replace(_projectMainPath, "src\\"))).OrderByDescending(x => x.Id).Skip(10).ToList();
+                    ids = _styleEditorRecordsRepository.Table.Where(x => x.FilePath == (model.FolderPath.Replace(_projectMainPath, "src" + Path.DirectorySeparatorChar))).OrderByDescending(x => x.Id).Skip(10).ToList();
                     _styleEditorRecordsRepository.Delete(ids);
                 }
 
@@ -123,7 +120,7 @@ namespace Nop.Plugin.LorviFen.StyleEditor.Controllers
 
             // FileContent is left empty in the list to keep the response small; full text is
             // fetched per version through BindVersionFileContant.
-            model.StyleEditors = _styleEditorRecordsRepository.Table.Where(x => x.FilePath == (model.FolderPath.Replace(_projectMainPath, "src\\"))).ToList().Select(x => new StyleEditorModel
+            model.StyleEditors = _styleEditorRecordsRepository.Table.Where(x => x.FilePath == (model.FolderPath.Replace(_projectMainPath, "src" + Path.DirectorySeparatorChar))).ToList().Select(x => new StyleEditorModel
             {
                 Id = x.Id,
                 FileContent = "",
@@ -139,7 +136,7 @@ namespace Nop.Plugin.LorviFen.StyleEditor.Controllers
         public JsonResult GetParentNode()
         {
             // The tree root is the active theme's folder under the web project's themes directory.
-            string path = _projectThemePath + _themeContext.WorkingThemeName + "\\";
+            string path = _projectThemePath + _themeContext.WorkingThemeName + Path.DirectorySeparatorChar;
 
             List<ZTreeModel> zTree = new List<ZTreeModel>();
             var zTreeModel = new ZTreeModel();
@@ -156,15 +153,12 @@ namespace Nop.Plugin.LorviFen.StyleEditor.Controllers
         {
             if (currentFilePath != null)
             {
-                currentFilePath = currentFilePath.ToLower();
-                // Only files under a plugin's source folder have a built copy; the check runs on
-                // the lower-cased path, so it needs the "\\src\\plugins" segment to appear in that
-                // form.
-                if (currentFilePath.Contains("\\src\\plugins"))
+                // Only files under a plugin's source folder have a built copy.
+                if (currentFilePath.Contains(Path.DirectorySeparatorChar + "src" + Path.DirectorySeparatorChar + "Plugins"))
                 {
                     string replaceMainPath = currentFilePath.Replace(_projectMainPath, "");
-                    string[] splitPath = replaceMainPath.Split(new string[] { "\\" }, StringSplitOptions.None);
-                    // After removing the root, the path starts "plugins\\<name>\\...", so index 1
+                    string[] splitPath = replaceMainPath.Split(new string[] { Path.DirectorySeparatorChar.ToString() }, StringSplitOptions.None);
+                    // After removing the root, the path starts "Plugins/<name>/...", so index 1
                     // is the plugin folder name.
                     string pluginName = splitPath[1];
 
@@ -174,7 +168,7 @@ namespace Nop.Plugin.LorviFen.StyleEditor.Controllers
 
                     // The plugin folder prefix is swapped for the plugin's build output folder,
                     // keeping the file's relative path inside it.
-                    string newPath = currentFilePath.Replace(_projectPluginPath + pluginName + "\\", nopWebApplicationPath).ToLower();
+                    string newPath = currentFilePath.Replace(_projectPluginPath + pluginName + Path.DirectorySeparatorChar, nopWebApplicationPath);
 
                     return newPath;
                 }
@@ -192,10 +186,10 @@ namespace Nop.Plugin.LorviFen.StyleEditor.Controllers
 
             var outputPath = csproj.OutputPath;
 
-            // A relative output path of the form "..\\..\\presentation\\nop.web" is turned into an
-            // absolute path under the install root; other forms are returned lower-cased but
-            // otherwise unchanged.
-            var path = outputPath.ToLower().Replace("..\\..\\presentation\\nop.web", _projectMainPath + "presentation\\nop.web");
+            // A relative output path of the form "../../Presentation/Nop.Web" is turned into an
+            // absolute path under the install root; other forms are returned with the platform
+            // separator but otherwise unchanged.
+            var path = outputPath.Replace('\\', Path.DirectorySeparatorChar).Replace(Path.Combine("..", "..", "Presentation", "Nop.Web"), _projectMainPath + Path.Combine("Presentation", "Nop.Web"));
 
             return path;
         }
@@ -230,7 +224,7 @@ namespace Nop.Plugin.LorviFen.StyleEditor.Controllers
 
             foreach (var item in DirectoryList)
             {
-                string[] lastFolder = item.Split(@"\");
+                string[] lastFolder = item.Split(Path.DirectorySeparatorChar);
 
                 // Only folders whose last name contains one of these words are shown, which limits
                 // the tree to paths that can lead to stylesheets.
@@ -276,7 +270,7 @@ namespace Nop.Plugin.LorviFen.StyleEditor.Controllers
                 model.FileContant = System.IO.File.ReadAllText(folderPath);
                 model.FolderPath = folderPath;
             }
-            model.StyleEditors = _styleEditorRecordsRepository.Table.Where(x => x.FilePath == (folderPath.Replace(_projectMainPath, "src\\"))).ToList().Select(x => new StyleEditorModel
+            model.StyleEditors = _styleEditorRecordsRepository.Table.Where(x => x.FilePath == (folderPath.Replace(_projectMainPath, "src" + Path.DirectorySeparatorChar))).ToList().Select(x => new StyleEditorModel
             {
                 Id = x.Id,
                 FileContent = "",
@@ -313,7 +307,7 @@ namespace Nop.Plugin.LorviFen.StyleEditor.Controllers
         [HttpPost]
         public JsonResult ClearAllVersionsAForCurrentFile(string folderPath)
         {
-            var versions = _styleEditorRecordsRepository.Table.Where(x => x.FilePath == (folderPath.Replace(_projectMainPath, "src\\"))).ToList();
+            var versions = _styleEditorRecordsRepository.Table.Where(x => x.FilePath == (folderPath.Replace(_projectMainPath, "src" + Path.DirectorySeparatorChar))).ToList();
             _styleEditorRecordsRepository.Delete(versions);
 
             return Json("");
