@@ -159,7 +159,7 @@ namespace Nop.Plugin.Misc.OData
 
             var picture = builder.EntitySet<PictureModel>("Picture").EntityType;
             picture.Count().Filter().OrderBy().Expand().Select().Page();
-            picture.Ignore(x => x.PictureBinary);
+            builder.EntityType<Picture>().Ignore(x => x.PictureBinary);
 
             builder.EntitySet<QueuedEmail>("QueuedEmail").EntityType.Count().Filter().OrderBy().Expand().Select().Page();
             builder.EntitySet<RelatedProduct>("RelatedProduct").EntityType.Count().Filter().OrderBy().Expand().Select().Page();
