@@ -6,6 +6,11 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts
     public class BundledDiscountDefaults
     {
         /// <summary>
+        /// The plugin's system name, as in plugin.json; also its entry in the active widget list
+        /// </summary>
+        public const string SYSTEM_NAME = "DalmeRen.BundledDiscounts";
+
+        /// <summary>
         /// The name of the view component to manage the bundle list in the admin panel
         /// </summary>
         public const string MANAGE_BUNDLE_VIEW_COMPONENT_NAME = "ManageBundleList";

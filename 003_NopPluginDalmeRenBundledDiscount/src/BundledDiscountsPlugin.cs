@@ -125,7 +125,7 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts
 
             // Adding the system name to the active widget list makes the widget show without a
             // manual activation step; the widget settings must be saved again for this to persist.
-            _widgetSettings.ActiveWidgetSystemNames.Add(BundledDiscountsWidget.SystemName);
+            _widgetSettings.ActiveWidgetSystemNames.Add(BundledDiscountDefaults.SYSTEM_NAME);
             _settingService.SaveSetting(_widgetSettings);
 
             // Resources and tables are created before base.Install marks the plugin installed, so
@@ -146,7 +146,7 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts
             // Deleting settings comes after the drop check because that check reads the loaded
             // settings.
             _settingService.DeleteSetting<BundledDiscountsSetting>();
-            _widgetSettings.ActiveWidgetSystemNames.Remove(BundledDiscountsWidget.SystemName);
+            _widgetSettings.ActiveWidgetSystemNames.Remove(BundledDiscountDefaults.SYSTEM_NAME);
             _settingService.SaveSetting(_widgetSettings);
             DeleteLocalResources();
             base.Uninstall();
@@ -167,7 +167,7 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts
             };
             var menuItem1 = new SiteMapNode
             {
-                SystemName = BundledDiscountsWidget.SystemName,
+                SystemName = BundledDiscountDefaults.SYSTEM_NAME,
                 Title = "Bundled Discounts",
                 Visible = HasAccessToPlugins(),
                 IconClass = "icon-dalmeren-child"
@@ -184,7 +184,7 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts
             };
             // The route carries the system name so the shared configure action knows which plugin
             // it serves; pluginId is left null.
-            menuItemDocumentation.RouteValues = new RouteValueDictionary() { { "systemName", BundledDiscountsWidget.SystemName }, { "pluginId", null } };
+            menuItemDocumentation.RouteValues = new RouteValueDictionary() { { "systemName", BundledDiscountDefaults.SYSTEM_NAME }, { "pluginId", null } };
 
             menuItem1.ChildNodes.Add(menuItemDocumentation);
             // Loaded without a store id, so the help link uses the shared value, not the per-store
@@ -220,8 +220,8 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts
             // The admin product block gets the product-level component and every other zone gets
             // the storefront one.
             if (widgetZone.Equals(AdminWidgetZones.ProductDetailsBlock))
-                return BundledDiscountsWidget.BundledDiscountProductWidget;
-            return BundledDiscountsWidget.BundledDiscountWidget;
+                return BundledDiscountDefaults.MANAGE_BUNDLE_VIEW_COMPONENT_NAME;
+            return BundledDiscountDefaults.PRODUCT_DETAILPAGE_VIEW_COMPONENT_NAME;
         }
         public bool HideInWidgetList => false;
         protected virtual void InstallLocaleResources()

@@ -33,10 +33,6 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts
         public void Register(ContainerBuilder builder, ITypeFinder typeFinder, NopConfig config)
         {
 
-            // Loads the services assembly embedded in the plugin before the types that depend on
-            // it are registered.
-            EmbeddedAssembly.Load("Nop.Plugin.DalmeRen.BundledDiscounts.dll", "Nop.Plugin.DalmeRen.BundledDiscounts.Services.BundledServices.dll");
-
             // Lifetime-scope registrations give one service and factory instance per request
             // scope.
             builder.RegisterType<BundledDiscountsService>().As<IBundledDiscountsService>().InstancePerLifetimeScope();

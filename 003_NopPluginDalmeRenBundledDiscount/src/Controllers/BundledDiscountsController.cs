@@ -1254,9 +1254,9 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Controllers
             PathString path = _httpContextAccessor.HttpContext.Request.Path;
             // Opening this page activates the plugin's widget if it is not active yet, so even a
             // GET request saves a widget setting.
-            if (_widgetSettings.ActiveWidgetSystemNames.Contains(WidgetName.WidgetName) == false)
+            if (_widgetSettings.ActiveWidgetSystemNames.Contains(BundledDiscountDefaults.SYSTEM_NAME) == false)
             { 
-                _widgetSettings.ActiveWidgetSystemNames.Add(WidgetName.WidgetName);
+                _widgetSettings.ActiveWidgetSystemNames.Add(BundledDiscountDefaults.SYSTEM_NAME);
                 _settingService.SaveSetting(_widgetSettings);
             }
 
@@ -1336,7 +1336,7 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Controllers
 
             #endregion
 
-            return View("~/Plugins/DalmeRenBundledDiscounts/Views/BundledDiscounts/Configure.cshtml", model);
+            return View("~/Plugins/DalmeRen.BundledDiscounts/Views/BundledDiscounts/Configure.cshtml", model);
         }
 
         [HttpPost]
@@ -1427,7 +1427,7 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Controllers
             {
                 // Only an installed plugin is looked up. Its system name and version go into the
                 // registration request.
-                var currentWidgetDescriptor = _pluginService.GetPluginDescriptorBySystemName<Nop.Services.Plugins.IPlugin>(WidgetName.WidgetName, LoadPluginsMode.InstalledOnly);
+                var currentWidgetDescriptor = _pluginService.GetPluginDescriptorBySystemName<Nop.Services.Plugins.IPlugin>(BundledDiscountDefaults.SYSTEM_NAME, LoadPluginsMode.InstalledOnly);
 
                 var licenseDetails = new LicenseDetails()
                 {
@@ -1544,7 +1544,7 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Controllers
 
             model.AvailableStores = availableStores;
             model.BaseProductId = productId;
-            return View("~/Plugins/DalmeRenBundledDiscounts/Views/BundledDiscounts/CreateBundle.cshtml", model);
+            return View("~/Plugins/DalmeRen.BundledDiscounts/Views/BundledDiscounts/CreateBundle.cshtml", model);
         }
 
         /// <summary>
@@ -1582,7 +1582,7 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Controllers
             _bundledDiscountsService.SaveBundle(bundle);
             // The view reads this flag after a save.
             ViewBag.RefreshPage = true;
-            return View("~/Plugins/DalmeRenBundledDiscounts/Views/BundledDiscounts/CreateBundle.cshtml", model);
+            return View("~/Plugins/DalmeRen.BundledDiscounts/Views/BundledDiscounts/CreateBundle.cshtml", model);
         }
 
         /// <summary>
@@ -1635,7 +1635,7 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Controllers
                 BaseProductId = bundle.BaseProductId,
                 AvailableStores = availableStores
             };
-            return View("~/Plugins/DalmeRenBundledDiscounts/Views/BundledDiscounts/Edit.cshtml", model);
+            return View("~/Plugins/DalmeRen.BundledDiscounts/Views/BundledDiscounts/Edit.cshtml", model);
         }
 
         /// <summary>
@@ -1669,7 +1669,7 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Controllers
             bundle.UsePercentage = model.UsePercentage;
             _bundledDiscountsService.SaveBundle(bundle);
             ViewBag.RefreshPage = true;
-            return View("~/Plugins/DalmeRenBundledDiscounts/Views/BundledDiscounts/Edit.cshtml", model);
+            return View("~/Plugins/DalmeRen.BundledDiscounts/Views/BundledDiscounts/Edit.cshtml", model);
         }
 
         /// <summary>
@@ -1726,7 +1726,7 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Controllers
 
             searchModel.SetGridPageSize();
 
-            return View("~/Plugins/DalmeRenBundledDiscounts/Views/BundledDiscounts/BundledProducts.cshtml", searchModel);
+            return View("~/Plugins/DalmeRen.BundledDiscounts/Views/BundledDiscounts/BundledProducts.cshtml", searchModel);
         }
 
         /// <summary>
@@ -1842,7 +1842,7 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Controllers
 
             searchModel.BundleId = bundleId;
 
-            return View("~/Plugins/DalmeRenBundledDiscounts/Views/BundledDiscounts/BundledProductAddPopup.cshtml",searchModel);
+            return View("~/Plugins/DalmeRen.BundledDiscounts/Views/BundledDiscounts/BundledProductAddPopup.cshtml",searchModel);
         }
 
         /// <summary>
@@ -1934,7 +1934,7 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Controllers
 
             // Returns a fresh search model. The refresh flag and the button and form ids let the
             // view update the page that opened the popup.
-            return View("~/Plugins/DalmeRenBundledDiscounts/Views/BundledDiscounts/BundledProductAddPopup.cshtml", new AddBundledProductSearchModel());
+            return View("~/Plugins/DalmeRen.BundledDiscounts/Views/BundledDiscounts/BundledProductAddPopup.cshtml", new AddBundledProductSearchModel());
         }
         #endregion
 
@@ -2101,7 +2101,7 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Controllers
                 model.BundleList.Add(bundle);
             }
 
-            return View("~/Plugins/DalmeRenBundledDiscounts/Views/BundledDiscounts/BaseProductBundles.cshtml", model);
+            return View("~/Plugins/DalmeRen.BundledDiscounts/Views/BundledDiscounts/BaseProductBundles.cshtml", model);
 
         }
 
@@ -2125,7 +2125,7 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Controllers
 
             if (bundleId <= 0)
                 throw new ArgumentNullException(nameof(bundleId));
-            return PartialView("~/Plugins/DalmeRenBundledDiscounts/Views/BundledDiscounts/_AttributePopup.cshtml", PrepareProductAttributes(bundleId));
+            return PartialView("~/Plugins/DalmeRen.BundledDiscounts/Views/BundledDiscounts/_AttributePopup.cshtml", PrepareProductAttributes(bundleId));
         }
 
         /// <summary>
@@ -2254,7 +2254,7 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Controllers
 
             if (bundleId <= 0)
                 throw new ArgumentNullException(nameof(bundleId));
-            return PartialView("~/Plugins/DalmeRenBundledDiscounts/Views/BundledDiscounts/_QuickViewPopup.cshtml", PrepareQuickViewProductsData(bundleId));
+            return PartialView("~/Plugins/DalmeRen.BundledDiscounts/Views/BundledDiscounts/_QuickViewPopup.cshtml", PrepareQuickViewProductsData(bundleId));
         }
 
         /// <summary>

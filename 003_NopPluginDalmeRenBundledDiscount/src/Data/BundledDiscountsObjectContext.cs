@@ -15,6 +15,10 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Data
     /// </summary>
     public partial class BundledDiscountsObjectContext : DbContext, IDbContext
     {
+        public BundledDiscountsObjectContext(DbContextOptions<BundledDiscountsObjectContext> options) : base(options)
+        {
+        }
+
         protected override void OnModelCreating(ModelBuilder modelBuilder)
         {
             modelBuilder.ApplyConfiguration(new BundledProductMap());
@@ -68,6 +72,43 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Data
         }
 
         /// <summary>
+        /// Creates a LINQ query for the query type based on a raw SQL query
+        /// </summary>
+        /// <typeparam name="TQuery">Query type</typeparam>
+        /// <param name="sql">The raw SQL query</param>
+        /// <param name="parameters">The values to be assigned to parameters</param>
+        /// <returns>An IQueryable representing the raw SQL query</returns>
+        public virtual IQueryable<TQuery> QueryFromSql<TQuery>(string sql, params object[] parameters) where TQuery : class
+        {
+            return base.Set<TQuery>().FromSqlRaw(sql, parameters);
+        }
+
+        /// <summary>
+        /// Creates a LINQ query for the entity based on a raw SQL query
+        /// </summary>
+        /// <typeparam name="TEntity">Entity type</typeparam>
+        /// <param name="sql">The raw SQL query</param>
+        /// <param name="parameters">The values to be assigned to parameters</param>
+        /// <returns>An IQueryable representing the raw SQL query</returns>
+        public virtual IQueryable<TEntity> EntityFromSql<TEntity>(string sql, params object[] parameters) where TEntity : BaseEntity
+        {
+            return Set<TEntity>().FromSqlRaw(sql, parameters);
+        }
+
+        /// <summary>
+        /// Detach an entity from the context
+        /// </summary>
+        /// <typeparam name="TEntity">Entity type</typeparam>
+        /// <param name="entity">Entity</param>
+        public virtual void Detach<TEntity>(TEntity entity) where TEntity : BaseEntity
+        {
+            if (entity == null)
+                throw new ArgumentNullException(nameof(entity));
+
+            Entry(entity).State = EntityState.Detached;
+        }
+
+        /// <summary>
         /// Install plugin
         /// </summary>
         public void Install()
@@ -79,21 +120,15 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Data
                 //create the table
                 var dbScript = GenerateCreateScript().Replace("CREATE TABLE", string.Empty);
                 var commands = string.Empty;
-                // Each semicolon-separated statement is wrapped separately so that every table
-                // gets its own existence check.
+                // Each semicolon-separated statement gets its own existence check: with the CREATE
+                // TABLE text removed, the statement begins with the table name, and
+                // CREATE TABLE IF NOT EXISTS is put back in front of it.
                 var statements = dbScript.Split(';');
                 for (var i = 0; i < statements.Length; i++)
                 {
                     if (!string.IsNullOrEmpty(statements[i].Trim()))
                     {
-                        // With the CREATE TABLE text removed, the statement begins with the
-                        // bracketed table name; the text up to the first closing bracket, stripped
-                        // of brackets and quotes, is that name.
-                        var statement = statements[i].Split(']')[0].Replace("[", string.Empty).Replace("'", string.Empty).Trim();
-                        commands += $"IF NOT EXISTS (SELECT 1 from sys.objects WHERE name = '{statement}')";
-                        commands += Environment.NewLine + "BEGIN" + Environment.NewLine;
-                        commands += statements[i];
-                        commands += Environment.NewLine + "END";
+                        commands += "CREATE TABLE IF NOT EXISTS" + statements[i] + ";";
                         commands += Environment.NewLine;
                     }
                 }

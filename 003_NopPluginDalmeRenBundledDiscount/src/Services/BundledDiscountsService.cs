@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Microsoft.EntityFrameworkCore;
 using Nop.Core;
 using Nop.Core.Data;
 using Nop.Core.Domain.Catalog;
@@ -292,6 +293,47 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Services
                         select b;
             var bundles = query.ToList();
             return bundles;
+        }
+
+        /// <summary>
+        /// Products that can still join a bundle: not deleted, neither the base product nor one
+        /// already listed, narrowed by each filter given. Ids of 0 and empty keywords do not
+        /// narrow the list.
+        /// </summary>
+        public IPagedList<Product> SearchProducts(int baseProductId, List<int> existingProductIds, int pageIndex = 0, int pageSize = int.MaxValue, IList<int> categoryIds = null,
+            int manufacturerId = 0, int storeId = 0, int vendorId = 0,
+            string keywords = null)
+        {
+            var excludedIds = new List<int>(existingProductIds ?? new List<int>()) { baseProductId };
+            var query = from p in _productRepository.Table
+                        where !p.Deleted && !excludedIds.Contains(p.Id)
+                        select p;
+
+            var categories = categoryIds?.Where(id => id > 0).ToList() ?? new List<int>();
+            if (categories.Any())
+                query = query.Where(p => p.ProductCategories.Any(pc => categories.Contains(pc.CategoryId)));
+
+            if (manufacturerId > 0)
+                query = query.Where(p => p.ProductManufacturers.Any(pm => pm.ManufacturerId == manufacturerId));
+
+            // A product not limited to stores is sold in every store.
+            if (storeId > 0)
+                query = query.Where(p => !p.LimitedToStores || _storeMappingRepository.Table
+                    .Any(sm => sm.EntityName == nameof(Product) && sm.EntityId == p.Id && sm.StoreId == storeId));
+
+            if (vendorId > 0)
+                query = query.Where(p => p.VendorId == vendorId);
+
+            // Keywords match the name or a localized name, ignoring case.
+            if (!string.IsNullOrWhiteSpace(keywords))
+            {
+                var pattern = $"%{keywords.Trim()}%";
+                query = query.Where(p => EF.Functions.Like(p.Name, pattern) || _localizedPropertyRepository.Table
+                    .Any(lp => lp.EntityId == p.Id && lp.LocaleKeyGroup == nameof(Product) && lp.LocaleKey == nameof(Product.Name) && EF.Functions.Like(lp.LocaleValue, pattern)));
+            }
+
+            query = query.OrderBy(p => p.DisplayOrder).ThenBy(p => p.Id);
+            return new PagedList<Product>(query, pageIndex, pageSize);
         }
 
         /// <summary>

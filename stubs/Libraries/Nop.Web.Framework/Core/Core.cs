@@ -6,6 +6,8 @@ using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Directory;
 using Nop.Core.Domain.Localization;
 using Nop.Core.Domain.Stores;
+using Nop.Core.Domain.Tax;
+using Nop.Core.Domain.Vendors;
 
 namespace Nop.Core
 {
@@ -16,6 +18,10 @@ namespace Nop.Core
         Language WorkingLanguage { get; set; }
 
         Currency WorkingCurrency { get; set; }
+
+        Vendor CurrentVendor { get; }
+
+        TaxDisplayType TaxDisplayType { get; }
 
         bool IsAdmin { get; set; }
     }
@@ -34,6 +40,10 @@ namespace Nop.Core
         string GetThisPageUrl(bool includeQueryString, bool? useSsl = null, bool lowercaseUrl = false);
 
         string GetUrlReferrer();
+
+        bool IsCurrentConnectionSecured();
+
+        string GetCurrentIpAddress();
     }
 
     public partial class CommonHelper
@@ -53,6 +63,14 @@ namespace Nop.Core
 
         public static object To(object value, Type destinationType)
         {
+            //a list from its comma-separated text
+            if (value is string text && destinationType.IsGenericType && destinationType.GetGenericTypeDefinition() == typeof(List<>))
+            {
+                var list = (System.Collections.IList)Activator.CreateInstance(destinationType);
+                foreach (var item in text.Split(',', StringSplitOptions.RemoveEmptyEntries))
+                    list.Add(To(item.Trim(), destinationType.GetGenericArguments()[0]));
+                return list;
+            }
             if (value == null || value is string s && s.Length == 0 && destinationType != typeof(string))
                 return destinationType.IsValueType ? Activator.CreateInstance(destinationType) : null;
             var converter = System.ComponentModel.TypeDescriptor.GetConverter(destinationType);
@@ -90,5 +108,15 @@ namespace Nop.Core
         public int TotalPages { get; }
         public bool HasPreviousPage => PageIndex > 0;
         public bool HasNextPage => PageIndex + 1 < TotalPages;
+    }
+}
+
+namespace Nop.Core.Http.Extensions
+{
+    /// <summary>
+    /// The plug-ins import this namespace (and Nop.Core.Http); none of its members are called
+    /// </summary>
+    internal static class NamespaceMarker
+    {
     }
 }

@@ -8,6 +8,9 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Filters;
+using Microsoft.AspNetCore.Mvc.Rendering;
+using Microsoft.AspNetCore.Mvc.ViewEngines;
+using Microsoft.AspNetCore.Mvc.ViewFeatures;
 using Microsoft.AspNetCore.Routing;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -38,6 +41,26 @@ namespace Nop.Web.Framework.Controllers
         protected virtual IActionResult AccessDeniedDataTablesJson()
         {
             return Json(new { error = "You do not have permission to perform the selected operation." });
+        }
+
+        /// <summary>
+        /// The HTML of a view component, rendered within this request
+        /// </summary>
+        protected virtual string RenderViewComponentToString(string componentName, object arguments = null)
+        {
+            var helper = HttpContext.RequestServices.GetRequiredService<IViewComponentHelper>();
+            using var writer = new System.IO.StringWriter();
+            var viewContext = new ViewContext(ControllerContext, new EmptyView(), ViewData, TempData, writer, new HtmlHelperOptions());
+            ((IViewContextAware)helper).Contextualize(viewContext);
+            helper.InvokeAsync(componentName, arguments).GetAwaiter().GetResult().WriteTo(writer, System.Text.Encodings.Web.HtmlEncoder.Default);
+            return writer.ToString();
+        }
+
+        private class EmptyView : IView
+        {
+            public string Path => string.Empty;
+
+            public System.Threading.Tasks.Task RenderAsync(ViewContext context) => System.Threading.Tasks.Task.CompletedTask;
         }
     }
 

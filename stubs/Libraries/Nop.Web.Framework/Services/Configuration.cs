@@ -1,6 +1,8 @@
 // Stand-in for the host's setting service: settings are rows of the Setting table, "class.property" keys.
 using System;
+using System.Collections;
 using System.Linq;
+using System.Linq.Expressions;
 using System.Reflection;
 using Nop.Core;
 using Nop.Core.Configuration;
@@ -22,6 +24,14 @@ namespace Nop.Services.Configuration
         void SetSetting<T>(string key, T value, int storeId = 0, bool clearCache = true);
 
         void DeleteSetting<T>() where T : ISettings, new();
+
+        void SaveSetting<T, TPropType>(T settings, Expression<Func<T, TPropType>> keySelector, int storeId = 0, bool clearCache = true) where T : ISettings, new();
+
+        void DeleteSetting<T, TPropType>(T settings, Expression<Func<T, TPropType>> keySelector, int storeId = 0) where T : ISettings, new();
+
+        bool SettingExists<T, TPropType>(T settings, Expression<Func<T, TPropType>> keySelector, int storeId = 0) where T : ISettings, new();
+
+        void ClearCache();
     }
 
     public class SettingService : ISettingService
@@ -77,7 +87,10 @@ namespace Nop.Services.Configuration
 
         public virtual void SetSetting<T>(string key, T value, int storeId = 0, bool clearCache = true)
         {
-            var text = value == null ? "" : Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture);
+            //lists are kept comma-separated
+            var text = value == null ? "" : value is IEnumerable list && !(value is string)
+                ? string.Join(",", list.Cast<object>().Select(v => Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture)))
+                : Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture);
             var setting = Find(key, storeId);
             if (setting != null)
             {
@@ -92,6 +105,35 @@ namespace Nop.Services.Configuration
         {
             var prefix = (typeof(T).Name + ".").ToLowerInvariant();
             _settingRepository.Delete(_settingRepository.Table.Where(s => s.Name.StartsWith(prefix)).ToList());
+        }
+
+        private static string GetKey<T, TPropType>(Expression<Func<T, TPropType>> keySelector)
+        {
+            if (!(keySelector.Body is MemberExpression member) || !(member.Member is PropertyInfo))
+                throw new ArgumentException($"Expression '{keySelector}' does not name a property.");
+            return typeof(T).Name + "." + member.Member.Name;
+        }
+
+        public virtual void SaveSetting<T, TPropType>(T settings, Expression<Func<T, TPropType>> keySelector, int storeId = 0, bool clearCache = true) where T : ISettings, new()
+        {
+            SetSetting(GetKey(keySelector), keySelector.Compile()(settings), storeId, clearCache);
+        }
+
+        public virtual void DeleteSetting<T, TPropType>(T settings, Expression<Func<T, TPropType>> keySelector, int storeId = 0) where T : ISettings, new()
+        {
+            var setting = Find(GetKey(keySelector), storeId);
+            if (setting != null)
+                _settingRepository.Delete(setting);
+        }
+
+        public virtual bool SettingExists<T, TPropType>(T settings, Expression<Func<T, TPropType>> keySelector, int storeId = 0) where T : ISettings, new()
+        {
+            return Find(GetKey(keySelector), storeId) != null;
+        }
+
+        //settings are read from the table each time: no cache to clear
+        public virtual void ClearCache()
+        {
         }
     }
 }

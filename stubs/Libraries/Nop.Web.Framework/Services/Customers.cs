@@ -10,6 +10,7 @@ using Nop.Core;
 using Nop.Core.Data;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Logging;
+using Nop.Services.Customers;
 
 namespace Nop.Services.Customers
 {
@@ -74,6 +75,17 @@ namespace Nop.Services.Customers
             return GetCustomerById(customer.Id);
         }
     }
+
+    /// <summary>
+    /// Injected by the plug-in, none of its members called
+    /// </summary>
+    public interface ICustomerRegistrationService
+    {
+    }
+
+    public class CustomerRegistrationService : ICustomerRegistrationService
+    {
+    }
 }
 
 namespace Nop.Services.Logging
@@ -118,19 +130,25 @@ namespace Nop.Services.Authentication
         void SignIn(Customer customer, bool isPersistent);
 
         void SignOut();
+
+        Customer GetAuthenticatedCustomer();
     }
 
     public class CookieAuthenticationService : IAuthenticationService
     {
         private readonly IHttpContextAccessor _httpContextAccessor;
+        private readonly ICustomerService _customerService;
+        private Customer _cachedCustomer;
 
-        public CookieAuthenticationService(IHttpContextAccessor httpContextAccessor)
+        public CookieAuthenticationService(IHttpContextAccessor httpContextAccessor, ICustomerService customerService)
         {
             _httpContextAccessor = httpContextAccessor;
+            _customerService = customerService;
         }
 
         public virtual void SignIn(Customer customer, bool isPersistent)
         {
+            _cachedCustomer = customer;
             var identity = new ClaimsIdentity(new[] { new Claim(ClaimTypes.Email, customer.Email), new Claim(ClaimTypes.NameIdentifier, customer.CustomerGuid.ToString()) },
                 CookieAuthenticationDefaults.AuthenticationScheme);
             _httpContextAccessor.HttpContext.SignInAsync(CookieAuthenticationDefaults.AuthenticationScheme, new ClaimsPrincipal(identity),
@@ -139,7 +157,23 @@ namespace Nop.Services.Authentication
 
         public virtual void SignOut()
         {
+            _cachedCustomer = null;
             _httpContextAccessor.HttpContext.SignOutAsync(CookieAuthenticationDefaults.AuthenticationScheme).Wait();
+        }
+
+        /// <summary>
+        /// The customer signed in during this request, else the one the sign-in cookie names (active, not deleted)
+        /// </summary>
+        public virtual Customer GetAuthenticatedCustomer()
+        {
+            if (_cachedCustomer != null)
+                return _cachedCustomer;
+            var context = _httpContextAccessor.HttpContext;
+            var result = context?.AuthenticateAsync(CookieAuthenticationDefaults.AuthenticationScheme).Result;
+            if (result?.Succeeded != true)
+                return null;
+            var customer = _customerService.GetCustomerByEmail(result.Principal.FindFirst(ClaimTypes.Email)?.Value);
+            return customer != null && customer.Active && !customer.Deleted ? _cachedCustomer = customer : null;
         }
     }
 }

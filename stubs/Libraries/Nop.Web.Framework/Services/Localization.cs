@@ -1,5 +1,11 @@
 // Stand-in for the host's localization service: resources are rows of LocaleStringResource.
+using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Linq.Expressions;
+using System.Reflection;
+using System.Xml.Linq;
 using Nop.Core;
 using Nop.Core.Data;
 using Nop.Core.Domain.Localization;
@@ -15,16 +21,23 @@ namespace Nop.Services.Localization
         void AddOrUpdatePluginLocaleResource(string resourceName, string resourceValue, string languageCulture = null);
 
         void DeletePluginLocaleResource(string resourceName);
+
+        void ImportResourcesFromXml(Language language, StreamReader xmlStreamReader, bool updateExistingResources = true);
+
+        string GetLocalized<TEntity>(TEntity entity, Expression<Func<TEntity, string>> keySelector, int? languageId = null) where TEntity : BaseEntity;
     }
 
     public class LocalizationService : ILocalizationService
     {
         private readonly IRepository<LocaleStringResource> _lsrRepository;
         private readonly IRepository<Language> _languageRepository;
+        private readonly IRepository<LocalizedProperty> _localizedPropertyRepository;
         private readonly IWorkContext _workContext;
 
-        public LocalizationService(IRepository<LocaleStringResource> lsrRepository, IRepository<Language> languageRepository, IWorkContext workContext)
+        public LocalizationService(IRepository<LocaleStringResource> lsrRepository, IRepository<Language> languageRepository,
+            IRepository<LocalizedProperty> localizedPropertyRepository, IWorkContext workContext)
         {
+            _localizedPropertyRepository = localizedPropertyRepository;
             _lsrRepository = lsrRepository;
             _languageRepository = languageRepository;
             _workContext = workContext;
@@ -67,6 +80,69 @@ namespace Nop.Services.Localization
         {
             var key = resourceName.Trim().ToLowerInvariant();
             _lsrRepository.Delete(_lsrRepository.Table.Where(r => r.ResourceName == key).ToList());
+        }
+
+        /// <summary>
+        /// Imports every LocaleResource element (Name attribute, Value element) of the XML for the language
+        /// </summary>
+        public virtual void ImportResourcesFromXml(Language language, StreamReader xmlStreamReader, bool updateExistingResources = true)
+        {
+            var resources = XDocument.Load(xmlStreamReader).Descendants("LocaleResource")
+                .Select(e => (Name: ((string)e.Attribute("Name"))?.Trim().ToLowerInvariant(), Value: (string)e.Element("Value") ?? string.Empty))
+                .Where(r => !string.IsNullOrEmpty(r.Name)).GroupBy(r => r.Name).Select(g => g.Last()).ToList();
+            var existing = _lsrRepository.Table.Where(r => r.LanguageId == language.Id).ToList();
+            var inserts = new List<LocaleStringResource>();
+            foreach (var (name, value) in resources)
+            {
+                var resource = existing.FirstOrDefault(r => r.ResourceName == name);
+                if (resource == null)
+                    inserts.Add(new LocaleStringResource { LanguageId = language.Id, ResourceName = name, ResourceValue = value });
+                else if (updateExistingResources)
+                {
+                    resource.ResourceValue = value;
+                    _lsrRepository.Update(resource);
+                }
+            }
+            _lsrRepository.Insert(inserts);
+        }
+
+        /// <summary>
+        /// The entity's localized value of the property for the language, else the property's own value
+        /// </summary>
+        public virtual string GetLocalized<TEntity>(TEntity entity, Expression<Func<TEntity, string>> keySelector, int? languageId = null) where TEntity : BaseEntity
+        {
+            if (entity == null)
+                throw new ArgumentNullException(nameof(entity));
+            if (!(keySelector.Body is MemberExpression member) || !(member.Member is PropertyInfo))
+                throw new ArgumentException($"Expression '{keySelector}' does not name a property.");
+            var language = languageId ?? _workContext.WorkingLanguage?.Id ?? 0;
+            var keyGroup = entity.GetType().Name;
+            var key = member.Member.Name;
+            var localized = _localizedPropertyRepository.Table
+                .Where(p => p.EntityId == entity.Id && p.LanguageId == language && p.LocaleKeyGroup == keyGroup && p.LocaleKey == key)
+                .Select(p => p.LocaleValue).FirstOrDefault();
+            return !string.IsNullOrEmpty(localized) ? localized : keySelector.Compile()(entity);
+        }
+    }
+
+    public interface ILanguageService
+    {
+        IList<Language> GetAllLanguages(bool showHidden = false, int storeId = 0);
+    }
+
+    public class LanguageService : ILanguageService
+    {
+        private readonly IRepository<Language> _languageRepository;
+
+        public LanguageService(IRepository<Language> languageRepository)
+        {
+            _languageRepository = languageRepository;
+        }
+
+        //one store: the store id does not narrow the list
+        public virtual IList<Language> GetAllLanguages(bool showHidden = false, int storeId = 0)
+        {
+            return _languageRepository.Table.Where(l => showHidden || l.Published).OrderBy(l => l.DisplayOrder).ThenBy(l => l.Id).ToList();
         }
     }
 }

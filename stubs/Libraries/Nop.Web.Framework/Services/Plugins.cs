@@ -105,7 +105,7 @@ namespace Nop.Services.Plugins
             var names = InstalledSystemNames().Where(n => n != systemName).ToList();
             if (installed)
                 names.Add(systemName);
-            Directory.CreateDirectory(Path.GetDirectoryName(InstalledFile));
+            System.IO.Directory.CreateDirectory(Path.GetDirectoryName(InstalledFile));
             File.WriteAllText(InstalledFile, JsonConvert.SerializeObject(names));
         }
 

@@ -35,10 +35,12 @@ namespace Nop.Services.Security
         public static readonly PermissionRecord ManageSettings = new PermissionRecord { Name = "Admin area. Manage Settings", SystemName = "ManageSettings", Category = "Configuration" };
         public static readonly PermissionRecord PublicStoreAllowNavigation = new PermissionRecord { Name = "Public store. Allow navigation", SystemName = "PublicStoreAllowNavigation", Category = "PublicStore" };
         public static readonly PermissionRecord EnableShoppingCart = new PermissionRecord { Name = "Public store. Enable shopping cart", SystemName = "EnableShoppingCart", Category = "PublicStore" };
+        public static readonly PermissionRecord DisplayPrices = new PermissionRecord { Name = "Public store. Display Prices", SystemName = "DisplayPrices", Category = "PublicStore" };
+        public static readonly PermissionRecord ManageShippingSettings = new PermissionRecord { Name = "Admin area. Manage Shipping Settings", SystemName = "ManageShippingSettings", Category = "Configuration" };
 
         public virtual IEnumerable<PermissionRecord> GetPermissions()
         {
-            return new[] { AccessAdminPanel, ManagePlugins, ManageProducts, ManageWidgets, ManageSettings, PublicStoreAllowNavigation, EnableShoppingCart };
+            return new[] { AccessAdminPanel, ManagePlugins, ManageProducts, ManageWidgets, ManageSettings, ManageShippingSettings, PublicStoreAllowNavigation, EnableShoppingCart, DisplayPrices };
         }
 
         public virtual IEnumerable<DefaultPermissionRecord> GetDefaultPermissions()
@@ -46,8 +48,8 @@ namespace Nop.Services.Security
             return new[]
             {
                 new DefaultPermissionRecord { CustomerRoleSystemName = NopCustomerDefaults.AdministratorsRoleName, PermissionRecords = GetPermissions() },
-                new DefaultPermissionRecord { CustomerRoleSystemName = NopCustomerDefaults.RegisteredRoleName, PermissionRecords = new[] { PublicStoreAllowNavigation, EnableShoppingCart } },
-                new DefaultPermissionRecord { CustomerRoleSystemName = NopCustomerDefaults.GuestsRoleName, PermissionRecords = new[] { PublicStoreAllowNavigation, EnableShoppingCart } }
+                new DefaultPermissionRecord { CustomerRoleSystemName = NopCustomerDefaults.RegisteredRoleName, PermissionRecords = new[] { PublicStoreAllowNavigation, EnableShoppingCart, DisplayPrices } },
+                new DefaultPermissionRecord { CustomerRoleSystemName = NopCustomerDefaults.GuestsRoleName, PermissionRecords = new[] { PublicStoreAllowNavigation, EnableShoppingCart, DisplayPrices } }
             };
         }
     }

@@ -3,6 +3,7 @@ using System;
 using System.Linq;
 using FluentValidation;
 using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc.Infrastructure;
 using Microsoft.Extensions.DependencyInjection;
 using Nop.Core;
 using Nop.Core.Caching;
@@ -12,16 +13,29 @@ using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Directory;
 using Nop.Core.Domain.Localization;
 using Nop.Core.Domain.Stores;
+using Nop.Core.Domain.Tax;
+using Nop.Core.Domain.Vendors;
 using Nop.Core.Infrastructure;
 using Nop.Data;
 using Nop.Services.Authentication;
+using Nop.Services.Catalog;
+using Nop.Services.Common;
 using Nop.Services.Configuration;
 using Nop.Services.Customers;
+using Nop.Services.Directory;
+using Nop.Services.Events;
 using Nop.Services.Localization;
 using Nop.Services.Logging;
+using Nop.Services.Media;
 using Nop.Services.Messages;
+using Nop.Services.Orders;
 using Nop.Services.Plugins;
 using Nop.Services.Security;
+using Nop.Services.Seo;
+using Nop.Services.Shipping.Date;
+using Nop.Services.Stores;
+using Nop.Services.Tax;
+using Nop.Services.Vendors;
 using Nop.Web.Framework.Themes;
 
 namespace Nop.Web.Infrastructure
@@ -48,6 +62,39 @@ namespace Nop.Web.Infrastructure
             services.AddScoped<INotificationService, NotificationService>();
             services.AddScoped<IPluginService, PluginService>();
             services.AddScoped<IAuthenticationService, CookieAuthenticationService>();
+            services.AddScoped<ICustomerRegistrationService, CustomerRegistrationService>();
+            services.AddScoped<ILanguageService, LanguageService>();
+            services.AddScoped<IGenericAttributeService, GenericAttributeService>();
+            services.AddScoped<ICustomerActivityService, CustomerActivityService>();
+            services.AddScoped<IStoreService, StoreService>();
+            services.AddScoped<IVendorService, VendorService>();
+            services.AddScoped<ICurrencyService, CurrencyService>();
+            services.AddScoped<IMeasureService, MeasureService>();
+            services.AddScoped<ITaxService, TaxService>();
+            services.AddScoped<IDateRangeService, DateRangeService>();
+            services.AddScoped<IProductService, ProductService>();
+            services.AddScoped<ICategoryService, CategoryService>();
+            services.AddScoped<IManufacturerService, ManufacturerService>();
+            services.AddScoped<IProductAttributeService, ProductAttributeService>();
+            services.AddScoped<IProductAttributeParser, ProductAttributeParser>();
+            services.AddScoped<IProductAttributeFormatter, ProductAttributeFormatter>();
+            services.AddScoped<IPriceCalculationService, PriceCalculationService>();
+            services.AddScoped<IPriceFormatter, PriceFormatter>();
+            services.AddScoped<IPictureService, PictureService>();
+            services.AddScoped<IDownloadService, DownloadService>();
+            services.AddScoped<IUrlRecordService, UrlRecordService>();
+            services.AddScoped<IShoppingCartService, ShoppingCartService>();
+            services.AddScoped<IOrderTotalCalculationService, OrderTotalCalculationService>();
+            services.AddScoped<IOrderProcessingService, OrderProcessingService>();
+            services.AddScoped<IOrderService, OrderService>();
+            services.AddScoped<ICheckoutAttributeService, CheckoutAttributeService>();
+            services.AddScoped<IEventPublisher, EventPublisher>();
+            services.AddSingleton<IActionContextAccessor, ActionContextAccessor>();
+
+            //event consumers of every loaded assembly
+            foreach (var consumerType in typeFinder.FindClassesOfType(typeof(IConsumer<>)))
+                foreach (var consumerInterface in consumerType.GetInterfaces().Where(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IConsumer<>)))
+                    services.AddScoped(consumerInterface, consumerType);
 
             //settings: loaded for the current store through the setting service
             foreach (var settingsType in typeFinder.FindClassesOfType<ISettings>())
@@ -72,13 +119,18 @@ namespace Nop.Web.Infrastructure
         private readonly ICustomerService _customerService;
         private readonly IRepository<Language> _languageRepository;
         private readonly IRepository<Currency> _currencyRepository;
+        private readonly IRepository<Vendor> _vendorRepository;
+        private readonly TaxSettings _taxSettings;
         private Customer _cachedCustomer;
         private Language _cachedLanguage;
         private Currency _cachedCurrency;
 
         public WebWorkContext(IHttpContextAccessor httpContextAccessor, ICustomerService customerService,
-            IRepository<Language> languageRepository, IRepository<Currency> currencyRepository)
+            IRepository<Language> languageRepository, IRepository<Currency> currencyRepository,
+            IRepository<Vendor> vendorRepository, TaxSettings taxSettings)
         {
+            _vendorRepository = vendorRepository;
+            _taxSettings = taxSettings;
             _httpContextAccessor = httpContextAccessor;
             _customerService = customerService;
             _languageRepository = languageRepository;
@@ -129,6 +181,18 @@ namespace Nop.Web.Infrastructure
             set => _cachedCurrency = value;
         }
 
+        //the vendor account that the customer manages, if any
+        public virtual Vendor CurrentVendor
+        {
+            get
+            {
+                var vendorId = CurrentCustomer?.VendorId ?? 0;
+                return vendorId == 0 ? null : _vendorRepository.Table.FirstOrDefault(v => v.Id == vendorId && v.Active && !v.Deleted);
+            }
+        }
+
+        public virtual TaxDisplayType TaxDisplayType => _taxSettings.TaxDisplayType;
+
         public virtual bool IsAdmin { get; set; }
     }
 
@@ -175,6 +239,16 @@ namespace Nop.Web.Infrastructure
         public virtual string GetUrlReferrer()
         {
             return _httpContextAccessor.HttpContext?.Request.Headers["Referer"].ToString() ?? string.Empty;
+        }
+
+        public virtual bool IsCurrentConnectionSecured()
+        {
+            return _httpContextAccessor.HttpContext?.Request.IsHttps == true;
+        }
+
+        public virtual string GetCurrentIpAddress()
+        {
+            return _httpContextAccessor.HttpContext?.Connection.RemoteIpAddress?.ToString() ?? string.Empty;
         }
     }
 

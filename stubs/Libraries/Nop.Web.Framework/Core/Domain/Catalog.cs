@@ -1,5 +1,6 @@
 // Stand-in for the host's Nop.Core.Domain.Catalog types: written from the plug-ins' callers.
 using System;
+using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations.Schema;
 using Nop.Core;
 using Nop.Core.Configuration;
@@ -32,6 +33,8 @@ namespace Nop.Core.Domain.Catalog
         public string ShortDescription { get; set; }
         public string FullDescription { get; set; }
         public string Sku { get; set; }
+        public string ManufacturerPartNumber { get; set; }
+        public string Gtin { get; set; }
         public int ProductTypeId { get; set; }
 
         [NotMapped]
@@ -56,11 +59,16 @@ namespace Nop.Core.Domain.Catalog
         public bool IsShipEnabled { get; set; }
         public bool IsFreeShipping { get; set; }
         public int VendorId { get; set; }
+        public bool LimitedToStores { get; set; }
         public bool Published { get; set; }
         public bool Deleted { get; set; }
         public int DisplayOrder { get; set; }
         public DateTime CreatedOnUtc { get; set; }
         public DateTime UpdatedOnUtc { get; set; }
+
+        public ICollection<ProductCategory> ProductCategories { get; set; } = new List<ProductCategory>();
+
+        public ICollection<ProductManufacturer> ProductManufacturers { get; set; } = new List<ProductManufacturer>();
     }
 
     public class Category : BaseEntity

@@ -16,6 +16,7 @@ namespace Nop.Core.Domain.Customers
         public string Email { get; set; }
         public bool Active { get; set; }
         public bool Deleted { get; set; }
+        public int VendorId { get; set; }
         public DateTime CreatedOnUtc { get; set; }
         public DateTime LastActivityDateUtc { get; set; }
 

@@ -22,4 +22,19 @@ namespace Nop.Core.Domain.Logging
 
         public DateTime CreatedOnUtc { get; set; }
     }
+
+    public class ActivityLog : BaseEntity
+    {
+        public string SystemKeyword { get; set; }
+
+        public string Comment { get; set; }
+
+        public int? EntityId { get; set; }
+
+        public string EntityName { get; set; }
+
+        public int CustomerId { get; set; }
+
+        public DateTime CreatedOnUtc { get; set; }
+    }
 }

@@ -30,6 +30,9 @@ namespace Nop.Core.Domain.Orders
         }
 
         public string AttributesXml { get; set; }
+        public decimal CustomerEnteredPrice { get; set; }
+        public DateTime? RentalStartDateUtc { get; set; }
+        public DateTime? RentalEndDateUtc { get; set; }
         public DateTime CreatedOnUtc { get; set; }
         public DateTime UpdatedOnUtc { get; set; }
     }
@@ -121,6 +124,7 @@ namespace Nop.Core.Domain.Orders
     {
         public bool AnonymousCheckoutAllowed { get; set; }
         public bool TermsOfServiceOnShoppingCartPage { get; set; }
+        public decimal MinOrderSubtotalAmount { get; set; }
     }
 
     public class ShoppingCartSettings : ISettings

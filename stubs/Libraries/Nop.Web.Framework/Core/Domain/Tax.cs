@@ -18,6 +18,7 @@ namespace Nop.Core.Domain.Tax
 
     public class TaxSettings : ISettings
     {
+        public TaxDisplayType TaxDisplayType { get; set; } = TaxDisplayType.ExcludingTax;
         public bool ForceTaxExclusionFromOrderSubtotal { get; set; }
     }
 }
