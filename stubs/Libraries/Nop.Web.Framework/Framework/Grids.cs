@@ -14,7 +14,7 @@ namespace Nop.Web.Framework.Models
     {
         public int Page { get; set; } = 1;
 
-        public int PageSize { get; set; }
+        public int PageSize { get; set; } = 15;
 
         public string AvailablePageSizes { get; set; }
 
@@ -46,13 +46,9 @@ namespace Nop.Web.Framework.Models.Extensions
 {
     public static class PagedListExtensions
     {
-        /// <summary>
-        /// The search model's page of the list (a page size of 0 or less means all rows)
-        /// </summary>
         public static IPagedList<T> ToPagedList<T>(this IList<T> list, BaseSearchModel searchModel)
         {
-            var pageSize = searchModel.PageSize > 0 ? searchModel.PageSize : int.MaxValue;
-            return new PagedList<T>(list, Math.Max(searchModel.Page - 1, 0), pageSize);
+            return new PagedList<T>(list, Math.Max(searchModel.Page - 1, 0), searchModel.PageSize);
         }
 
         public static TListModel PrepareToGrid<TListModel, TModel, TObject>(this TListModel listModel, BaseSearchModel searchModel,
