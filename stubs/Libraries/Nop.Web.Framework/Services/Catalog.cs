@@ -23,11 +23,11 @@ namespace Nop.Services.Catalog
 
         IList<Product> GetProductsByIds(int[] productIds);
 
-        string FormatSku(Product product, string attributesXml = null);
+        string FormatSku(Product product, string attributesXml);
 
-        string FormatMpn(Product product, string attributesXml = null);
+        string FormatMpn(Product product, string attributesXml);
 
-        string FormatGtin(Product product, string attributesXml = null);
+        string FormatGtin(Product product, string attributesXml);
 
         string FormatStockMessage(Product product, string attributesXml);
     }
@@ -35,12 +35,10 @@ namespace Nop.Services.Catalog
     public class ProductService : IProductService
     {
         private readonly IRepository<Product> _productRepository;
-        private readonly IRepository<ProductAttributeCombination> _combinationRepository;
 
-        public ProductService(IRepository<Product> productRepository, IRepository<ProductAttributeCombination> combinationRepository)
+        public ProductService(IRepository<Product> productRepository)
         {
             _productRepository = productRepository;
-            _combinationRepository = combinationRepository;
         }
 
         public virtual Product GetProductById(int productId)
@@ -50,23 +48,15 @@ namespace Nop.Services.Catalog
 
         public virtual IList<Product> GetProductsByIds(int[] productIds)
         {
-            if (productIds == null || productIds.Length == 0)
-                return new List<Product>();
-            var products = _productRepository.Table.Where(p => productIds.Contains(p.Id)).ToList();
-            //in the order of the given ids
-            return productIds.Select(id => products.FirstOrDefault(p => p.Id == id)).Where(p => p != null).ToList();
+            return _productRepository.Table.Where(p => productIds.Contains(p.Id)).ToList();
         }
 
-        public virtual string FormatSku(Product product, string attributesXml = null)
-        {
-            var combination = string.IsNullOrEmpty(attributesXml) ? null
-                : _combinationRepository.Table.FirstOrDefault(c => c.ProductId == product.Id && c.AttributesXml == attributesXml);
-            return !string.IsNullOrEmpty(combination?.Sku) ? combination.Sku : product.Sku;
-        }
+        //attribute combinations carry no SKU, MPN or GTIN of their own here
+        public virtual string FormatSku(Product product, string attributesXml) => product.Sku;
 
-        public virtual string FormatMpn(Product product, string attributesXml = null) => product.ManufacturerPartNumber;
+        public virtual string FormatMpn(Product product, string attributesXml) => product.ManufacturerPartNumber;
 
-        public virtual string FormatGtin(Product product, string attributesXml = null) => product.Gtin;
+        public virtual string FormatGtin(Product product, string attributesXml) => product.Gtin;
 
         //inventory is tracked when ManageInventoryMethodId is 1
         public virtual string FormatStockMessage(Product product, string attributesXml)
@@ -156,7 +146,7 @@ namespace Nop.Services.Catalog
     /// </summary>
     public interface IProductAttributeParser
     {
-        string AddProductAttribute(string attributesXml, ProductAttributeMapping productAttributeMapping, string value, int? quantity = null);
+        string AddProductAttribute(string attributesXml, ProductAttributeMapping productAttributeMapping, string value);
 
         string RemoveProductAttribute(string attributesXml, ProductAttributeMapping productAttributeMapping);
 
@@ -179,16 +169,13 @@ namespace Nop.Services.Catalog
             return root.Elements("ProductAttribute").FirstOrDefault(e => (int?)e.Attribute("ID") == mappingId);
         }
 
-        public virtual string AddProductAttribute(string attributesXml, ProductAttributeMapping productAttributeMapping, string value, int? quantity = null)
+        public virtual string AddProductAttribute(string attributesXml, ProductAttributeMapping productAttributeMapping, string value)
         {
             var root = Root(attributesXml);
             var attribute = FindAttribute(root, productAttributeMapping.Id);
             if (attribute == null)
                 root.Add(attribute = new XElement("ProductAttribute", new XAttribute("ID", productAttributeMapping.Id)));
-            var valueElement = new XElement("ProductAttributeValue", new XElement("Value", value));
-            if (quantity > 1)
-                valueElement.Add(new XElement("Quantity", quantity));
-            attribute.Add(valueElement);
+            attribute.Add(new XElement("ProductAttributeValue", new XElement("Value", value)));
             return root.ToString(SaveOptions.DisableFormatting);
         }
 
@@ -369,13 +356,9 @@ namespace Nop.Services.Catalog
         public virtual string FormatPrice(decimal price, bool showCurrency, Currency targetCurrency, Language language, bool priceIncludesTax)
         {
             price = Math.Round(price, 2);
-            if (!showCurrency || targetCurrency == null)
-                return price.ToString("N2", CultureInfo.InvariantCulture);
-            if (!string.IsNullOrEmpty(targetCurrency.CustomFormatting))
-                return price.ToString(targetCurrency.CustomFormatting, CultureInfo.InvariantCulture);
-            return string.IsNullOrEmpty(targetCurrency.DisplayLocale)
-                ? $"{price.ToString("N2", CultureInfo.InvariantCulture)} ({targetCurrency.CurrencyCode})"
-                : price.ToString("C", new CultureInfo(targetCurrency.DisplayLocale));
+            return showCurrency && !string.IsNullOrEmpty(targetCurrency?.DisplayLocale)
+                ? price.ToString("C", new CultureInfo(targetCurrency.DisplayLocale))
+                : price.ToString("N2", CultureInfo.InvariantCulture);
         }
 
         //the stand-in's products carry no base price (per unit) data

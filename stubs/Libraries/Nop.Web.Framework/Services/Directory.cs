@@ -70,7 +70,7 @@ namespace Nop.Services.Stores
     {
         IList<Store> GetAllStores(bool loadCacheableCopy = true);
 
-        Store GetStoreById(int storeId, bool loadCacheableCopy = true);
+        Store GetStoreById(int storeId);
     }
 
     public class StoreService : IStoreService
@@ -87,7 +87,7 @@ namespace Nop.Services.Stores
             return _storeRepository.Table.OrderBy(s => s.DisplayOrder).ThenBy(s => s.Id).ToList();
         }
 
-        public virtual Store GetStoreById(int storeId, bool loadCacheableCopy = true)
+        public virtual Store GetStoreById(int storeId)
         {
             return storeId == 0 ? null : _storeRepository.GetById(storeId);
         }

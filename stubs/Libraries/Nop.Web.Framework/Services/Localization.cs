@@ -22,9 +22,9 @@ namespace Nop.Services.Localization
 
         void DeletePluginLocaleResource(string resourceName);
 
-        void ImportResourcesFromXml(Language language, StreamReader xmlStreamReader, bool updateExistingResources = true);
+        void ImportResourcesFromXml(Language language, StreamReader xmlStreamReader);
 
-        string GetLocalized<TEntity>(TEntity entity, Expression<Func<TEntity, string>> keySelector, int? languageId = null) where TEntity : BaseEntity;
+        string GetLocalized<TEntity>(TEntity entity, Expression<Func<TEntity, string>> keySelector) where TEntity : BaseEntity;
     }
 
     public class LocalizationService : ILocalizationService
@@ -85,7 +85,7 @@ namespace Nop.Services.Localization
         /// <summary>
         /// Imports every LocaleResource element (Name attribute, Value element) of the XML for the language
         /// </summary>
-        public virtual void ImportResourcesFromXml(Language language, StreamReader xmlStreamReader, bool updateExistingResources = true)
+        public virtual void ImportResourcesFromXml(Language language, StreamReader xmlStreamReader)
         {
             var resources = XDocument.Load(xmlStreamReader).Descendants("LocaleResource")
                 .Select(e => (Name: ((string)e.Attribute("Name"))?.Trim().ToLowerInvariant(), Value: (string)e.Element("Value") ?? string.Empty))
@@ -97,7 +97,7 @@ namespace Nop.Services.Localization
                 var resource = existing.FirstOrDefault(r => r.ResourceName == name);
                 if (resource == null)
                     inserts.Add(new LocaleStringResource { LanguageId = language.Id, ResourceName = name, ResourceValue = value });
-                else if (updateExistingResources)
+                else
                 {
                     resource.ResourceValue = value;
                     _lsrRepository.Update(resource);
@@ -107,15 +107,15 @@ namespace Nop.Services.Localization
         }
 
         /// <summary>
-        /// The entity's localized value of the property for the language, else the property's own value
+        /// The entity's localized value of the property for the working language, else the property's own value
         /// </summary>
-        public virtual string GetLocalized<TEntity>(TEntity entity, Expression<Func<TEntity, string>> keySelector, int? languageId = null) where TEntity : BaseEntity
+        public virtual string GetLocalized<TEntity>(TEntity entity, Expression<Func<TEntity, string>> keySelector) where TEntity : BaseEntity
         {
             if (entity == null)
                 throw new ArgumentNullException(nameof(entity));
             if (!(keySelector.Body is MemberExpression member) || !(member.Member is PropertyInfo))
                 throw new ArgumentException($"Expression '{keySelector}' does not name a property.");
-            var language = languageId ?? _workContext.WorkingLanguage?.Id ?? 0;
+            var language = _workContext.WorkingLanguage?.Id ?? 0;
             var keyGroup = entity.GetType().Name;
             var key = member.Member.Name;
             var localized = _localizedPropertyRepository.Table
@@ -127,7 +127,7 @@ namespace Nop.Services.Localization
 
     public interface ILanguageService
     {
-        IList<Language> GetAllLanguages(bool showHidden = false, int storeId = 0);
+        IList<Language> GetAllLanguages();
     }
 
     public class LanguageService : ILanguageService
@@ -139,10 +139,9 @@ namespace Nop.Services.Localization
             _languageRepository = languageRepository;
         }
 
-        //one store: the store id does not narrow the list
-        public virtual IList<Language> GetAllLanguages(bool showHidden = false, int storeId = 0)
+        public virtual IList<Language> GetAllLanguages()
         {
-            return _languageRepository.Table.Where(l => showHidden || l.Published).OrderBy(l => l.DisplayOrder).ThenBy(l => l.Id).ToList();
+            return _languageRepository.Table.Where(l => l.Published).OrderBy(l => l.DisplayOrder).ThenBy(l => l.Id).ToList();
         }
     }
 }

@@ -87,7 +87,7 @@ namespace Nop.Services.Seo
 {
     public interface IUrlRecordService
     {
-        string GetSeName<T>(T entity, int? languageId = null) where T : BaseEntity;
+        string GetSeName<T>(T entity) where T : BaseEntity;
     }
 
     public class UrlRecordService : IUrlRecordService
@@ -99,16 +99,13 @@ namespace Nop.Services.Seo
             _urlRecordRepository = urlRecordRepository;
         }
 
-        //the entity's active slug for the language, else the one for all languages (0), else empty
-        public virtual string GetSeName<T>(T entity, int? languageId = null) where T : BaseEntity
+        //the entity's active slug for all languages, else empty
+        public virtual string GetSeName<T>(T entity) where T : BaseEntity
         {
-            if (entity == null)
-                return string.Empty;
-            var entityName = entity.GetType().Name;
-            var language = languageId ?? 0;
-            return _urlRecordRepository.Table
-                .Where(u => u.EntityId == entity.Id && u.EntityName == entityName && u.IsActive && (u.LanguageId == language || u.LanguageId == 0))
-                .OrderByDescending(u => u.LanguageId).Select(u => u.Slug).FirstOrDefault() ?? string.Empty;
+            var entityName = entity?.GetType().Name;
+            return entity == null ? string.Empty : _urlRecordRepository.Table
+                .Where(u => u.EntityId == entity.Id && u.EntityName == entityName && u.IsActive && u.LanguageId == 0)
+                .Select(u => u.Slug).FirstOrDefault() ?? string.Empty;
         }
     }
 }

@@ -14,23 +14,21 @@ namespace Nop.Services.Orders
 {
     public interface IShoppingCartService
     {
-        IList<ShoppingCartItem> GetShoppingCart(Customer customer, ShoppingCartType? shoppingCartType = null, int storeId = 0);
+        IList<ShoppingCartItem> GetShoppingCart(Customer customer, ShoppingCartType? shoppingCartType, int storeId);
 
         IList<string> GetShoppingCartItemWarnings(Customer customer, ShoppingCartType shoppingCartType, Product product, int storeId,
-            string attributesXml, decimal customerEnteredPrice, DateTime? rentalStartDate = null, DateTime? rentalEndDate = null,
-            int quantity = 1, bool addRequiredProducts = true);
+            string attributesXml, decimal customerEnteredPrice, DateTime? rentalStartDate, DateTime? rentalEndDate, int quantity, bool addRequiredProducts);
 
-        IList<string> AddToCart(Customer customer, Product product, ShoppingCartType shoppingCartType, int storeId, string attributesXml = null,
-            decimal customerEnteredPrice = decimal.Zero, DateTime? rentalStartDate = null, DateTime? rentalEndDate = null,
-            int quantity = 1, bool addRequiredProducts = true);
+        IList<string> AddToCart(Customer customer, Product product, ShoppingCartType shoppingCartType, int storeId, string attributesXml,
+            decimal customerEnteredPrice, DateTime? rentalStartDate, DateTime? rentalEndDate, int quantity, bool addRequiredProducts = true);
 
         IList<string> UpdateShoppingCartItem(Customer customer, int shoppingCartItemId, string attributesXml, decimal customerEnteredPrice,
-            DateTime? rentalStartDate = null, DateTime? rentalEndDate = null, int quantity = 1, bool resetCheckoutData = true);
+            DateTime? rentalStartDate, DateTime? rentalEndDate, int quantity, bool resetCheckoutData = true);
 
         void DeleteShoppingCartItem(ShoppingCartItem shoppingCartItem, bool resetCheckoutData = true, bool ensureOnlyActiveCheckoutAttributes = false);
 
         ShoppingCartItem FindShoppingCartItemInTheCart(IList<ShoppingCartItem> shoppingCart, ShoppingCartType shoppingCartType, Product product,
-            string attributesXml = "", decimal customerEnteredPrice = decimal.Zero, DateTime? rentalStartDate = null, DateTime? rentalEndDate = null);
+            string attributesXml, decimal customerEnteredPrice, DateTime? rentalStartDate, DateTime? rentalEndDate);
 
         bool ShoppingCartRequiresShipping(IList<ShoppingCartItem> shoppingCart);
     }
@@ -48,7 +46,7 @@ namespace Nop.Services.Orders
             _productAttributeParser = productAttributeParser;
         }
 
-        public virtual IList<ShoppingCartItem> GetShoppingCart(Customer customer, ShoppingCartType? shoppingCartType = null, int storeId = 0)
+        public virtual IList<ShoppingCartItem> GetShoppingCart(Customer customer, ShoppingCartType? shoppingCartType, int storeId)
         {
             if (customer == null)
                 return new List<ShoppingCartItem>();
@@ -59,8 +57,7 @@ namespace Nop.Services.Orders
         }
 
         public virtual IList<string> GetShoppingCartItemWarnings(Customer customer, ShoppingCartType shoppingCartType, Product product, int storeId,
-            string attributesXml, decimal customerEnteredPrice, DateTime? rentalStartDate = null, DateTime? rentalEndDate = null,
-            int quantity = 1, bool addRequiredProducts = true)
+            string attributesXml, decimal customerEnteredPrice, DateTime? rentalStartDate, DateTime? rentalEndDate, int quantity, bool addRequiredProducts)
         {
             var warnings = new List<string>();
             if (product.Deleted || !product.Published)
@@ -80,9 +77,8 @@ namespace Nop.Services.Orders
             return warnings;
         }
 
-        public virtual IList<string> AddToCart(Customer customer, Product product, ShoppingCartType shoppingCartType, int storeId, string attributesXml = null,
-            decimal customerEnteredPrice = decimal.Zero, DateTime? rentalStartDate = null, DateTime? rentalEndDate = null,
-            int quantity = 1, bool addRequiredProducts = true)
+        public virtual IList<string> AddToCart(Customer customer, Product product, ShoppingCartType shoppingCartType, int storeId, string attributesXml,
+            decimal customerEnteredPrice, DateTime? rentalStartDate, DateTime? rentalEndDate, int quantity, bool addRequiredProducts = true)
         {
             var cart = GetShoppingCart(customer, shoppingCartType, storeId);
             var item = FindShoppingCartItemInTheCart(cart, shoppingCartType, product, attributesXml, customerEnteredPrice, rentalStartDate, rentalEndDate);
@@ -109,18 +105,18 @@ namespace Nop.Services.Orders
         }
 
         public virtual IList<string> UpdateShoppingCartItem(Customer customer, int shoppingCartItemId, string attributesXml, decimal customerEnteredPrice,
-            DateTime? rentalStartDate = null, DateTime? rentalEndDate = null, int quantity = 1, bool resetCheckoutData = true)
+            DateTime? rentalStartDate, DateTime? rentalEndDate, int quantity, bool resetCheckoutData = true)
         {
-            var item = GetShoppingCart(customer).FirstOrDefault(i => i.Id == shoppingCartItemId);
+            var item = GetShoppingCart(customer, null, 0).FirstOrDefault(i => i.Id == shoppingCartItemId);
             if (item == null)
                 return new List<string>();
             if (quantity <= 0)
             {
-                DeleteShoppingCartItem(item, resetCheckoutData);
+                DeleteShoppingCartItem(item);
                 return new List<string>();
             }
             var warnings = GetShoppingCartItemWarnings(customer, item.ShoppingCartType, item.Product, item.StoreId, attributesXml, customerEnteredPrice,
-                rentalStartDate, rentalEndDate, quantity);
+                rentalStartDate, rentalEndDate, quantity, true);
             if (warnings.Any())
                 return warnings;
             item.AttributesXml = attributesXml;
@@ -133,13 +129,14 @@ namespace Nop.Services.Orders
             return warnings;
         }
 
+        //no checkout data is kept here to reset
         public virtual void DeleteShoppingCartItem(ShoppingCartItem shoppingCartItem, bool resetCheckoutData = true, bool ensureOnlyActiveCheckoutAttributes = false)
         {
             _cartRepository.Delete(shoppingCartItem);
         }
 
         public virtual ShoppingCartItem FindShoppingCartItemInTheCart(IList<ShoppingCartItem> shoppingCart, ShoppingCartType shoppingCartType, Product product,
-            string attributesXml = "", decimal customerEnteredPrice = decimal.Zero, DateTime? rentalStartDate = null, DateTime? rentalEndDate = null)
+            string attributesXml, decimal customerEnteredPrice, DateTime? rentalStartDate, DateTime? rentalEndDate)
         {
             return shoppingCart.FirstOrDefault(i => i.ShoppingCartType == shoppingCartType && i.ProductId == product.Id
                 && (i.AttributesXml ?? "") == (attributesXml ?? "")
@@ -163,10 +160,9 @@ namespace Nop.Services.Orders
             out decimal subTotalWithDiscount, out decimal subTotalWithoutDiscount);
 
         decimal? GetShoppingCartTotal(IList<ShoppingCartItem> cart, out decimal discountAmount, out List<DiscountForCaching> appliedDiscounts,
-            out List<AppliedGiftCard> appliedGiftCards, out int redeemedRewardPoints, out decimal redeemedRewardPointsAmount,
-            bool? useRewardPoints = null, bool usePaymentMethodAdditionalFee = true);
+            out List<AppliedGiftCard> appliedGiftCards, out int redeemedRewardPoints, out decimal redeemedRewardPointsAmount);
 
-        decimal? GetShoppingCartTotal(IList<ShoppingCartItem> cart, bool? useRewardPoints = null, bool usePaymentMethodAdditionalFee = true);
+        decimal? GetShoppingCartTotal(IList<ShoppingCartItem> cart, bool usePaymentMethodAdditionalFee = true);
     }
 
     /// <summary>
@@ -191,8 +187,7 @@ namespace Nop.Services.Orders
         }
 
         public virtual decimal? GetShoppingCartTotal(IList<ShoppingCartItem> cart, out decimal discountAmount, out List<DiscountForCaching> appliedDiscounts,
-            out List<AppliedGiftCard> appliedGiftCards, out int redeemedRewardPoints, out decimal redeemedRewardPointsAmount,
-            bool? useRewardPoints = null, bool usePaymentMethodAdditionalFee = true)
+            out List<AppliedGiftCard> appliedGiftCards, out int redeemedRewardPoints, out decimal redeemedRewardPointsAmount)
         {
             appliedGiftCards = new List<AppliedGiftCard>();
             redeemedRewardPoints = 0;
@@ -201,9 +196,10 @@ namespace Nop.Services.Orders
             return subTotal;
         }
 
-        public virtual decimal? GetShoppingCartTotal(IList<ShoppingCartItem> cart, bool? useRewardPoints = null, bool usePaymentMethodAdditionalFee = true)
+        //no payment method fees here
+        public virtual decimal? GetShoppingCartTotal(IList<ShoppingCartItem> cart, bool usePaymentMethodAdditionalFee = true)
         {
-            return GetShoppingCartTotal(cart, out _, out _, out _, out _, out _, useRewardPoints, usePaymentMethodAdditionalFee);
+            return GetShoppingCartTotal(cart, out _, out _, out _, out _, out _);
         }
     }
 

@@ -5,6 +5,7 @@ using FluentValidation;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc.Infrastructure;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 using Nop.Core;
 using Nop.Core.Caching;
 using Nop.Core.Configuration;
@@ -18,24 +19,14 @@ using Nop.Core.Domain.Vendors;
 using Nop.Core.Infrastructure;
 using Nop.Data;
 using Nop.Services.Authentication;
-using Nop.Services.Catalog;
-using Nop.Services.Common;
 using Nop.Services.Configuration;
 using Nop.Services.Customers;
-using Nop.Services.Directory;
 using Nop.Services.Events;
 using Nop.Services.Localization;
 using Nop.Services.Logging;
-using Nop.Services.Media;
 using Nop.Services.Messages;
-using Nop.Services.Orders;
 using Nop.Services.Plugins;
 using Nop.Services.Security;
-using Nop.Services.Seo;
-using Nop.Services.Shipping.Date;
-using Nop.Services.Stores;
-using Nop.Services.Tax;
-using Nop.Services.Vendors;
 using Nop.Web.Framework.Themes;
 
 namespace Nop.Web.Infrastructure
@@ -62,34 +53,12 @@ namespace Nop.Web.Infrastructure
             services.AddScoped<INotificationService, NotificationService>();
             services.AddScoped<IPluginService, PluginService>();
             services.AddScoped<IAuthenticationService, CookieAuthenticationService>();
-            services.AddScoped<ICustomerRegistrationService, CustomerRegistrationService>();
-            services.AddScoped<ILanguageService, LanguageService>();
-            services.AddScoped<IGenericAttributeService, GenericAttributeService>();
-            services.AddScoped<ICustomerActivityService, CustomerActivityService>();
-            services.AddScoped<IStoreService, StoreService>();
-            services.AddScoped<IVendorService, VendorService>();
-            services.AddScoped<ICurrencyService, CurrencyService>();
-            services.AddScoped<IMeasureService, MeasureService>();
-            services.AddScoped<ITaxService, TaxService>();
-            services.AddScoped<IDateRangeService, DateRangeService>();
-            services.AddScoped<IProductService, ProductService>();
-            services.AddScoped<ICategoryService, CategoryService>();
-            services.AddScoped<IManufacturerService, ManufacturerService>();
-            services.AddScoped<IProductAttributeService, ProductAttributeService>();
-            services.AddScoped<IProductAttributeParser, ProductAttributeParser>();
-            services.AddScoped<IProductAttributeFormatter, ProductAttributeFormatter>();
-            services.AddScoped<IPriceCalculationService, PriceCalculationService>();
-            services.AddScoped<IPriceFormatter, PriceFormatter>();
-            services.AddScoped<IPictureService, PictureService>();
-            services.AddScoped<IDownloadService, DownloadService>();
-            services.AddScoped<IUrlRecordService, UrlRecordService>();
-            services.AddScoped<IShoppingCartService, ShoppingCartService>();
-            services.AddScoped<IOrderTotalCalculationService, OrderTotalCalculationService>();
-            services.AddScoped<IOrderProcessingService, OrderProcessingService>();
-            services.AddScoped<IOrderService, OrderService>();
-            services.AddScoped<ICheckoutAttributeService, CheckoutAttributeService>();
-            services.AddScoped<IEventPublisher, EventPublisher>();
             services.AddSingleton<IActionContextAccessor, ActionContextAccessor>();
+
+            //the library's other services, each for its interface I{class name}
+            foreach (var serviceType in typeof(SettingService).Assembly.GetTypes().Where(t => t.IsClass && !t.IsAbstract && t.Namespace?.StartsWith("Nop.Services") == true))
+                foreach (var serviceInterface in serviceType.GetInterfaces().Where(i => i.Name == "I" + serviceType.Name))
+                    services.TryAddScoped(serviceInterface, serviceType);
 
             //event consumers of every loaded assembly
             foreach (var consumerType in typeFinder.FindClassesOfType(typeof(IConsumer<>)))
