@@ -3,7 +3,9 @@ using System;
 using System.Linq;
 using FluentValidation;
 using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc.Infrastructure;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
 using Nop.Core;
 using Nop.Core.Caching;
 using Nop.Core.Configuration;
@@ -12,11 +14,14 @@ using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Directory;
 using Nop.Core.Domain.Localization;
 using Nop.Core.Domain.Stores;
+using Nop.Core.Domain.Tax;
+using Nop.Core.Domain.Vendors;
 using Nop.Core.Infrastructure;
 using Nop.Data;
 using Nop.Services.Authentication;
 using Nop.Services.Configuration;
 using Nop.Services.Customers;
+using Nop.Services.Events;
 using Nop.Services.Localization;
 using Nop.Services.Logging;
 using Nop.Services.Messages;
@@ -48,6 +53,17 @@ namespace Nop.Web.Infrastructure
             services.AddScoped<INotificationService, NotificationService>();
             services.AddScoped<IPluginService, PluginService>();
             services.AddScoped<IAuthenticationService, CookieAuthenticationService>();
+            services.AddSingleton<IActionContextAccessor, ActionContextAccessor>();
+
+            //the library's other services, each for its interface I{class name}
+            foreach (var serviceType in typeof(SettingService).Assembly.GetTypes().Where(t => t.IsClass && !t.IsAbstract && t.Namespace?.StartsWith("Nop.Services") == true))
+                foreach (var serviceInterface in serviceType.GetInterfaces().Where(i => i.Name == "I" + serviceType.Name))
+                    services.TryAddScoped(serviceInterface, serviceType);
+
+            //event consumers of every loaded assembly
+            foreach (var consumerType in typeFinder.FindClassesOfType(typeof(IConsumer<>)))
+                foreach (var consumerInterface in consumerType.GetInterfaces().Where(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IConsumer<>)))
+                    services.AddScoped(consumerInterface, consumerType);
 
             //settings: loaded for the current store through the setting service
             foreach (var settingsType in typeFinder.FindClassesOfType<ISettings>())
@@ -72,13 +88,18 @@ namespace Nop.Web.Infrastructure
         private readonly ICustomerService _customerService;
         private readonly IRepository<Language> _languageRepository;
         private readonly IRepository<Currency> _currencyRepository;
+        private readonly IRepository<Vendor> _vendorRepository;
+        private readonly TaxSettings _taxSettings;
         private Customer _cachedCustomer;
         private Language _cachedLanguage;
         private Currency _cachedCurrency;
 
         public WebWorkContext(IHttpContextAccessor httpContextAccessor, ICustomerService customerService,
-            IRepository<Language> languageRepository, IRepository<Currency> currencyRepository)
+            IRepository<Language> languageRepository, IRepository<Currency> currencyRepository,
+            IRepository<Vendor> vendorRepository, TaxSettings taxSettings)
         {
+            _vendorRepository = vendorRepository;
+            _taxSettings = taxSettings;
             _httpContextAccessor = httpContextAccessor;
             _customerService = customerService;
             _languageRepository = languageRepository;
@@ -129,6 +150,18 @@ namespace Nop.Web.Infrastructure
             set => _cachedCurrency = value;
         }
 
+        //the vendor account that the customer manages, if any
+        public virtual Vendor CurrentVendor
+        {
+            get
+            {
+                var vendorId = CurrentCustomer?.VendorId ?? 0;
+                return vendorId == 0 ? null : _vendorRepository.Table.FirstOrDefault(v => v.Id == vendorId && v.Active && !v.Deleted);
+            }
+        }
+
+        public virtual TaxDisplayType TaxDisplayType => _taxSettings.TaxDisplayType;
+
         public virtual bool IsAdmin { get; set; }
     }
 
@@ -175,6 +208,16 @@ namespace Nop.Web.Infrastructure
         public virtual string GetUrlReferrer()
         {
             return _httpContextAccessor.HttpContext?.Request.Headers["Referer"].ToString() ?? string.Empty;
+        }
+
+        public virtual bool IsCurrentConnectionSecured()
+        {
+            return _httpContextAccessor.HttpContext?.Request.IsHttps == true;
+        }
+
+        public virtual string GetCurrentIpAddress()
+        {
+            return _httpContextAccessor.HttpContext?.Connection.RemoteIpAddress?.ToString() ?? string.Empty;
         }
     }
 
