@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Net.Http;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Mvc;
@@ -102,15 +101,8 @@ namespace Nop.Plugins.Tests
 
             //the Configure action puts the widget back in the active list when it is missing
             host.Query(sp => { sp.GetRequiredService<ISettingService>().SetSetting("WidgetSettings.ActiveWidgetSystemNames", ""); return 0; });
-            await GetIgnoringViewErrors(admin, configureUrl);
+            await admin.GetStringAsync(configureUrl);
             Assert.Contains(SystemName, ActiveWidgets(host));
-        }
-
-        //the plug-in's views come with the admin pages (issue 6)
-        private static async Task GetIgnoringViewErrors(HttpClient client, string url)
-        {
-            try { await client.GetAsync(url); }
-            catch (System.InvalidOperationException e) when (e.Message.Contains("was not found")) { }
         }
 
         [Fact]

@@ -41,6 +41,10 @@ namespace Nop.Web.Infrastructure
             foreach (var (name, systemName) in new[] { ("Administrators", NopCustomerDefaults.AdministratorsRoleName), ("Registered", NopCustomerDefaults.RegisteredRoleName), ("Guests", NopCustomerDefaults.GuestsRoleName) })
                 context.Add(new CustomerRole { Name = name, SystemName = systemName, Active = true });
             context.SaveChanges();
+            //the host's own resources that the admin pages read
+            var languageId = ((IQueryable<Language>)context.Set<Language>()).First().Id;
+            foreach (var (name, value) in new[] { ("Admin.Common.All", "All"), ("Admin.Configuration.Stores.ApplicabilityInAllStores", "All stores") })
+                context.Add(new LocaleStringResource { LanguageId = languageId, ResourceName = name.ToLowerInvariant(), ResourceValue = value });
 
             var admin = new Customer { CustomerGuid = Guid.NewGuid(), Email = AdminEmail, Username = AdminEmail, Active = true, CreatedOnUtc = DateTime.UtcNow, LastActivityDateUtc = DateTime.UtcNow };
             context.Add(admin);
