@@ -81,6 +81,10 @@ app.UseMvc(routes =>
         .Select(t => (IRouteProvider)Activator.CreateInstance(t)).OrderByDescending(p => p.Priority))
         provider.RegisterRoutes(routes);
     routes.MapRoute("Login", "login", new { controller = "Customer", action = "Login" });
+    routes.MapRoute("ShoppingCart", "cart", new { controller = "ShoppingCart", action = "Cart" });
+    routes.MapRoute("ProductDetails", "product/{productId:int}", new { controller = "Product", action = "ProductDetails" });
+    routes.MapRoute("AddProductToCart-Details", "addproducttocart/details/{productId:int}/{shoppingCartTypeId:int}",
+        new { controller = "ShoppingCart", action = "AddProductToCart_Details" });
     routes.MapRoute("areaRoute", "{area:exists}/{controller=Home}/{action=Index}/{id?}");
     routes.MapRoute("default", "{controller=Home}/{action=Index}/{id?}");
 });

@@ -9,6 +9,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.ActionConstraints;
 using Microsoft.AspNetCore.Mvc.Filters;
+using Microsoft.AspNetCore.Mvc.ViewComponents;
 using Microsoft.AspNetCore.Routing;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -80,6 +81,21 @@ namespace Nop.Web.Framework.Components
 {
     public abstract class NopViewComponent : ViewComponent
     {
+        /// <summary>
+        /// The view with its model; a prepared model is first published (ModelPreparedEvent) so that consumers may change it
+        /// </summary>
+        public new ViewViewComponentResult View<TModel>(string viewName, TModel model)
+        {
+            if (model is Nop.Web.Framework.Models.BaseNopModel nopModel)
+                HttpContext.RequestServices.GetRequiredService<Nop.Services.Events.IEventPublisher>()
+                    .Publish(new Nop.Web.Framework.Events.ModelPreparedEvent<Nop.Web.Framework.Models.BaseNopModel>(nopModel));
+            return base.View(viewName, model);
+        }
+
+        public new ViewViewComponentResult View<TModel>(TModel model)
+        {
+            return View(null, model);
+        }
     }
 }
 

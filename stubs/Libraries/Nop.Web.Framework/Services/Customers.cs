@@ -42,8 +42,10 @@ namespace Nop.Services.Customers
             _customerRoleMappingRepository = customerRoleMappingRepository;
         }
 
+        //with the roles and the cart items (the customer's lazily loaded collections)
         protected IQueryable<Customer> Customers => _customerRepository.Table
-            .Include(c => c.CustomerCustomerRoleMappings).ThenInclude(m => m.CustomerRole);
+            .Include(c => c.CustomerCustomerRoleMappings).ThenInclude(m => m.CustomerRole)
+            .Include(c => c.ShoppingCartItems);
 
         public virtual Customer GetCustomerById(int customerId)
         {

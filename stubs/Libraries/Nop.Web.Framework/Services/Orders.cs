@@ -8,7 +8,9 @@ using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Orders;
 using Nop.Services.Catalog;
+using Nop.Core.Events;
 using Nop.Services.Discounts;
+using Nop.Services.Events;
 
 namespace Nop.Services.Orders
 {
@@ -206,17 +208,60 @@ namespace Nop.Services.Orders
     public interface IOrderProcessingService
     {
         bool ValidateMinOrderSubtotalAmount(IList<ShoppingCartItem> cart);
+
+        Order PlaceOrder(Customer customer, int storeId);
     }
 
     public class OrderProcessingService : IOrderProcessingService
     {
         private readonly IOrderTotalCalculationService _orderTotalCalculationService;
         private readonly OrderSettings _orderSettings;
+        private readonly IShoppingCartService _shoppingCartService;
+        private readonly IPriceCalculationService _priceCalculationService;
+        private readonly IOrderService _orderService;
+        private readonly IRepository<OrderItem> _orderItemRepository;
 
-        public OrderProcessingService(IOrderTotalCalculationService orderTotalCalculationService, OrderSettings orderSettings)
+        public OrderProcessingService(IOrderTotalCalculationService orderTotalCalculationService, OrderSettings orderSettings,
+            IShoppingCartService shoppingCartService, IPriceCalculationService priceCalculationService,
+            IOrderService orderService, IRepository<OrderItem> orderItemRepository)
         {
             _orderTotalCalculationService = orderTotalCalculationService;
             _orderSettings = orderSettings;
+            _shoppingCartService = shoppingCartService;
+            _priceCalculationService = priceCalculationService;
+            _orderService = orderService;
+            _orderItemRepository = orderItemRepository;
+        }
+
+        /// <summary>
+        /// The customer's cart as an order (no payment or shipping here): the order, then its items; the cart is emptied
+        /// </summary>
+        public virtual Order PlaceOrder(Customer customer, int storeId)
+        {
+            var cart = _shoppingCartService.GetShoppingCart(customer, ShoppingCartType.ShoppingCart, storeId);
+            if (!cart.Any())
+                throw new InvalidOperationException("The cart is empty");
+            _orderTotalCalculationService.GetShoppingCartSubTotal(cart, false, out var discountAmount, out _, out _, out var subTotal);
+            var order = new Order
+            {
+                OrderGuid = Guid.NewGuid(), CustomerId = customer.Id, StoreId = storeId, OrderStatusId = 10,
+                OrderSubtotalInclTax = subTotal, OrderSubtotalExclTax = subTotal,
+                OrderSubTotalDiscountInclTax = discountAmount, OrderSubTotalDiscountExclTax = discountAmount,
+                OrderTotal = _orderTotalCalculationService.GetShoppingCartTotal(cart) ?? subTotal, CreatedOnUtc = DateTime.UtcNow
+            };
+            _orderService.InsertOrder(order);
+            foreach (var item in cart)
+            {
+                var unitPrice = _priceCalculationService.GetUnitPrice(item);
+                _orderItemRepository.Insert(new OrderItem
+                {
+                    OrderId = order.Id, ProductId = item.ProductId, Quantity = item.Quantity, UnitPriceInclTax = unitPrice, UnitPriceExclTax = unitPrice,
+                    PriceInclTax = unitPrice * item.Quantity, PriceExclTax = unitPrice * item.Quantity
+                });
+            }
+            foreach (var item in cart)
+                _shoppingCartService.DeleteShoppingCartItem(item);
+            return order;
         }
 
         public virtual bool ValidateMinOrderSubtotalAmount(IList<ShoppingCartItem> cart)
@@ -231,15 +276,32 @@ namespace Nop.Services.Orders
     public interface IOrderService
     {
         void UpdateOrder(Order order);
+
+        void InsertOrder(Order order);
+
+        Order GetOrderById(int orderId);
     }
 
     public class OrderService : IOrderService
     {
         private readonly IRepository<Order> _orderRepository;
+        private readonly IEventPublisher _eventPublisher;
 
-        public OrderService(IRepository<Order> orderRepository)
+        public OrderService(IRepository<Order> orderRepository, IEventPublisher eventPublisher)
         {
             _orderRepository = orderRepository;
+            _eventPublisher = eventPublisher;
+        }
+
+        public virtual void InsertOrder(Order order)
+        {
+            _orderRepository.Insert(order ?? throw new ArgumentNullException(nameof(order)));
+            _eventPublisher.Publish(new EntityInsertedEvent<Order>(order));
+        }
+
+        public virtual Order GetOrderById(int orderId)
+        {
+            return orderId == 0 ? null : _orderRepository.GetById(orderId);
         }
 
         public virtual void UpdateOrder(Order order)

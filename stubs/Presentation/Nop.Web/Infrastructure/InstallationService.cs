@@ -62,7 +62,11 @@ namespace Nop.Web.Infrastructure
                 new Product { Name = "USB cable", Sku = "UC-1", Price = 5m, StockQuantity = 100, Published = true, DisplayOrder = 4 }
             };
             foreach (var product in products)
+            {
                 product.CreatedOnUtc = product.UpdatedOnUtc = DateTime.UtcNow;
+                product.ProductType = ProductType.SimpleProduct;
+                product.OrderMinimumQuantity = 1;
+            }
             context.AddRange(products);
             context.SaveChanges();
             context.AddRange(
@@ -78,6 +82,20 @@ namespace Nop.Web.Infrastructure
             context.AddRange(
                 new ProductAttributeValue { ProductAttributeMappingId = mapping.Id, Name = "Black", PriceAdjustment = 0, DisplayOrder = 1 },
                 new ProductAttributeValue { ProductAttributeMappingId = mapping.Id, Name = "White", PriceAdjustment = 2m, DisplayOrder = 2 });
+            context.SaveChanges();
+
+            //the storefront cart: the flyout cart is shown, and the texts of its messages
+            context.AddRange(
+                new Setting { Name = "shoppingcartsettings.minishoppingcartenabled", Value = "True", StoreId = 0 },
+                new Setting { Name = "shoppingcartsettings.minishoppingcartproductnumber", Value = "5", StoreId = 0 });
+            var languageId = ((IQueryable<Language>)context.Set<Language>()).First().Id;
+            foreach (var (name, value) in new[]
+            {
+                ("shoppingcart.headerquantity", "({0})"),
+                ("shoppingcart.producthasbeenaddedtothecart.link", "The product has been added to your <a href=\"{0}\">shopping cart</a>"),
+                ("activitylog.publicstore.addtoshoppingcart", "Added a product to the shopping cart ('{0}')")
+            })
+                context.Add(new LocaleStringResource { LanguageId = languageId, ResourceName = name, ResourceValue = value });
             context.SaveChanges();
 
             var permissionService = scope.ServiceProvider.GetRequiredService<IPermissionService>();

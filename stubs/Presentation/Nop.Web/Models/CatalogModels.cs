@@ -19,6 +19,11 @@ namespace Nop.Web.Models.Catalog
 {
     public partial class ProductDetailsModel : BaseNopEntityModel
     {
+        public string Name { get; set; }
+        public string Sku { get; set; }
+        public ProductPriceModel ProductPrice { get; set; } = new ProductPriceModel();
+        public IList<ProductAttributeModel> ProductAttributes { get; set; } = new List<ProductAttributeModel>();
+
         public partial class ProductPriceModel : BaseNopModel
         {
             public int ProductId { get; set; }
