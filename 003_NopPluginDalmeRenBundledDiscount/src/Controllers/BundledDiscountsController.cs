@@ -2154,7 +2154,7 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Controllers
             {
                 showProductAttributeError = true;
             }
-            if (BundleHasAttributes(bundleId) && !showProductAttributeError)
+            if (BundleHasAttributes(bundleId) && showProductAttributeError)
             {
                 return Json(new
                 {
