@@ -41,9 +41,16 @@ namespace Nop.Web.Infrastructure
             foreach (var (name, systemName) in new[] { ("Administrators", NopCustomerDefaults.AdministratorsRoleName), ("Registered", NopCustomerDefaults.RegisteredRoleName), ("Guests", NopCustomerDefaults.GuestsRoleName) })
                 context.Add(new CustomerRole { Name = name, SystemName = systemName, Active = true });
             context.SaveChanges();
-            //the host's own resources that the admin pages read
+            //the host's own resources that the admin pages and the storefront cart read
             var languageId = ((IQueryable<Language>)context.Set<Language>()).First().Id;
-            foreach (var (name, value) in new[] { ("Admin.Common.All", "All"), ("Admin.Configuration.Stores.ApplicabilityInAllStores", "All stores") })
+            foreach (var (name, value) in new[]
+            {
+                ("Admin.Common.All", "All"),
+                ("Admin.Configuration.Stores.ApplicabilityInAllStores", "All stores"),
+                ("ShoppingCart.HeaderQuantity", "({0})"),
+                ("ShoppingCart.ProductHasBeenAddedToTheCart.Link", "The product has been added to your <a href=\"{0}\">shopping cart</a>"),
+                ("ActivityLog.PublicStore.AddToShoppingCart", "Added a product to the shopping cart ('{0}')")
+            })
                 context.Add(new LocaleStringResource { LanguageId = languageId, ResourceName = name.ToLowerInvariant(), ResourceValue = value });
 
             var admin = new Customer { CustomerGuid = Guid.NewGuid(), Email = AdminEmail, Username = AdminEmail, Active = true, CreatedOnUtc = DateTime.UtcNow, LastActivityDateUtc = DateTime.UtcNow };
@@ -88,18 +95,10 @@ namespace Nop.Web.Infrastructure
                 new ProductAttributeValue { ProductAttributeMappingId = mapping.Id, Name = "White", PriceAdjustment = 2m, DisplayOrder = 2 });
             context.SaveChanges();
 
-            //the storefront cart: the flyout cart is shown, and the texts of its messages
+            //the storefront cart: the flyout cart is shown
             context.AddRange(
                 new Setting { Name = "shoppingcartsettings.minishoppingcartenabled", Value = "True", StoreId = 0 },
                 new Setting { Name = "shoppingcartsettings.minishoppingcartproductnumber", Value = "5", StoreId = 0 });
-            var languageId = ((IQueryable<Language>)context.Set<Language>()).First().Id;
-            foreach (var (name, value) in new[]
-            {
-                ("shoppingcart.headerquantity", "({0})"),
-                ("shoppingcart.producthasbeenaddedtothecart.link", "The product has been added to your <a href=\"{0}\">shopping cart</a>"),
-                ("activitylog.publicstore.addtoshoppingcart", "Added a product to the shopping cart ('{0}')")
-            })
-                context.Add(new LocaleStringResource { LanguageId = languageId, ResourceName = name, ResourceValue = value });
             context.SaveChanges();
 
             var permissionService = scope.ServiceProvider.GetRequiredService<IPermissionService>();
