@@ -144,7 +144,7 @@ namespace Nop.Plugins.Tests
             {
                 sp.GetRequiredService<IRepository<ProductPicture>>().Insert(new[] { new ProductPicture { ProductId = 1, PictureId = 1 }, new ProductPicture { ProductId = 2, PictureId = 1 } });
                 sp.GetRequiredService<IRepository<ProductSpecificationAttribute>>().Insert(new[] { new ProductSpecificationAttribute { ProductId = 1 }, new ProductSpecificationAttribute { ProductId = 2 } });
-                sp.GetRequiredService<IStaticCacheManager>().Set("odata.test", 1, 60);
+                sp.GetRequiredService<IStaticCacheManager>().Get("odata.test", () => 1);
                 return 0;
             });
             foreach (var action in new[] { "ClearProductCategoryLinks", "ClearProductPicturesLinks", "ClearProductSpecificationAttributeLinks" })

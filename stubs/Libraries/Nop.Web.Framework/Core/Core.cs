@@ -22,8 +22,6 @@ namespace Nop.Core
         Vendor CurrentVendor { get; }
 
         TaxDisplayType TaxDisplayType { get; }
-
-        bool IsAdmin { get; set; }
     }
 
     public interface IStoreContext
@@ -38,8 +36,6 @@ namespace Nop.Core
         string GetStoreLocation(bool? useSsl = null);
 
         string GetThisPageUrl(bool includeQueryString, bool? useSsl = null, bool lowercaseUrl = false);
-
-        string GetUrlReferrer();
 
         bool IsCurrentConnectionSecured();
 
@@ -85,9 +81,6 @@ namespace Nop.Core
         int PageIndex { get; }
         int PageSize { get; }
         int TotalCount { get; }
-        int TotalPages { get; }
-        bool HasPreviousPage { get; }
-        bool HasNextPage { get; }
     }
 
     public class PagedList<T> : List<T>, IPagedList<T>
@@ -98,16 +91,12 @@ namespace Nop.Core
             TotalCount = all.Count();
             PageSize = Math.Max(pageSize, 1);
             PageIndex = pageIndex;
-            TotalPages = (TotalCount + PageSize - 1) / PageSize;
             AddRange(all.Skip(pageIndex * PageSize).Take(PageSize).ToList());
         }
 
         public int PageIndex { get; }
         public int PageSize { get; }
         public int TotalCount { get; }
-        public int TotalPages { get; }
-        public bool HasPreviousPage => PageIndex > 0;
-        public bool HasNextPage => PageIndex + 1 < TotalPages;
     }
 }
 

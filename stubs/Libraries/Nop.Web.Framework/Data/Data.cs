@@ -27,8 +27,6 @@ namespace Nop.Core.Data
         void Delete(IEnumerable<TEntity> entities);
 
         IQueryable<TEntity> Table { get; }
-
-        IQueryable<TEntity> TableNoTracking { get; }
     }
 }
 
@@ -110,8 +108,6 @@ namespace Nop.Data
         }
 
         public virtual IQueryable<TEntity> Table => Entities;
-
-        public virtual IQueryable<TEntity> TableNoTracking => Entities.AsNoTracking();
     }
 
     /// <summary>

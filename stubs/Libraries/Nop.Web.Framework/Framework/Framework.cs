@@ -38,11 +38,6 @@ namespace Nop.Web.Framework.Controllers
             return StatusCode(StatusCodes.Status403Forbidden, "You do not have permission to perform the selected operation.");
         }
 
-        protected virtual IActionResult AccessDeniedDataTablesJson()
-        {
-            return Json(new { error = "You do not have permission to perform the selected operation." });
-        }
-
         /// <summary>
         /// The HTML of a view component, rendered within this request
         /// </summary>

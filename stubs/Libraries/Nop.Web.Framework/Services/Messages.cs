@@ -23,10 +23,6 @@ namespace Nop.Services.Messages
     public interface INotificationService
     {
         void SuccessNotification(string message, bool encode = true);
-
-        void WarningNotification(string message, bool encode = true);
-
-        void ErrorNotification(string message, bool encode = true);
     }
 
     public class NotificationService : INotificationService
@@ -53,9 +49,5 @@ namespace Nop.Services.Messages
         }
 
         public virtual void SuccessNotification(string message, bool encode = true) => PrepareTempData(NotifyType.Success, message);
-
-        public virtual void WarningNotification(string message, bool encode = true) => PrepareTempData(NotifyType.Warning, message);
-
-        public virtual void ErrorNotification(string message, bool encode = true) => PrepareTempData(NotifyType.Error, message);
     }
 }

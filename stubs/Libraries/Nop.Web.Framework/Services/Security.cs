@@ -186,8 +186,6 @@ namespace Nop.Services.Security
     public interface IEncryptionService
     {
         string EncryptText(string plainText, string encryptionPrivateKey = "");
-
-        string DecryptText(string cipherText, string encryptionPrivateKey = "");
     }
 
     /// <summary>
@@ -213,15 +211,6 @@ namespace Nop.Services.Security
             using var aes = Create(encryptionPrivateKey);
             var data = Encoding.UTF8.GetBytes(plainText);
             return Convert.ToBase64String(aes.CreateEncryptor().TransformFinalBlock(data, 0, data.Length));
-        }
-
-        public virtual string DecryptText(string cipherText, string encryptionPrivateKey = "")
-        {
-            if (string.IsNullOrEmpty(cipherText))
-                return cipherText;
-            using var aes = Create(encryptionPrivateKey);
-            var data = Convert.FromBase64String(cipherText);
-            return Encoding.UTF8.GetString(aes.CreateDecryptor().TransformFinalBlock(data, 0, data.Length));
         }
     }
 }

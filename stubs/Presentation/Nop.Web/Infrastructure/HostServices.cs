@@ -161,8 +161,6 @@ namespace Nop.Web.Infrastructure
         }
 
         public virtual TaxDisplayType TaxDisplayType => _taxSettings.TaxDisplayType;
-
-        public virtual bool IsAdmin { get; set; }
     }
 
     public class WebStoreContext : IStoreContext
@@ -203,11 +201,6 @@ namespace Nop.Web.Infrastructure
                 return string.Empty;
             var url = $"{request.Scheme}://{request.Host}{request.PathBase}{request.Path}{(includeQueryString ? request.QueryString.ToString() : "")}";
             return lowercaseUrl ? url.ToLowerInvariant() : url;
-        }
-
-        public virtual string GetUrlReferrer()
-        {
-            return _httpContextAccessor.HttpContext?.Request.Headers["Referer"].ToString() ?? string.Empty;
         }
 
         public virtual bool IsCurrentConnectionSecured()
