@@ -1,4 +1,5 @@
-// Stand-in for the csproj reader library: reads a project file's OutputPath from its XML.
+// Stand-in for the csproj reader library: reads a project file's OutputPath from its XML and, as MSBuild
+// evaluates it, ends it with a separator (MSBuild appends "\" when the project file leaves it off).
 using System.Linq;
 using System.Xml.Linq;
 
@@ -8,7 +9,8 @@ namespace CreateMSBuildProject
     {
         public CSProj(string path)
         {
-            OutputPath = XDocument.Load(path).Descendants().FirstOrDefault(e => e.Name.LocalName == "OutputPath")?.Value ?? string.Empty;
+            var outputPath = XDocument.Load(path).Descendants().FirstOrDefault(e => e.Name.LocalName == "OutputPath")?.Value ?? string.Empty;
+            OutputPath = outputPath.Length == 0 || outputPath.EndsWith("\\") || outputPath.EndsWith("/") ? outputPath : outputPath + "\\";
         }
 
         public string OutputPath { get; }

@@ -38,7 +38,7 @@ namespace Nop.Plugins.Tests
 
                 var src = (await Get(admin, "GetParentNodeChecked")).EnumerateArray().Single();
                 Assert.Equal("src", src.GetProperty("name").GetString());
-                Assert.Equal(tree.Stubs, src.GetProperty("FolderPath").GetString());
+                Assert.Equal(tree.Top, src.GetProperty("FolderPath").GetString());
                 await Child(admin, await Child(admin, src, "Presentation"), "Nop.Web");
             }
         }
@@ -131,19 +131,47 @@ namespace Nop.Plugins.Tests
             }
         }
 
+        [Fact]
+        public async Task SavingAPluginsStylesheetAlsoWritesItsBuiltCopy()
+        {
+            var (host, admin, token, tree) = await Open("src");
+            using (host) using (tree)
+            {
+                var plugin = Path.Combine(tree.Top, "Plugins", "Nop.Plugin.Demo");
+                var built = Path.Combine(tree.Top, "Presentation", "Nop.Web", "Plugins", "Demo", "Content", "demo.css");
+                var source = Path.Combine(plugin, "Content", "demo.css");
+                Directory.CreateDirectory(Path.GetDirectoryName(source));
+                Directory.CreateDirectory(Path.GetDirectoryName(built));
+                File.WriteAllText(Path.Combine(plugin, "Nop.Plugin.Demo.csproj"), @"<Project><PropertyGroup><OutputPath>..\..\Presentation\Nop.Web\Plugins\Demo</OutputPath></PropertyGroup></Project>");
+                File.WriteAllText(source, "old");
+                File.WriteAllText(built, "old");
+                var files = Directory.GetFiles(tree.Root, "*", SearchOption.AllDirectories);
+
+                var saved = await Save(admin, token, source, "new");
+                Assert.Equal("new", File.ReadAllText(source));
+                Assert.Equal("new", File.ReadAllText(built));
+                Assert.Equal("src/Plugins/Nop.Plugin.Demo/Content/demo.css", saved.GetProperty("StyleEditors").EnumerateArray().Single().GetProperty("FilePath").GetString());
+
+                await Save(admin, token, tree.Styles, "body { }");
+                Assert.Equal("body { }", File.ReadAllText(tree.Styles));
+                Assert.Equal("new", File.ReadAllText(built));
+                Assert.Equal(files, Directory.GetFiles(tree.Root, "*", SearchOption.AllDirectories));
+            }
+        }
+
         #region Utilities
 
         /// <summary>
         /// A host with the editor installed, its administrator, the page's antiforgery token, and the editor's roots
         /// on a temporary tree (the page is compiled first, while the base directory still holds the host's files)
         /// </summary>
-        private static async Task<(HostFactory, HttpClient, string, EditorTree)> Open()
+        private static async Task<(HostFactory, HttpClient, string, EditorTree)> Open(string top = "stubs")
         {
             var host = new HostFactory();
             var admin = await host.AdminClient();
             await host.Install(admin, "LorviFen.StyleEditor");
             var token = HostFactory.Token(await admin.GetStringAsync("/Admin/StyleEditor"));
-            return (host, admin, token, new EditorTree());
+            return (host, admin, token, new EditorTree(top));
         }
 
         private static FormUrlEncodedContent Form(params (string Key, string Value)[] fields)
@@ -182,8 +210,8 @@ namespace Nop.Plugins.Tests
         }
 
         /// <summary>
-        /// A temporary tree laid out like the repository (stubs/Presentation/Nop.Web/Themes/DefaultClean) with a copy of
-        /// the host's stylesheet; the process's base directory points at its Nop.Web/bin folder until disposed
+        /// A temporary tree laid out like the repository (stubs/Presentation/Nop.Web/Themes/DefaultClean), or under another
+        /// top folder such as the host's own src, with a copy of the host's stylesheet; the process's base directory points at its Nop.Web/bin folder until disposed
         /// </summary>
         private sealed class EditorTree : IDisposable
         {
@@ -192,16 +220,19 @@ namespace Nop.Plugins.Tests
 
             public readonly string Root = Path.Combine(Path.GetTempPath(), "nop-style-" + Guid.NewGuid().ToString("N"));
 
-            public EditorTree()
+            private readonly string _top;
+
+            public EditorTree(string top)
             {
-                var web = Path.Combine(Stubs, "Presentation", "Nop.Web");
+                _top = top;
+                var web = Path.Combine(Top, "Presentation", "Nop.Web");
                 Directory.CreateDirectory(Css);
                 File.Copy(Path.Combine(HostFactory.HostRoot, "Themes", "DefaultClean", "Content", "css", "styles.css"), Styles);
                 AppContext.SetData(BaseDirectoryKey, Path.Combine(web, "bin", "Debug", "net10.0") + "/");
             }
 
-            public string Stubs => Path.Combine(Root, "stubs") + "/";
-            public string Theme => Path.Combine(Stubs, "Presentation", "Nop.Web", "Themes", "DefaultClean") + "/";
+            public string Top => Path.Combine(Root, _top) + "/";
+            public string Theme => Path.Combine(Top, "Presentation", "Nop.Web", "Themes", "DefaultClean") + "/";
             public string Css => Path.Combine(Theme, "Content", "css") + "/";
             public string Styles => Path.Combine(Css, "styles.css");
 
