@@ -1,4 +1,6 @@
+using System;
 using System.Linq;
+using System.Security.Cryptography;
 using Microsoft.AspNetCore.Routing;
 using Nop.Core;
 using Nop.Plugin.Misc.OData.Data;
@@ -92,10 +94,10 @@ namespace Nop.Plugin.Misc.OData
                 Audience = "Audience",
                 ExpiryInMinutes = 60,
                 Issuer = "Issuer",
-                SecretKey = "YOUR-LONG-SECRET-KEY"
+                SecretKey = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32))
             };            
 
-            // The default key is a placeholder and must be replaced in configuration.
+            // The default key is random, so no token can be signed with a key known beforehand.
             _settingService.SaveSetting(s);
 
             // Creates the plugin's own tables through its separate context.

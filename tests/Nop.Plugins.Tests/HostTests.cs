@@ -44,7 +44,8 @@ namespace Nop.Plugins.Tests
             var settings = host.Query(sp => sp.GetRequiredService<ISettingService>() is var s
                 ? (s.GetSettingByKey<string>("ODataSettings.SecretKey"), s.GetSettingByKey<string>("ODataSettings.Issuer"),
                     s.GetSettingByKey<string>("ODataSettings.Audience"), s.GetSettingByKey<int>("ODataSettings.ExpiryInMinutes")) : default);
-            Assert.Equal(("YOUR-LONG-SECRET-KEY", "Issuer", "Audience", 60), settings);
+            Assert.Equal(("Issuer", "Audience", 60), (settings.Item2, settings.Item3, settings.Item4));
+            Assert.Equal(32, System.Convert.FromBase64String(settings.Item1).Length);
             Assert.True(host.TableExists("ODataCustomers"));
             Assert.Equal("Token - Issuer", host.Query(sp => sp.GetRequiredService<ILocalizationService>().GetResource("Nop.Plugin.Misc.OData.Issuer")));
             Assert.NotNull(host.Query(sp => sp.GetRequiredService<IPermissionService>().GetPermissionRecordBySystemName("AccessODataService")));

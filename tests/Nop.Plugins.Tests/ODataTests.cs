@@ -13,6 +13,7 @@ using Nop.Core.Data;
 using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Media;
+using Nop.Core.Domain.Security;
 using Nop.Services.Configuration;
 using Nop.Services.Customers;
 using Nop.Services.Security;
@@ -37,7 +38,8 @@ namespace Nop.Plugins.Tests
             await host.Install(admin, "Misc.OData");
             var page = await admin.GetStringAsync(Configure);
             Assert.Contains("Token - Secret Key", page);
-            Assert.Contains("value=\"YOUR-LONG-SECRET-KEY\"", page);
+            var key = host.Query(sp => sp.GetRequiredService<ISettingService>().GetSettingByKey<string>("ODataSettings.SecretKey"));
+            Assert.Contains($"value=\"{System.Text.Encodings.Web.HtmlEncoder.Default.Encode(key)}\"", page);
             Assert.Contains("data-list=\"/Admin/ODataPlugin/Users\" data-insert=\"/Admin/ODataPlugin/InsertUser\" data-delete=\"/Admin/ODataPlugin/DeleteUser\"", page);
 
             var saved = await HostFactory.PostForm(admin, Configure, Configure, Settings("abcdefghij0123456789"));
@@ -65,14 +67,25 @@ namespace Nop.Plugins.Tests
             Assert.Equal(1, added.GetProperty("Total").GetInt32());
             var user = added.GetProperty("Data")[0];
             Assert.Equal(AdminEmail, user.GetProperty("UserName").GetString());
-            var encrypted = host.Query(sp => sp.GetRequiredService<IEncryptionService>().EncryptText("secret1", user.GetProperty("PrivateKey").GetString()));
-            Assert.Equal(encrypted, user.GetProperty("Password").GetString());
+            var hash = host.Query(sp => sp.GetRequiredService<IEncryptionService>().CreatePasswordHash("secret1", user.GetProperty("PrivateKey").GetString(), "SHA512"));
+            Assert.Equal(hash, user.GetProperty("Password").GetString());
             Assert.Equal("This UserName has Key!", (await InsertUser(admin, AdminEmail, "other")).GetProperty("Errors").GetString());
 
             var list = await Post(admin, "/Admin/ODataPlugin/Users", ("Page", "1"), ("PageSize", "10"));
             Assert.Equal(AdminEmail, Assert.Single(list.GetProperty("Data").EnumerateArray()).GetProperty("UserName").GetString());
             (await admin.PostAsync("/Admin/ODataPlugin/DeleteUser", Form(("Id", user.GetProperty("Id").ToString())))).EnsureSuccessStatusCode();
             Assert.Equal(0, (await Post(admin, "/Admin/ODataPlugin/Users", ("Page", "1"))).GetProperty("Total").GetInt32());
+
+            var id = (await InsertUser(admin, AdminEmail, "secret1")).GetProperty("Data")[0].GetProperty("Id").ToString();
+            host.Query(sp =>
+            {
+                var mappings = sp.GetRequiredService<IRepository<PermissionRecordCustomerRoleMapping>>();
+                var managePlugins = sp.GetRequiredService<IPermissionService>().GetPermissionRecordBySystemName("ManagePlugins").Id;
+                mappings.Delete(mappings.Table.Where(m => m.PermissionRecordId == managePlugins).ToList());
+                return 0;
+            });
+            foreach (var (action, field) in new[] { ("InsertUser", ("userName", AdminEmail)), ("Users", ("Page", "1")), ("DeleteUser", ("Id", id)) })
+                Assert.Equal(HttpStatusCode.Forbidden, (await admin.PostAsync("/Admin/ODataPlugin/" + action, Form(field))).StatusCode);
         }
 
         [Fact]
@@ -95,6 +108,10 @@ namespace Nop.Plugins.Tests
             foreach (var (user, password) in new[] { (AdminEmail, "wrong"), ("nobody@yourstore.com", "secret1"), (AdminEmail, "") })
                 Assert.Equal(HttpStatusCode.Unauthorized, (await host.Client().PostAsync("/api/token", Json(new { UserName = user, Password = password }))).StatusCode);
             Assert.Equal(HttpStatusCode.Unauthorized, (await host.Client().GetAsync("/odata/Product")).StatusCode);
+
+            var create = HostFactory.PluginType("Nop.Plugin.Misc.OData.Utilities.JwtSecurityKey").GetMethod("Create");
+            byte[] Key(string secret) => (byte[])((dynamic)create.Invoke(null, new object[] { secret })).Key;
+            Assert.NotEqual(Key("ключ-для-подписи"), Key("слон-для-примера"));
         }
 
         [Fact]

@@ -64,7 +64,7 @@ namespace Nop.Plugin.Misc.OData.Controllers
             var codeLength = 24;
 
             var salt = CommonHelper.GenerateRandomDigitCode(codeLength);
-            var pass = _encryptionService.EncryptText(password, salt);
+            var pass = _encryptionService.CreatePasswordHash(password, salt, "SHA512");
 
             return (pass, salt);
         }
@@ -111,6 +111,9 @@ namespace Nop.Plugin.Misc.OData.Controllers
         [HttpPost]
         public ActionResult Users(DataSourceRequest command)
         {
+            if (!_permissionService.Authorize(StandardPermissionProvider.ManagePlugins))
+                return (ActionResult)AccessDeniedView();
+
             var model = new DataSourceResult();
 
             var users = _odataCustomerService.GetUsers();
@@ -126,6 +129,9 @@ namespace Nop.Plugin.Misc.OData.Controllers
         [HttpPost]
         public ActionResult InsertUser(DataSourceRequest command, string userName, string password)
         {
+            if (!_permissionService.Authorize(StandardPermissionProvider.ManagePlugins))
+                return (ActionResult)AccessDeniedView();
+
             if (String.IsNullOrEmpty(userName))
             {
                 return Json(new DataSourceResult()
@@ -172,6 +178,9 @@ namespace Nop.Plugin.Misc.OData.Controllers
         [HttpPost]
         public ActionResult DeleteUser(int Id)
         {
+            if (!_permissionService.Authorize(StandardPermissionProvider.ManagePlugins))
+                return (ActionResult)AccessDeniedView();
+
             _odataCustomerService.DeleteUser(Id);
             return new NullJsonResult();
 

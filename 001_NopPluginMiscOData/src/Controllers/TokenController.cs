@@ -39,7 +39,7 @@ namespace Nop.Plugin.Misc.OData.Controllers
                 return AuthenticationError();
 
             var user = _odataCustomerService.GetUser(model.UserName);
-            if (user == null || _encryptionService.EncryptText(model.Password, user.PrivateKey) != user.Password)
+            if (user == null || _encryptionService.CreatePasswordHash(model.Password, user.PrivateKey, "SHA512") != user.Password)
                 return AuthenticationError();
 
             var token = new JwtTokenBuilder()

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace Nop.Plugin.Misc.OData.Services
 {
     /// <summary>
-    /// API users: customers' emails with an encrypted password and its key
+    /// API users: customers' emails with a hashed password and its salt
     /// </summary>
     public interface IODataCustomerService
     {

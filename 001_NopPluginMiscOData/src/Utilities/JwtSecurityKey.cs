@@ -7,7 +7,7 @@ namespace Nop.Plugin.Misc.OData.Utilities
     {
         public static SymmetricSecurityKey Create(string secret)
         {
-            return new SymmetricSecurityKey(Encoding.ASCII.GetBytes(secret));
+            return new SymmetricSecurityKey(Encoding.UTF8.GetBytes(secret));
         }
     }
 }

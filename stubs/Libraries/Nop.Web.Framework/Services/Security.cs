@@ -1,4 +1,4 @@
-// Stand-in for the host's security services: permissions mapped to customer roles, reversible text encryption.
+// Stand-in for the host's security services: permissions mapped to customer roles, password hashes.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -185,32 +185,19 @@ namespace Nop.Services.Security
 
     public interface IEncryptionService
     {
-        string EncryptText(string plainText, string encryptionPrivateKey = "");
+        string CreatePasswordHash(string password, string saltkey, string passwordFormat);
     }
 
-    /// <summary>
-    /// AES with key and IV derived from the given key: the same text and key give the same output
-    /// </summary>
     public class EncryptionService : IEncryptionService
     {
-        public const string DefaultKey = "stand-in-host-encryption-key";
-
-        private static Aes Create(string key)
+        /// <summary>
+        /// One-way hash of the password and salt with the named algorithm (e.g. "SHA512"), as hex
+        /// </summary>
+        public virtual string CreatePasswordHash(string password, string saltkey, string passwordFormat)
         {
-            var aes = Aes.Create();
-            var bytes = SHA256.HashData(Encoding.UTF8.GetBytes(string.IsNullOrEmpty(key) ? DefaultKey : key));
-            aes.Key = bytes;
-            aes.IV = MD5.HashData(bytes);
-            return aes;
-        }
-
-        public virtual string EncryptText(string plainText, string encryptionPrivateKey = "")
-        {
-            if (string.IsNullOrEmpty(plainText))
-                return plainText;
-            using var aes = Create(encryptionPrivateKey);
-            var data = Encoding.UTF8.GetBytes(plainText);
-            return Convert.ToBase64String(aes.CreateEncryptor().TransformFinalBlock(data, 0, data.Length));
+            using var hash = IncrementalHash.CreateHash(new HashAlgorithmName(passwordFormat));
+            hash.AppendData(Encoding.UTF8.GetBytes(string.Concat(password, saltkey)));
+            return Convert.ToHexString(hash.GetHashAndReset());
         }
     }
 }
