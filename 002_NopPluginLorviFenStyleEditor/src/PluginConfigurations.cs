@@ -75,7 +75,7 @@ namespace Nop.Plugin.LorviFen.StyleEditor
 
 
             if (hasPermission)
-            { var catalogMenu = rootNode.ChildNodes.FirstOrDefault(x => x.SystemName == "Content\u00A0Management");
+            { var catalogMenu = rootNode.ChildNodes.FirstOrDefault(x => x.SystemName == "Content management");
                 if (catalogMenu != null)
                     catalogMenu.ChildNodes.Add(newmenu);
                 else

@@ -95,11 +95,15 @@ namespace Nop.Plugins.Tests
                 var versions = (await Get(admin, "GetFileContant", tree.Styles)).GetProperty("StyleEditors").EnumerateArray().ToList();
                 Assert.Equal("body { color: red; }", await VersionText(admin, versions[1]));
 
-                (await admin.PostAsync(Url + "ClearAllVersionsAForCurrentFile", Form(("folderPath", tree.Styles)))).EnsureSuccessStatusCode();
+                foreach (var action in new[] { "ClearAllVersionsAForCurrentFile", "ClearAllVersions" })
+                    Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsync(Url + action, Form(("folderPath", tree.Styles)))).StatusCode);
+                Assert.Equal(2, await VersionCount(admin, tree.Styles));
+
+                (await admin.PostAsync(Url + "ClearAllVersionsAForCurrentFile", Form(("folderPath", tree.Styles), ("__RequestVerificationToken", token)))).EnsureSuccessStatusCode();
                 Assert.Equal(0, await VersionCount(admin, tree.Styles));
                 Assert.Equal(1, await VersionCount(admin, other));
 
-                (await admin.PostAsync(Url + "ClearAllVersions", Form())).EnsureSuccessStatusCode();
+                (await admin.PostAsync(Url + "ClearAllVersions", Form(("__RequestVerificationToken", token)))).EnsureSuccessStatusCode();
                 Assert.Equal(0, await VersionCount(admin, other));
             }
         }
@@ -118,8 +122,9 @@ namespace Nop.Plugins.Tests
                 foreach (var path in new[] { script, outside })
                 {
                     Assert.Equal(JsonValueKind.Null, (await Get(admin, "GetFileContant", path)).GetProperty("FileContant").ValueKind);
-                    await Save(admin, token, path, "changed");
+                    Assert.Equal(HttpStatusCode.Forbidden, (await Post(admin, token, path, "changed")).StatusCode);
                 }
+                Assert.Equal(HttpStatusCode.InternalServerError, (await Post(admin, token, Path.Combine(tree.Css, "missing.css"), "changed")).StatusCode);
                 Assert.Equal("var a = 1;", File.ReadAllText(script));
                 Assert.Equal("secret { }", File.ReadAllText(Path.Combine(tree.Root, "outside.css")));
                 Assert.Empty((await Get(admin, "GetChildNode", tree.Css + "../../../../../../..")).EnumerateArray());
@@ -191,9 +196,14 @@ namespace Nop.Plugins.Tests
             return children.EnumerateArray().Single(c => c.GetProperty("name").GetString() == name);
         }
 
+        private static Task<HttpResponseMessage> Post(HttpClient admin, string token, string path, string text)
+        {
+            return admin.PostAsync(Url + "SaveFileContent", Form(("FolderPath", path), ("FileContant", text), ("__RequestVerificationToken", token)));
+        }
+
         private static async Task<JsonElement> Save(HttpClient admin, string token, string path, string text)
         {
-            var response = await admin.PostAsync(Url + "SaveFileContent", Form(("FolderPath", path), ("FileContant", text), ("__RequestVerificationToken", token)));
+            var response = await Post(admin, token, path, text);
             response.EnsureSuccessStatusCode();
             return JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement;
         }

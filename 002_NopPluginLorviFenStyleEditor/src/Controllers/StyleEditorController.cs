@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Nop.Core.Data;
 using Nop.Plugin.LorviFen.StyleEditor.Domain;
@@ -61,7 +62,7 @@ namespace Nop.Plugin.LorviFen.StyleEditor.Controllers
         [ValidateAntiForgeryToken]
         public JsonResult SaveFileContent(StyleEditorMainModel model)
         {
-            // Any failure, including a path outside the allowed folders, is swallowed so the
+            // Any failure, including a path outside the allowed folders, gives an error status; the
             // response still carries the version list for the path.
             try
             {
@@ -113,9 +114,9 @@ namespace Nop.Plugin.LorviFen.StyleEditor.Controllers
                     System.IO.File.WriteAllText(pathToUpdateFile, model.FileContant);
                 }
             }
-            catch (Exception)
+            catch (Exception exception)
             {
-
+                Response.StatusCode = exception is UnauthorizedAccessException ? StatusCodes.Status403Forbidden : StatusCodes.Status500InternalServerError;
             }
 
             // FileContent is left empty in the list to keep the response small; full text is
@@ -296,6 +297,7 @@ namespace Nop.Plugin.LorviFen.StyleEditor.Controllers
             return Json(model);
         }
         [HttpPost]
+        [ValidateAntiForgeryToken]
         public JsonResult ClearAllVersions()
         {
             // This removes every stored version for all files, not only the one being edited.
@@ -305,6 +307,7 @@ namespace Nop.Plugin.LorviFen.StyleEditor.Controllers
             return Json("");
         }
         [HttpPost]
+        [ValidateAntiForgeryToken]
         public JsonResult ClearAllVersionsAForCurrentFile(string folderPath)
         {
             var versions = _styleEditorRecordsRepository.Table.Where(x => x.FilePath == (folderPath.Replace(_projectMainPath, "src" + Path.DirectorySeparatorChar))).ToList();

@@ -57,12 +57,15 @@ namespace Nop.Plugin.LorviFen.StyleEditor.Data
 
         public virtual int ExecuteSqlCommand(RawSqlString sql, bool doNotEnsureTransaction = false, int? timeout = null, params object[] parameters)
         {
-            // Each call opens its own transaction. If the command throws, disposal without Commit
-            // rolls it back.
-            using (var transaction = Database.BeginTransaction())
+            // Each call opens its own transaction unless asked not to. If the command throws,
+            // disposal without Commit rolls it back.
+            var previousTimeout = Database.GetCommandTimeout();
+            Database.SetCommandTimeout(timeout ?? previousTimeout);
+            using (var transaction = doNotEnsureTransaction ? null : Database.BeginTransaction())
             {
                 var result = Database.ExecuteSqlCommand(sql, parameters);
-                transaction.Commit();
+                transaction?.Commit();
+                Database.SetCommandTimeout(previousTimeout);
                 return result;
             }
         }
