@@ -141,6 +141,35 @@ namespace Nop.Plugins.Tests
         }
 
         [Fact]
+        public async Task BundleAddTakesNoQuantityForACartLineAndReportsTheCartsWarnings()
+        {
+            using var host = await Host();
+            var bundleId = Bundle(host, "Desk set", 10, true, 1, 3, 4);
+            Set(host, "ShoppingCartSettings.AllowCartItemEditing", true);
+            var guest = host.Client();
+
+            //with cart editing on, a quantity of 1 is no cart line id: line 1 (the keyboard) is not rewritten
+            await AddBundle(guest, bundleId, Quantities(1, 3, 4));
+            await AddBundle(guest, bundleId, Quantities(1, 3, 4));
+            Assert.Equal(new[] { (3, 2), (4, 2), (1, 2) }, Cart(host));
+
+            //the cart refuses a third keyboard past its stock: no success, the bundle not counted again
+            host.Query(sp =>
+            {
+                var products = sp.GetRequiredService<IRepository<Product>>();
+                var keyboard = products.GetById(3);
+                keyboard.ManageInventoryMethodId = 1;
+                keyboard.StockQuantity = 2;
+                products.Update(keyboard);
+                return 0;
+            });
+            var json = await AddBundle(guest, bundleId, Quantities(1, 3, 4));
+            Assert.False((bool)json["success"]);
+            Assert.Equal("Your quantity exceeds stock on hand. The maximum quantity that can be added is 2.", (string)json["message"].Single());
+            Assert.Equal(2, Assert.Single(CustomerBundles(host)).Quantity);
+        }
+
+        [Fact]
         public async Task AttributeChangeAnswersSkuPriceStockAndMappings()
         {
             using var host = await Host();

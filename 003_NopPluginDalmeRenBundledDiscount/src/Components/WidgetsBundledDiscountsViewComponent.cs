@@ -275,11 +275,14 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Components
             List<BundledProductMapping> reference_Products = _bundledDiscountsService.GetAllReferenceProductsByBundleId(bundleId);
             List<int> productIds = reference_Products.Select(a => a.ReferenceProductId).ToList();
             productIds.Add(_bundledDiscountsService.GetBundleById(bundleId).BaseProductId);
+            // The cart's warnings are gathered and returned; a product that is not simple (null)
+            // is skipped.
+            var warnings = new List<string>();
             foreach (var productId in productIds)
             {
-                AddProductToCart(productId, form);
+                warnings.AddRange(AddProductToCart(productId, form) ?? new List<string>());
             }
-            return new List<string>();
+            return warnings;
         }
 
         [NonAction]
@@ -298,28 +301,28 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Components
             if (product.ProductType != ProductType.SimpleProduct)
                 return null;
 
-            //quantity to add
-            var qty = 0;
+            //cart item to update
+            var updateCartItemId = 0;
             foreach (var formKey in form.Keys)
             {
                 // All bundle products post in one form, so every key carries the product id, e.g.
-                // "addtocart_7.EnteredQuantity". Keys are matched without regard to case.
-                if (formKey.Equals($"addtocart_{productId}.EnteredQuantity", StringComparison.InvariantCultureIgnoreCase))
+                // "addtocart_7.UpdatedShoppingCartItemId". Keys are matched without regard to case.
+                if (formKey.Equals($"addtocart_{productId}.UpdatedShoppingCartItemId", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    // If the key is missing, qty stays 0 and no existing cart item is looked up
-                    // below.
-                    int.TryParse(form[formKey], out qty);
+                    // If the key is missing, the id stays 0 and no existing cart item is looked
+                    // up below.
+                    int.TryParse(form[formKey], out updateCartItemId);
                     break;
                 }
             }
 
             //product to update
             ShoppingCartItem cartItemForUpdate = null;
-            if (_shoppingCartSettings.AllowCartItemEditing && qty > 0)
+            if (_shoppingCartSettings.AllowCartItemEditing && updateCartItemId > 0)
             {
                 //search with the same cart type as specified
                 cartItemForUpdate = _shoppingCartService.GetShoppingCart(_workContext.CurrentCustomer, ShoppingCartType.ShoppingCart, _storeContext.CurrentStore.Id)
-                    .FirstOrDefault(item => item.Id == qty);
+                    .FirstOrDefault(item => item.Id == updateCartItemId);
 
                 //check whether product is the same
                 if (cartItemForUpdate != null && product.Id != cartItemForUpdate.ProductId)

@@ -328,13 +328,15 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Controllers
             products.Add(_bundledDiscountsService.GetBundleById(bundleId).BaseProductId);
 
             //add all product to cart from bundle
+            var warnings = new List<string>();
             foreach (var productId in products)
             {
                 // The base product was appended last, so it is added after the reference products.
-                // A product listed twice in the bundle is added twice.
-                AddProductToCart(productId, form);
+                // A product listed twice in the bundle is added twice. The cart's warnings are
+                // gathered and returned; a product that is not simple (null) is skipped.
+                warnings.AddRange(AddProductToCart(productId, form) ?? new List<string>());
             }
-            return new List<string>();
+            return warnings;
         }
 
         /// <summary>
@@ -362,11 +364,11 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Controllers
             if (product.ProductType != ProductType.SimpleProduct)
                 return null;
 
-            var quantity = 0;
+            var updatecartitemid = 0;
             foreach (var key in form.Keys)
-                if (key.Equals($"bundled_product_qty_{productId}", StringComparison.InvariantCultureIgnoreCase))
+                if (key.Equals($"addtocart_{productId}.UpdatedShoppingCartItemId", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    int.TryParse(form[key.ToString()], out quantity);
+                    int.TryParse(form[key.ToString()], out updatecartitemid);
                     break;
                 }
 
@@ -375,11 +377,11 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Controllers
             //2. simple product
             //3. has ShoppingCartItemId
             ShoppingCartItem updatecartitem = null;
-            if (_shoppingCartSettings.AllowCartItemEditing && quantity > 0)
+            if (_shoppingCartSettings.AllowCartItemEditing && updatecartitemid > 0)
             {
                     updatecartitem = _shoppingCartService.GetShoppingCart(_workContext.CurrentCustomer,
                         ShoppingCartType.ShoppingCart, _storeContext.CurrentStore.Id)
-                        .FirstOrDefault(x => x.Id == quantity);
+                        .FirstOrDefault(x => x.Id == updatecartitemid);
                     //not found?
                     if (updatecartitem != null && product.Id != updatecartitem.ProductId)
                     {
@@ -1578,7 +1580,7 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Controllers
             bundle.Name = model.BundleName;
             bundle.StoreId = model.StoreId;
             bundle.UsePercentage = model.UsePercentage;
-            bundle.CreatedOnUtc = model.Id == 0 ? DateTime.Now : model.CreatedOnUtc;
+            bundle.CreatedOnUtc = model.Id == 0 ? DateTime.UtcNow : model.CreatedOnUtc;
             _bundledDiscountsService.SaveBundle(bundle);
             // The view reads this flag after a save.
             ViewBag.RefreshPage = true;
@@ -2180,7 +2182,7 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Controllers
                 {
                     var customerBundleMapping = new CustomerBundleMapping();
                     customerBundleMapping.BundleId = bundleId;
-                    customerBundleMapping.CreatedOnUtc = DateTime.Now;
+                    customerBundleMapping.CreatedOnUtc = DateTime.UtcNow;
                     customerBundleMapping.CustomerId = _workContext.CurrentCustomer.CustomerGuid;
                     customerBundleMapping.Id = 0;
                     customerBundleMapping.Quantity = 1;
