@@ -52,9 +52,11 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts
                 return;
             if (!(new LicenseImplementer().IsLicenseActive(setting.LicenseKey, setting.OtherLicenseSettings)))
                 return;
-            // Expects an "id" route value. Without it, ToString on null throws before the try
-            // block, so the exception is not logged here.
-            var id = _actionContextAccessor.ActionContext.RouteData.Values["id"].ToString();
+            // Only the product edit tab strip, with its product "id" route value, goes on; other
+            // admin tab strips raise the same event with another id or none.
+            var id = _actionContextAccessor.ActionContext.RouteData.Values["id"]?.ToString();
+            if (tabEventInfo?.TabStripName != "manageproductsettings-edit" || String.IsNullOrEmpty(id))
+                return;
 
             // Grouped products, gift cards and customer-entered-price products get no bundle tab.
             // The product is loaded once per condition, and a missing product throws here.

@@ -60,10 +60,10 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Components
                     return Content("Access denied");
 
                 // The product model is expected in additionalData; a product id of zero or less
-                // means an unsaved product and is rejected with an exception.
+                // means an unsaved product (the create page), which gets no tab.
                 var productModel = additionalData as ProductModel;
                 if (productModel.Id <= 0)
-                    throw new ArgumentNullException(nameof(additionalData));
+                    return Content(string.Empty);
 
                 var searchModel = new ManageBundlesSearchModel();
                 searchModel.ProductId = productModel.Id;

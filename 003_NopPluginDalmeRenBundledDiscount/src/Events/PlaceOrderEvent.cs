@@ -59,11 +59,12 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Events
                 // The discount is worked out again here from the current customer's state, so this
                 // must run before that state is deleted below.
                 decimal bundleDiscount = _bundledDiscountsService.CalculateTotalBundleDiscount();
-                if (bundleDiscount != decimal.Zero)
+                if (bundleDiscount != decimal.Zero && bundleDiscount <= order.OrderTotal)
                 {
                     // The amount is in primary store currency; it is subtracted from the order
                     // total and added to both subtotal discount fields, so they stay consistent
-                    // with each other. No floor at zero is applied here.
+                    // with each other. A discount above the order total is not applied, as the
+                    // cart then shows the total without it.
                     order.OrderTotal -= bundleDiscount;
                     order.OrderSubTotalDiscountInclTax += bundleDiscount;
                     order.OrderSubTotalDiscountExclTax += bundleDiscount;

@@ -132,7 +132,7 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Services
 
             foreach (var id in productIds)
             {
-                var shoppingCartItem = _workContext.CurrentCustomer.ShoppingCartItems.Where(a => a.ProductId == id).First();
+                var shoppingCartItem = _workContext.CurrentCustomer.ShoppingCartItems.Where(a => a.ProductId == id && a.ShoppingCartType == ShoppingCartType.ShoppingCart && a.StoreId == _storeContext.CurrentStore.Id).First();
 
                 decimal IndividualProdCost = _priceCalculationService.GetUnitPrice(shoppingCartItem, true) * _productService.GetProductById(id).OrderMinimumQuantity;
 
