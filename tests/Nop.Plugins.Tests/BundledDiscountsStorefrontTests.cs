@@ -215,6 +215,12 @@ namespace Nop.Plugins.Tests
             Assert.True((bool)json["updateflag"]);
             Assert.Equal("$125.00", (string)json["bundledProductDiscountAmount"]);
             Assert.Equal("$1,125.00", (string)json["orderTotalTaxAmount"]);
+
+            //a discount above the cart total leaves the total as it is
+            var other = host.Client();
+            await AddBundle(other, Bundle(host, "Over the total", 5000, false, 3, 4), Quantities(3, 4));
+            json = JObject.Parse(await Post(other, "/BundledDiscounts/UpdateRealOnePageCheckoutOrderSummary"));
+            Assert.Equal("$50.00", (string)json["orderTotalTaxAmount"]);
         }
 
         [Fact]

@@ -2430,8 +2430,9 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Controllers
 
                     var shoppingCarts = _shoppingCartService.GetShoppingCart(_workContext.CurrentCustomer, ShoppingCartType.ShoppingCart, _storeContext.CurrentStore.Id);
 
-                    var total = _orderTotalCalculationService.GetShoppingCartTotal(shoppingCarts, usePaymentMethodAdditionalFee: true)
-                        - bundledProductDiscountAmountValue;
+                    // A discount above the cart total is not taken off, as on the cart page and the order.
+                    var cartTotal = _orderTotalCalculationService.GetShoppingCartTotal(shoppingCarts, usePaymentMethodAdditionalFee: true);
+                    var total = cartTotal - bundledProductDiscountAmountValue < decimal.Zero ? cartTotal : cartTotal - bundledProductDiscountAmountValue;
 
                     var orderTotalTaxAmount = string.Empty;
                     var orderTotalTaxAmountConverted = (total);
