@@ -89,7 +89,7 @@ namespace Nop.Plugin.Misc.OData
         public override void Install()
         {
             //Define initial settings
-            var s = new ODataSettings()
+            var settings = new ODataSettings()
             {
                 Audience = "Audience",
                 ExpiryInMinutes = 60,
@@ -98,7 +98,7 @@ namespace Nop.Plugin.Misc.OData
             };            
 
             // The default key is random, so no token can be signed with a key known beforehand.
-            _settingService.SaveSetting(s);
+            _settingService.SaveSetting(settings);
 
             // Creates the plugin's own tables through its separate context.
             _objectContext.Install();

@@ -80,7 +80,6 @@ namespace Nop.Plugin.Misc.OData
                         context.Response.StatusCode = 401;
                         context.Response.ContentType = "text/plain";
                         context.Fail(context.Exception.Message);
-                        context.Exception = context.Exception;
                         return Task.FromResult(0);
                     },
                     OnTokenValidated = context =>
@@ -195,20 +194,20 @@ namespace Nop.Plugin.Misc.OData
             builder.EntitySet<Core.Domain.Customers.CustomerPassword>("CustomerPassword").EntityType.Count().Filter().OrderBy().Expand().Select().Page();
             builder.EntitySet<Language>("Language").EntityType.Count().Filter().OrderBy().Expand().Select().Page();
 
-            var action = product.Collection.Action("ClearProductCategoryLinks");
-            action.Parameter<int>("productId");
-            action.Returns<bool>();
-            action.Namespace = typeof(ProductCategory).Namespace;
+            var actionClearProductCategoryLinks = product.Collection.Action("ClearProductCategoryLinks");
+            actionClearProductCategoryLinks.Parameter<int>("productId");
+            actionClearProductCategoryLinks.Returns<bool>();
+            actionClearProductCategoryLinks.Namespace = typeof(ProductCategory).Namespace;
 
-            var action1 = product.Collection.Action("ClearProductPicturesLinks");
-            action1.Parameter<int>("productId");
-            action1.Returns<bool>();
-            action1.Namespace = typeof(ProductPicture).Namespace;
+            var actionClearProductPicturesLinks = product.Collection.Action("ClearProductPicturesLinks");
+            actionClearProductPicturesLinks.Parameter<int>("productId");
+            actionClearProductPicturesLinks.Returns<bool>();
+            actionClearProductPicturesLinks.Namespace = typeof(ProductPicture).Namespace;
 
-            var action2 = product.Collection.Action("ClearProductSpecificationAttributeLinks");
-            action2.Parameter<int>("productId");
-            action2.Returns<bool>();
-            action2.Namespace = typeof(ProductSpecificationAttribute).Namespace;
+            var actionClearProductSpecificationAttributeLinks = product.Collection.Action("ClearProductSpecificationAttributeLinks");
+            actionClearProductSpecificationAttributeLinks.Parameter<int>("productId");
+            actionClearProductSpecificationAttributeLinks.Returns<bool>();
+            actionClearProductSpecificationAttributeLinks.Namespace = typeof(ProductSpecificationAttribute).Namespace;
 
             var admin = builder.EntitySet<Admin>("Admin").EntityType;
             var function = admin.Collection.Function("ClearCache");

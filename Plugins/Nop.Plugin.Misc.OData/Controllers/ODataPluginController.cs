@@ -176,12 +176,12 @@ namespace Nop.Plugin.Misc.OData.Controllers
         }
 
         [HttpPost]
-        public ActionResult DeleteUser(int Id)
+        public ActionResult DeleteUser(int id)
         {
             if (!_permissionService.Authorize(StandardPermissionProvider.ManagePlugins))
                 return (ActionResult)AccessDeniedView();
 
-            _odataCustomerService.DeleteUser(Id);
+            _odataCustomerService.DeleteUser(id);
             return new NullJsonResult();
 
         }

@@ -6,26 +6,17 @@ namespace Nop.Plugin.Misc.OData.Kendoui
     public class DataSourceResult
     {
         public object ExtraData { get; set; }
-        //
-        // Summary:
-        //     Gets or sets the result DataSourceResult.Data.
-        //
-        // Value:
-        //     The result DataSourceResult.Data.
+        /// <summary>
+        /// Gets or sets the result data
+        /// </summary>
         public IEnumerable Data { get; set; }
-        //
-        // Summary:
-        //     Gets or sets the result DataSourceResult.Errors.
-        //
-        // Value:
-        //     The result DataSourceResult.Errors.
+        /// <summary>
+        /// Gets or sets the result errors
+        /// </summary>
         public object Errors { get; set; }
-        //
-        // Summary:
-        //     Gets or sets the result DataSourceResult.Total.
-        //
-        // Value:
-        //     The result DataSourceResult.Total.
+        /// <summary>
+        /// Gets or sets the result total
+        /// </summary>
         public int Total { get; set; }
     }
 }

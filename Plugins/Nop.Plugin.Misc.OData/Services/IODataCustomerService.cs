@@ -8,11 +8,11 @@ namespace Nop.Plugin.Misc.OData.Services
     /// </summary>
     public interface IODataCustomerService
     {
-        bool CreateUser(string UserName, string PublicKey, string PrivateKey);
+        bool CreateUser(string userName, string password, string privateKey);
 
-        void DeleteUser(int Id);
+        void DeleteUser(int id);
 
-        ODataCustomerRecord GetUser(string UserName);
+        ODataCustomerRecord GetUser(string userName);
 
         IList<ODataCustomerRecord> GetUsers();
     }

@@ -30,20 +30,20 @@ namespace Nop.Plugin.Misc.OData.Services
             _odataCustomerRecord = odataCustomerRecord;
         }
         #endregion
-        public bool CreateUser(string UserName, string PublicKey, string PrivateKey)
+        public bool CreateUser(string userName, string password, string privateKey)
         {
-            if (!String.IsNullOrEmpty(UserName))
+            if (!String.IsNullOrEmpty(userName))
             {
-                var ckeys = _odataCustomerRecord.Table.Select(a => new { a.Id, a.UserName, a.Password, a.PrivateKey }).ToList();
+                var users = _odataCustomerRecord.Table.Select(a => new { a.Id, a.UserName, a.Password, a.PrivateKey }).ToList();
                 for (int i = 0; i < 9999; i++)
                 {
-                    if (!ckeys.Exists(x => x.Password.IsCaseInsensitiveEqual(PublicKey)))
+                    if (!users.Exists(x => x.Password.IsCaseInsensitiveEqual(password)))
                     {
                         _odataCustomerRecord.Insert(new Domain.ODataCustomerRecord()
                         {
-                            UserName = UserName,
-                            Password = PublicKey,
-                            PrivateKey = PrivateKey
+                            UserName = userName,
+                            Password = password,
+                            PrivateKey = privateKey
                         });
                         return true;
                     }
@@ -52,22 +52,21 @@ namespace Nop.Plugin.Misc.OData.Services
             return false;
         }
 
-        public void DeleteUser(int Id)
+        public void DeleteUser(int id)
         {
-            var user = _odataCustomerRecord.GetById(Id);
+            var user = _odataCustomerRecord.GetById(id);
             if (user != null)
             {
                 _odataCustomerRecord.Delete(user);
             }
         }
 
-        public ODataCustomerRecord GetUser(string UserName)
+        public ODataCustomerRecord GetUser(string userName)
         {
             var query = from it in _odataCustomerRecord.Table
-                        where it.UserName == UserName
+                        where it.UserName == userName
                         select it;
-            var item = query.FirstOrDefault();
-            return (item);
+            return query.FirstOrDefault();
         }
 
         public IList<ODataCustomerRecord> GetUsers()
