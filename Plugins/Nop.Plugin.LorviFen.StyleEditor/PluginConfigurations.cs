@@ -25,7 +25,7 @@ namespace Nop.Plugin.LorviFen.StyleEditor
         private readonly IStoreContext _storeContext;
         private readonly ICustomerService _customerService;
         private readonly PluginSettings _pluginSettings;
-        private readonly IWorkContext workContext;
+        private readonly IWorkContext _workContext;
 
         public PluginConfigurations(
               IStoreContext storeContext,
@@ -33,7 +33,7 @@ namespace Nop.Plugin.LorviFen.StyleEditor
                      ISettingService settingService,
             IPermissionService permissionService,
             ICustomerService customerService,
-            IWorkContext _workContext
+            IWorkContext workContext
                      )
         {
             _context = EngineContext.Current.Resolve<StyleEditorContext>();
@@ -43,7 +43,7 @@ namespace Nop.Plugin.LorviFen.StyleEditor
             _customerService = customerService;
             // Settings are loaded once, at construction, for the current store's id.
             _pluginSettings = _settingService.LoadSetting<PluginSettings>(_storeContext.CurrentStore.Id);
-            this.workContext = _workContext;
+            this._workContext = workContext;
         }
         public bool Authenticate()
         {
@@ -75,9 +75,9 @@ namespace Nop.Plugin.LorviFen.StyleEditor
 
 
             if (hasPermission)
-            { var catalogMenu = rootNode.ChildNodes.FirstOrDefault(x => x.SystemName == "Content management");
-                if (catalogMenu != null)
-                    catalogMenu.ChildNodes.Add(newmenu);
+            { var contentManagementMenu = rootNode.ChildNodes.FirstOrDefault(x => x.SystemName == "Content management");
+                if (contentManagementMenu != null)
+                    contentManagementMenu.ChildNodes.Add(newmenu);
                 else
                 rootNode.ChildNodes.Add(newmenu); }
         
@@ -114,12 +114,12 @@ namespace Nop.Plugin.LorviFen.StyleEditor
         /// <summary>
         /// Inserts a new permission record, then grants it to the Administrators role.
         /// </summary>
-        public void AddPermission(string systemName, string Name, string caregory)
+        public void AddPermission(string systemName, string name, string category)
         {
             var permission = new PermissionRecord();
             permission.SystemName = systemName;
-            permission.Name = Name;
-            permission.Category = caregory;
+            permission.Name = name;
+            permission.Category = category;
             _permissionService.InsertPermissionRecord(permission);
             AddPermissionToCustomerRole(systemName, NopCustomerDefaults.AdministratorsRoleName);
 
@@ -129,8 +129,8 @@ namespace Nop.Plugin.LorviFen.StyleEditor
             // Removes every record matching both category and system name. If none match, nothing
             // is deleted.
             var permissions = _permissionService.GetAllPermissionRecords().Where(x => x.Category == category && x.SystemName == systemName).ToList();
-            foreach (var per in permissions)
-                _permissionService.DeletePermissionRecord(per);
+            foreach (var permission in permissions)
+                _permissionService.DeletePermissionRecord(permission);
         }
 
         public override void Install()

@@ -17,7 +17,7 @@ namespace Nop.Plugin.LorviFen.StyleEditor.Controllers
     [Area(AreaNames.Admin)]
     public class StyleEditorController : BasePluginController
     {
-        #region Fileds
+        #region Fields
 
         private readonly IRepository<StyleEditorRecord> _styleEditorRecordsRepository;
         private readonly IThemeContext _themeContext;
@@ -71,38 +71,38 @@ namespace Nop.Plugin.LorviFen.StyleEditor.Controllers
 
                 // Stored paths replace the install-root prefix with "src/", so history lookups
                 // only match when FolderPath starts with the same root the constructor derived.
-                var count = _styleEditorRecordsRepository.Table.Where(x => x.FilePath == (model.FolderPath.Replace(_projectMainPath, "src" + Path.DirectorySeparatorChar))).OrderByDescending(x => x.Id).FirstOrDefault();
+                var lastVersion = _styleEditorRecordsRepository.Table.Where(x => x.FilePath == (model.FolderPath.Replace(_projectMainPath, "src" + Path.DirectorySeparatorChar))).OrderByDescending(x => x.Id).FirstOrDefault();
 
-                StyleEditorRecord log = new StyleEditorRecord();
+                StyleEditorRecord record = new StyleEditorRecord();
                 int versionNumber = 1;
 
-                if (count != null)
+                if (lastVersion != null)
                 {
                     // Version numbers follow the newest record for the path, so after clearing a
                     // file's history numbering restarts at 1.
-                    versionNumber = count.VersionNumber + 1;
+                    versionNumber = lastVersion.VersionNumber + 1;
                 }
 
                 // The saved version holds the file as it was on disk before this save, not the new
                 // content, so restoring a version returns the previous text.
-                log.FileContent = System.IO.File.ReadAllText(model.FolderPath);
-                log.FilePath = model.FolderPath.Replace(_projectMainPath, "src" + Path.DirectorySeparatorChar);
+                record.FileContent = System.IO.File.ReadAllText(model.FolderPath);
+                record.FilePath = model.FolderPath.Replace(_projectMainPath, "src" + Path.DirectorySeparatorChar);
 
                 string pathToUpdateFile = GetPathToUpdateFile(model.FolderPath);
 
-                log.VersionNumber = versionNumber;
-                log.CreatedDate = DateTime.Now;
-                _styleEditorRecordsRepository.Insert(log);
+                record.VersionNumber = versionNumber;
+                record.CreatedDate = DateTime.Now;
+                _styleEditorRecordsRepository.Insert(record);
 
-                var ids = _styleEditorRecordsRepository.Table.Where(x => x.FilePath == (model.FolderPath.Replace(_projectMainPath, "src" + Path.DirectorySeparatorChar))).OrderByDescending(x => x.Id).ToList();
+                var versions = _styleEditorRecordsRepository.Table.Where(x => x.FilePath == (model.FolderPath.Replace(_projectMainPath, "src" + Path.DirectorySeparatorChar))).OrderByDescending(x => x.Id).ToList();
 
-                //Max Save 10 versions of soruce code for each file
-                if (ids.Count > 10)
+                //Max Save 10 versions of source code for each file
+                if (versions.Count > 10)
                 {
                     // Records are ordered by Id descending, so Skip(10) removes everything older
                     // than the ten newest, including the one just inserted when counting.
-                    ids = _styleEditorRecordsRepository.Table.Where(x => x.FilePath == (model.FolderPath.Replace(_projectMainPath, "src" + Path.DirectorySeparatorChar))).OrderByDescending(x => x.Id).Skip(10).ToList();
-                    _styleEditorRecordsRepository.Delete(ids);
+                    versions = _styleEditorRecordsRepository.Table.Where(x => x.FilePath == (model.FolderPath.Replace(_projectMainPath, "src" + Path.DirectorySeparatorChar))).OrderByDescending(x => x.Id).Skip(10).ToList();
+                    _styleEditorRecordsRepository.Delete(versions);
                 }
 
                 //Update Source File Content
@@ -130,8 +130,7 @@ namespace Nop.Plugin.LorviFen.StyleEditor.Controllers
                 VersionNumber = x.VersionNumber
             }).ToList();
 
-            var returnJson = Json(model);
-            return returnJson;
+            return Json(model);
         }
         [HttpGet]
         public JsonResult GetParentNode()
@@ -215,7 +214,7 @@ namespace Nop.Plugin.LorviFen.StyleEditor.Controllers
             if (!IsWithinAllowedFolders(folderPath))
                 return Json(new List<ZTreeModel>());
 
-            string[] DirectoryList = Directory.GetDirectories(folderPath);
+            string[] directories = Directory.GetDirectories(folderPath);
             // Only .css, .cshtml and .js files are listed by this filter, and the loop below
             // further keeps only names containing ".css".
             string[] files = Directory.GetFiles(folderPath, "*.*", SearchOption.TopDirectoryOnly).Where(x => x.EndsWith(".css") || x.EndsWith(".cshtml") || x.EndsWith(".js")).ToArray();
@@ -223,7 +222,7 @@ namespace Nop.Plugin.LorviFen.StyleEditor.Controllers
 
             List<ZTreeModel> zTree = new List<ZTreeModel>();
 
-            foreach (var item in DirectoryList)
+            foreach (var item in directories)
             {
                 string[] lastFolder = item.Split(Path.DirectorySeparatorChar);
 
@@ -286,7 +285,7 @@ namespace Nop.Plugin.LorviFen.StyleEditor.Controllers
         {
             StyleEditorMainModel model = new StyleEditorMainModel();
             // Versions are looked up by record Id alone; a missing Id returns an empty model.
-            var version = _styleEditorRecordsRepository.GetById(Convert.ToInt32(id));
+            var version = _styleEditorRecordsRepository.GetById(id);
 
             if (version != null)
             {

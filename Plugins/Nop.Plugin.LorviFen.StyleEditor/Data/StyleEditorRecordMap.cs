@@ -15,7 +15,7 @@ namespace Nop.Plugin.LorviFen.StyleEditor.Data
             // renaming the class changes both.
             builder.ToTable(nameof(StyleEditorRecord));
             // Id, inherited from BaseEntity, is the primary key.
-            builder.HasKey(point => point.Id);
+            builder.HasKey(record => record.Id);
             #endregion
         }
     }

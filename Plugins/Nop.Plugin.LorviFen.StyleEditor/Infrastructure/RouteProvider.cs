@@ -4,7 +4,7 @@ using Nop.Web.Framework.Mvc.Routing;
 
 namespace Nop.Plugin.LorviFen.StyleEditor.Infrastructure
 {
-    #region Rout  Provider
+    #region Route Provider
     public class RouteProvider : IRouteProvider
     {
         public void RegisterRoutes(IRouteBuilder routeBuilder)
