@@ -26,7 +26,6 @@ using DalmeRen.Core;
 using Nop.Plugin.DalmeRen.BundledDiscounts.Data;
 using Nop.Web.Areas.Admin.Models.Catalog;
 using Nop.Web.Framework.Infrastructure;
-using System.Collections.Generic;
 using Nop.Services.Stores;
 
 
@@ -88,7 +87,7 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts
             // ViewComponents.xml; every entry needs a numeric "value", or the int cast throws.
             var selectedZoneId = _bundledDiscountsSettings.SelectedWidgetZoneId;
             var widgetZones = XDocument.Load(_fileProvider.MapPath("~/Plugins/DalmeRen.BundledDiscounts/Components/ViewComponents.xml")).Descendants("add");
-            var selectedZoneName = widgetZones.Select(a => new { Element = a, Value = (int)a.Element("value") })
+            var selectedZone = widgetZones.Select(a => new { Element = a, Value = (int)a.Element("value") })
                                 .Where(a => a.Value == selectedZoneId).
                                 Select(a => new SelectListItem()
                                 {
@@ -98,9 +97,9 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts
             // With no matching entry the first zone stays empty instead of failing, and the widget
             // is still offered for the id string and the admin product block.
             string widgetZoneName = string.Empty;
-            if (selectedZoneName != null)
+            if (selectedZone != null)
             {
-                widgetZoneName = selectedZoneName.Text;
+                widgetZoneName = selectedZone.Text;
             }
             // The admin product details block is always included so the bundle tab appears on the
             // product edit page whatever storefront zone is chosen.
@@ -165,15 +164,15 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts
                 Visible = HasAccessToPlugins(),
                 IconClass = "icon-dalmeren"
             };
-            var menuItem1 = new SiteMapNode
+            var menuItemBundledDiscounts = new SiteMapNode
             {
                 SystemName = BundledDiscountDefaults.SYSTEM_NAME,
                 Title = "Bundled Discounts",
                 Visible = HasAccessToPlugins(),
                 IconClass = "icon-dalmeren-child"
             };
-            menuItem.ChildNodes.Add(menuItem1);
-            var menuItemDocumentation = new SiteMapNode
+            menuItem.ChildNodes.Add(menuItemBundledDiscounts);
+            var menuItemConfigure = new SiteMapNode
             {
                 SystemName = "BundledDiscounts.Configure",
                 Title = "ManageBundledDiscounts",
@@ -184,14 +183,14 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts
             };
             // The route carries the system name so the shared configure action knows which plugin
             // it serves; pluginId is left null.
-            menuItemDocumentation.RouteValues = new RouteValueDictionary() { { "systemName", BundledDiscountDefaults.SYSTEM_NAME }, { "pluginId", null } };
+            menuItemConfigure.RouteValues = new RouteValueDictionary() { { "systemName", BundledDiscountDefaults.SYSTEM_NAME }, { "pluginId", null } };
 
-            menuItem1.ChildNodes.Add(menuItemDocumentation);
+            menuItemBundledDiscounts.ChildNodes.Add(menuItemConfigure);
             // Loaded without a store id, so the help link uses the shared value, not the per-store
             // one.
             var settings = _settingService.LoadSetting<BundledDiscountsSetting>();
 
-            var menuItem2 = new SiteMapNode
+            var menuItemHelp = new SiteMapNode
             {
                 Title = _localizationService.GetResource("Nop.Plugin.DalmeRen.BundledDiscounts.Help"),
                 Url = settings.HelpDocumentUrl,
@@ -199,14 +198,14 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts
                 Visible = true,
                 IconClass = "nav-link "
             };
-            menuItem1.ChildNodes.Add(menuItem2);
+            menuItemBundledDiscounts.ChildNodes.Add(menuItemHelp);
 
             // A parent "DalmeRen" node may already exist from a related plugin; the child is
             // attached there so only one parent appears, otherwise the new parent is added with
             // this child.
             var pluginNode = siteMapNode.ChildNodes.FirstOrDefault(x => x.Title == "DalmeRen");
             if (pluginNode != null)
-                pluginNode.ChildNodes.Add(menuItem1);
+                pluginNode.ChildNodes.Add(menuItemBundledDiscounts);
             else
                 siteMapNode.ChildNodes.Add(menuItem);
         }
@@ -226,7 +225,7 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts
         public bool HideInWidgetList => false;
         protected virtual void InstallLocaleResources()
         {
-            var _languages = _languageService.GetAllLanguages();
+            var languages = _languageService.GetAllLanguages();
             // Each *.nopres.xml file is imported only when its language element names an installed
             // language, compared case-insensitively; files for other languages are skipped.
             foreach (var filePath in System.IO.Directory.EnumerateFiles(_fileProvider.MapPath(ResourceStringPath), "*.nopres.xml"))
@@ -237,11 +236,11 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts
                 }).FirstOrDefault();
                 if (!string.IsNullOrEmpty(languageCulture))
                 {
-                    var language = _languages.Where(a => a.Name.ToLowerInvariant() == languageCulture.ToLowerInvariant()).FirstOrDefault();
+                    var language = languages.Where(a => a.Name.ToLowerInvariant() == languageCulture.ToLowerInvariant()).FirstOrDefault();
                     if (language != null)
                     {
-                        using (var strMyReader = new StreamReader(filePath))
-                            _localizationService.ImportResourcesFromXml(language, strMyReader);
+                        using (var reader = new StreamReader(filePath))
+                            _localizationService.ImportResourcesFromXml(language, reader);
                     }
                 }
             }

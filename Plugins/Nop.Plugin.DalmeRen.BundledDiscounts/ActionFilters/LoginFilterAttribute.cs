@@ -27,7 +27,7 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.ActionFilters
     /// </summary>
     public class LoginFilterAttribute
     {
-        private readonly IBundledDiscountsService _IbundledDiscountsService;
+        private readonly IBundledDiscountsService _bundledDiscountsService;
         private readonly IPriceFormatter _priceFormatter;
         private readonly IWorkContext _workContext;
         private readonly ICurrencyService _currencyService;
@@ -43,7 +43,7 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.ActionFilters
 
         public LoginFilterAttribute()
         {
-            _IbundledDiscountsService = EngineContext.Current.Resolve<IBundledDiscountsService>();
+            _bundledDiscountsService = EngineContext.Current.Resolve<IBundledDiscountsService>();
             _priceFormatter = EngineContext.Current.Resolve<IPriceFormatter>();
             _workContext = EngineContext.Current.Resolve<IWorkContext>();
             _logger = EngineContext.Current.Resolve<ILogger>();
@@ -88,13 +88,13 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.ActionFilters
                 return;
             try
             {
-                var controller = filterContext.ActionArguments["model"] as LoginModel;
-                if (controller == null)
+                var model = filterContext.ActionArguments["model"] as LoginModel;
+                if (model == null)
                     return;
 
                 // HttpContext.Items lives for one request only. This lets the result-executed step
                 // on the same request read the posted model.
-                _httpContextAccessor.HttpContext.Items["formdata"] = controller;
+                _httpContextAccessor.HttpContext.Items["formdata"] = model;
             }
             catch (Exception ex)
             {
@@ -120,44 +120,44 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.ActionFilters
 
                 // Returns null when the login did not authenticate anyone. In that case the
                 // guest's bundles are left in place.
-                var frmCust = _authenticationService.GetAuthenticatedCustomer();
+                var loggedInCustomer = _authenticationService.GetAuthenticatedCustomer();
 
-                if (frmCust == null)
+                if (loggedInCustomer == null)
                 {
                     return;
                 }
 
-                var cust = _customerService.GetCustomerById(_workContext.CurrentCustomer.Id);
+                var currentCustomer = _customerService.GetCustomerById(_workContext.CurrentCustomer.Id);
 
                 // Equal ids mean the current customer already is the signed-in one, so there is no
                 // separate guest record to merge from.
-                if (cust == null || cust.Id == frmCust.Id)
+                if (currentCustomer == null || currentCustomer.Id == loggedInCustomer.Id)
                 {
                     return;
                 }
 
                 // Bundle rows are keyed by CustomerGuid, not by the integer customer id.
-                var bundlesOnSession = _IbundledDiscountsService.GetCustomerBundlesByCustomerId(cust.CustomerGuid);
+                var bundlesOnSession = _bundledDiscountsService.GetCustomerBundlesByCustomerId(currentCustomer.CustomerGuid);
 
                 foreach (var bundle in bundlesOnSession)
                 {
-                    var bundleFromLogin = _IbundledDiscountsService.GetCustomerBundleByBundleId(bundle.BundleId, frmCust.CustomerGuid);
-                    var bundleOnSession = _IbundledDiscountsService.GetCustomerBundleByBundleId(bundle.BundleId, bundle.CustomerId);
+                    var bundleFromLogin = _bundledDiscountsService.GetCustomerBundleByBundleId(bundle.BundleId, loggedInCustomer.CustomerGuid);
+                    var bundleOnSession = _bundledDiscountsService.GetCustomerBundleByBundleId(bundle.BundleId, bundle.CustomerId);
                     if (bundleFromLogin != null)
                     {
                         // When the account already holds the same bundle, the quantities are
                         // added. For example, guest 2 plus account 3 gives 5. The guest row is
                         // then deleted so the bundle is not counted twice.
                         bundleFromLogin.Quantity = bundleFromLogin.Quantity + bundleOnSession.Quantity;
-                        _IbundledDiscountsService.DeleteCustomerBundle(bundleOnSession.Id);
-                        _IbundledDiscountsService.UpdateBundledProduct(bundleFromLogin);
+                        _bundledDiscountsService.DeleteCustomerBundle(bundleOnSession.Id);
+                        _bundledDiscountsService.UpdateBundledProduct(bundleFromLogin);
                     }
                     else
                     {
                         // Otherwise the guest row is re-pointed to the account's Guid rather than
                         // copied.
-                        bundleOnSession.CustomerId = frmCust.CustomerGuid;
-                        _IbundledDiscountsService.UpdateBundledProduct(bundleOnSession);
+                        bundleOnSession.CustomerId = loggedInCustomer.CustomerGuid;
+                        _bundledDiscountsService.UpdateBundledProduct(bundleOnSession);
                     }
                 }
             }

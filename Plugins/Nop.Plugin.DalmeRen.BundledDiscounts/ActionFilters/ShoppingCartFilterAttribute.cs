@@ -24,7 +24,7 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.ActionFilters
     /// </summary>
     public class ShoppingCartFilterAttribute
     {
-        private readonly IBundledDiscountsService _IbundledDiscountsService;
+        private readonly IBundledDiscountsService _bundledDiscountsService;
         private readonly IPriceFormatter _priceFormatter;
         private readonly IWorkContext _workContext;
         private readonly ICurrencyService _currencyService;
@@ -38,7 +38,7 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.ActionFilters
 
         public ShoppingCartFilterAttribute()
         {
-            _IbundledDiscountsService = EngineContext.Current.Resolve<IBundledDiscountsService>();
+            _bundledDiscountsService = EngineContext.Current.Resolve<IBundledDiscountsService>();
             _priceFormatter = EngineContext.Current.Resolve<IPriceFormatter>();
             _workContext = EngineContext.Current.Resolve<IWorkContext>();
             _logger = EngineContext.Current.Resolve<ILogger>();
@@ -61,10 +61,9 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.ActionFilters
             // produced.
             if (!(new LicenseImplementer().IsLicenseActive(setting.LicenseKey, setting.OtherLicenseSettings)))
                 return;
-            var controller = filterContext.Controller as ShoppingCartController;
             // Recalculates bundle entries for the whole cart after the item has been added.
             // Nothing here depends on which product was added.
-            _IbundledDiscountsService.UpdateCartBundle();
+            _bundledDiscountsService.UpdateCartBundle();
         }
     }
 }

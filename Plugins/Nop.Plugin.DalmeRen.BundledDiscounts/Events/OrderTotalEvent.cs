@@ -34,12 +34,12 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Events
             var workContext = EngineContext.Current.Resolve<IWorkContext>();
             var logger = EngineContext.Current.Resolve<ILogger>();
             var currencyService = EngineContext.Current.Resolve<ICurrencyService>();
-            var _settingService = EngineContext.Current.Resolve<ISettingService>();
-            var _storeContext = EngineContext.Current.Resolve<IStoreContext>();
-            var _shoppingCartService = EngineContext.Current.Resolve<IShoppingCartService>();
-            var _orderTotalCalculationService = EngineContext.Current.Resolve<IOrderTotalCalculationService>();
+            var settingService = EngineContext.Current.Resolve<ISettingService>();
+            var storeContext = EngineContext.Current.Resolve<IStoreContext>();
+            var shoppingCartService = EngineContext.Current.Resolve<IShoppingCartService>();
+            var orderTotalCalculationService = EngineContext.Current.Resolve<IOrderTotalCalculationService>();
             // Settings are per store, so the feature and license checks follow the current store.
-            var bundledDiscountsSetting = _settingService.LoadSetting<BundledDiscountsSetting>(_storeContext.CurrentStore.Id);
+            var bundledDiscountsSetting = settingService.LoadSetting<BundledDiscountsSetting>(storeContext.CurrentStore.Id);
             if (!bundledDiscountsSetting.BundledDiscountsEnabled)
                 return;
             if (!new global::DalmeRen.Core.LicenseImplementer().IsLicenseActive(bundledDiscountsSetting.LicenseKey, bundledDiscountsSetting.OtherLicenseSettings))
@@ -53,15 +53,15 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Events
                 // left as prepared.
                 if (model.SubTotal != string.Empty)
                 {
-                    var cart = _shoppingCartService.GetShoppingCart(workContext.CurrentCustomer, ShoppingCartType.ShoppingCart, _storeContext.CurrentStore.Id);
+                    var cart = shoppingCartService.GetShoppingCart(workContext.CurrentCustomer, ShoppingCartType.ShoppingCart, storeContext.CurrentStore.Id);
                     decimal orderTotalWithoutDiscount = decimal.Zero;
                     // The cart total comes back in the primary store currency, so it is converted
                     // before the bundle discount is subtracted; a null total leaves the base at
                     // zero.
-                    var cTotal = _orderTotalCalculationService.GetShoppingCartTotal(cart, out decimal discountAmount, out var appliedDiscounts, out var appliedGiftCards, out var redeemedRewardPoints, out var redeemedRewardPointsAmount);
-                    if (cTotal.HasValue)
+                    var cartTotal = orderTotalCalculationService.GetShoppingCartTotal(cart, out decimal discountAmount, out var appliedDiscounts, out var appliedGiftCards, out var redeemedRewardPoints, out var redeemedRewardPointsAmount);
+                    if (cartTotal.HasValue)
                     {
-                        orderTotalWithoutDiscount = currencyService.ConvertFromPrimaryStoreCurrency(cTotal.Value, workContext.WorkingCurrency);
+                        orderTotalWithoutDiscount = currencyService.ConvertFromPrimaryStoreCurrency(cartTotal.Value, workContext.WorkingCurrency);
                     }
                     decimal bundleDiscount = bundledDiscountsService.CalculateTotalBundleDiscount();
                     // The bundle discount is also in primary store currency and must be converted

@@ -16,7 +16,7 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Events
     /// </summary>
     public class PlaceOrderEvent : IConsumer<EntityInsertedEvent<Order>>
     {
-        #region Fileds
+        #region Fields
         private readonly ISettingService _settingService;
         private readonly IStoreContext _storeContext;
         private readonly IBundledDiscountsService _bundledDiscountsService;

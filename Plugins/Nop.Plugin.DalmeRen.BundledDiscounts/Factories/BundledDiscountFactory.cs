@@ -132,11 +132,10 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Factories
                 pageIndex: searchModel.Page - 1, pageSize: searchModel.PageSize);
 
 
-            var gridModel = new AddBundledProductListModel().PrepareToGrid(searchModel, products, () =>
+            return new AddBundledProductListModel().PrepareToGrid(searchModel, products, () =>
             {
                 return products.Select(product => product.ToModel<ProductModel>());
             });
-            return gridModel;
         }
 
         #endregion

@@ -77,13 +77,13 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Services
             if (bundleId <= 0)
                 throw new ArgumentNullException("bundleId");
 
-            decimal cost = 0M, discountvalue = 0M;
+            decimal cost = 0M, bundleProductsCost = 0M;
 
             BundleMaster bundle = GetBundleById(bundleId);
 
-            List<BundledProductMapping> BundledProductMappings = GetAllReferenceProductsByBundleId(bundleId);
+            List<BundledProductMapping> bundledProductMappings = GetAllReferenceProductsByBundleId(bundleId);
 
-            var productIds = BundledProductMappings.Select(x => x.ReferenceProductId).ToList();
+            var productIds = bundledProductMappings.Select(x => x.ReferenceProductId).ToList();
 
 
             // The base product counts toward the percentage base unless IgnoreBaseProduct is set.
@@ -92,17 +92,17 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Services
 
             foreach (int id in productIds)
             {
-                var _product = _productService.GetProductById(id);
+                var product = _productService.GetProductById(id);
 
-                decimal IndividualProdCost = _priceCalculationService.GetFinalPrice(_product, _workContext.CurrentCustomer, decimal.Zero) * _product.OrderMinimumQuantity;
+                decimal individualProductCost = _priceCalculationService.GetFinalPrice(product, _workContext.CurrentCustomer, decimal.Zero) * product.OrderMinimumQuantity;
 
-                discountvalue = discountvalue + IndividualProdCost;
+                bundleProductsCost = bundleProductsCost + individualProductCost;
             }
             cost = bundle.DiscountAmount;
 
             if (bundle.UsePercentage)
             {
-                cost = cost * discountvalue / 100;
+                cost = cost * bundleProductsCost / 100;
             }
 
             return cost;
@@ -121,11 +121,11 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Services
 
             BundleMaster bundle = GetBundleById(bundleId);
             decimal cost = 0M;
-            decimal discountvalue = 0M;
+            decimal bundleProductsCost = 0M;
 
-            List<BundledProductMapping> BundledProductMappings = GetAllReferenceProductsByBundleId(bundleId);
+            List<BundledProductMapping> bundledProductMappings = GetAllReferenceProductsByBundleId(bundleId);
 
-            var productIds = BundledProductMappings.Select(a => a.ReferenceProductId).ToList();
+            var productIds = bundledProductMappings.Select(a => a.ReferenceProductId).ToList();
 
             if (!bundle.IgnoreBaseProduct)
                 productIds.Add(bundle.BaseProductId);
@@ -134,16 +134,16 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Services
             {
                 var shoppingCartItem = _workContext.CurrentCustomer.ShoppingCartItems.Where(a => a.ProductId == id && a.ShoppingCartType == ShoppingCartType.ShoppingCart && a.StoreId == _storeContext.CurrentStore.Id).First();
 
-                decimal IndividualProdCost = _priceCalculationService.GetUnitPrice(shoppingCartItem, true) * _productService.GetProductById(id).OrderMinimumQuantity;
+                decimal individualProductCost = _priceCalculationService.GetUnitPrice(shoppingCartItem, true) * _productService.GetProductById(id).OrderMinimumQuantity;
 
-                discountvalue = discountvalue + IndividualProdCost;
+                bundleProductsCost = bundleProductsCost + individualProductCost;
 
             }
             cost = bundle.DiscountAmount;
 
             if (bundle.UsePercentage)
             {
-                cost = cost * discountvalue / 100;
+                cost = cost * bundleProductsCost / 100;
             }
 
             return cost;
@@ -201,19 +201,17 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Services
         #endregion Extra methods
 
         #region Reference products
-        public BundledProductMapping GetReferenceProductById(int Id)
+        public BundledProductMapping GetReferenceProductById(int id)
         {
-            if (Id <= 0)
+            if (id <= 0)
                 throw new ArgumentNullException("Id");
 
             var query = from b in _bundledProductsRepository.Table
-                        where b.Id == Id
+                        where b.Id == id
                         orderby b.DisplayOrder
                         select b;
 
-            var bundle = query.FirstOrDefault();
-
-            return bundle;
+            return query.FirstOrDefault();
 
         }
 
@@ -223,26 +221,22 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Services
                         where b.CustomerId == customerId
                         select b;
 
-            List<CustomerBundleMapping> customerBundle = query.ToList();
-
-
-            return customerBundle;
+            return query.ToList();
 
         }
         #endregion Reference products
 
         #region Bundles
-        public BundleMaster GetBundleById(int Id)
+        public BundleMaster GetBundleById(int id)
         {
-            if (Id <= 0)
+            if (id <= 0)
                 throw new ArgumentNullException("Id");
 
             var query = from b in _bundlesRepository.Table
-                        where b.Id == Id
+                        where b.Id == id
                         select b;
 
-            var bundle = query.FirstOrDefault();
-            return bundle;
+            return query.FirstOrDefault();
 
         }
 
@@ -256,8 +250,7 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Services
                         orderby b.DisplayOrder
                         select b;
 
-            var bundles = query.ToList();
-            return bundles;
+            return query.ToList();
         }
 
         /// <summary>
@@ -277,8 +270,7 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Services
             if (storeId != 0)
                 query = query.Where(a => a.StoreId == storeId || a.StoreId == 0);
 
-            var bundles = query.OrderBy(a => a.DisplayOrder).ToList();
-            return bundles;
+            return query.OrderBy(a => a.DisplayOrder).ToList();
 
         }
 
@@ -291,8 +283,7 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Services
                         where b.BundleId == bundleId
                         orderby b.DisplayOrder
                         select b;
-            var bundles = query.ToList();
-            return bundles;
+            return query.ToList();
         }
 
         /// <summary>
@@ -372,10 +363,10 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Services
                 _bundledProductsRepository.Update(bundledProduct);
             return bundledProduct;
         }
-        public void DeleteBundledProduct(int Id)
+        public void DeleteBundledProduct(int id)
         {
             var query = from b in _bundledProductsRepository.Table
-                        where b.Id == Id
+                        where b.Id == id
                         select b;
 
             if (query.Any())
@@ -394,10 +385,10 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Services
 
         }
 
-        public void DeleteCustomerBundle(int Id)
+        public void DeleteCustomerBundle(int id)
         {
             var query = from b in _customerBundlesRepository.Table
-                        where b.Id == Id
+                        where b.Id == id
                         select b;
 
             if (query.Any())
@@ -457,7 +448,7 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Services
 
             try
             {
-                var bundle = _settingService.LoadSetting<BundledDiscountsSetting>(_storeContext.CurrentStore.Id);
+                var settings = _settingService.LoadSetting<BundledDiscountsSetting>(_storeContext.CurrentStore.Id);
 
                 var cart = _shoppingCartService.GetShoppingCart(_workContext.CurrentCustomer, ShoppingCartType.ShoppingCart, _storeContext.CurrentStore.Id);
                 if (cart == null)
@@ -465,24 +456,23 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Services
 
                 // Merges cart lines of the same product into one entry with summed quantity, so
                 // each product id appears at most once in the pool.
-                List<BundleShoppingCartItemModel> CartItemList = new List<BundleShoppingCartItemModel>();
+                List<BundleShoppingCartItemModel> cartItems = new List<BundleShoppingCartItemModel>();
                 foreach (var item in cart)
                 {
-                    var _product = item;
-                    BundleShoppingCartItemModel itemnew = new BundleShoppingCartItemModel();
+                    BundleShoppingCartItemModel newItem = new BundleShoppingCartItemModel();
 
-                    var existingItem = CartItemList.Where(a => a.ProductId == _product.ProductId);
+                    var existingItem = cartItems.Where(a => a.ProductId == item.ProductId);
                     if (existingItem.Count() > 0)
                     {
-                        existingItem.FirstOrDefault().Qty += _product.Quantity;
+                        existingItem.FirstOrDefault().Qty += item.Quantity;
                         continue;
                     }
                     else
                     {
-                        itemnew.ProductId = _product.ProductId;
-                        itemnew.Qty = _product.Quantity;
+                        newItem.ProductId = item.ProductId;
+                        newItem.Qty = item.Quantity;
                     }
-                    CartItemList.Add(itemnew);
+                    cartItems.Add(newItem);
                 }
                 // Newest choices are checked first. Because the pool is drawn down as bundles are
                 // kept, an older bundle only sees what newer ones left.
@@ -492,10 +482,10 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Services
                 {
                     foreach (var customerBundle in customerBundles)
                     {
-                        var BundleDetail = GetBundleById(customerBundle.BundleId);
+                        var bundleDetail = GetBundleById(customerBundle.BundleId);
 
                         // The bundle itself is gone, so the customer's choice of it is dropped.
-                        if (BundleDetail == null)
+                        if (bundleDetail == null)
                         {
                             DeleteCustomerBundle(customerBundle.Id);
                             continue;
@@ -505,25 +495,25 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Services
 
                         // The base product is always required here, even when IgnoreBaseProduct is
                         // set.
-                        productIds.Add(BundleDetail.BaseProductId);
+                        productIds.Add(bundleDetail.BaseProductId);
 
-                        List<int> CartIds = new List<int>();
-                        List<BundleShoppingCartItemModel> CheckCartModel = new List<BundleShoppingCartItemModel>();
-                        foreach (var item in CartItemList)
+                        List<int> cartIds = new List<int>();
+                        List<BundleShoppingCartItemModel> bundleCartItems = new List<BundleShoppingCartItemModel>();
+                        foreach (var item in cartItems)
                         {
                             if (productIds.Contains(item.ProductId))
                             {
-                                CartIds.Add(item.ProductId);
-                                BundleShoppingCartItemModel mod = new BundleShoppingCartItemModel();
-                                mod.ProductId = item.ProductId;
-                                mod.Qty = item.Qty;
-                                CheckCartModel.Add(mod);                                
+                                cartIds.Add(item.ProductId);
+                                BundleShoppingCartItemModel bundleCartItem = new BundleShoppingCartItemModel();
+                                bundleCartItem.ProductId = item.ProductId;
+                                bundleCartItem.Qty = item.Qty;
+                                bundleCartItems.Add(bundleCartItem);                                
                             }
                         }
 
                         // Every id the bundle lists must still be in the pool. A product used up
                         // by a newer bundle counts as missing, and the choice is deleted.
-                        if (CartIds.Count() != productIds.Count() || CartIds.Except(productIds).Any())                                                     
+                        if (cartIds.Count() != productIds.Count() || cartIds.Except(productIds).Any())                                                     
                             DeleteCustomerBundle(customerBundle.Id);
 
                         else
@@ -532,28 +522,28 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Services
                             // When the setting is on, the bundle count follows the cart: the
                             // smallest quantity among its products. For example, base product 3
                             // and reference product 2 give 2 bundles.
-                            if (bundle.UpdateBundleDiscountOnQunatityChange)
+                            if (settings.UpdateBundleDiscountOnQunatityChange)
                             {
-                                quantity = CheckCartModel.Min(a => a.Qty);
+                                quantity = bundleCartItems.Min(a => a.Qty);
                                 customerBundle.Quantity = quantity;
                                 SaveCustomerBundle(customerBundle);
                             }
                             else
                                 quantity = customerBundle.Quantity;
 
-                            foreach (BundleShoppingCartItemModel bundleProd in CheckCartModel)
+                            foreach (BundleShoppingCartItemModel bundleProd in bundleCartItems)
                             {
-                                var cartItem = CartItemList.Where(a => a.ProductId == bundleProd.ProductId).FirstOrDefault();
+                                var cartItem = cartItems.Where(a => a.ProductId == bundleProd.ProductId).FirstOrDefault();
                                 // Continuing that example, the base product keeps 1 in the pool
                                 // and the reference product is removed. A later bundle needing
                                 // that reference product then fails the check above.
                                 var diffQty = cartItem.Qty - quantity;
                                 if (diffQty <= 0)
                                 {
-                                    CartItemList.Remove(cartItem);
+                                    cartItems.Remove(cartItem);
                                     continue;
                                 }
-                                CartItemList.Where(a => a.ProductId == bundleProd.ProductId).FirstOrDefault().Qty = diffQty;
+                                cartItems.Where(a => a.ProductId == bundleProd.ProductId).FirstOrDefault().Qty = diffQty;
                             }
                         }
 

@@ -12,7 +12,7 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Services
 
         void DeleteBundle(int bundleId);
 
-        BundleMaster GetBundleById(int Id);
+        BundleMaster GetBundleById(int id);
 
         List<BundleMaster> GetBundlesByProductId(int productId);
 
@@ -30,15 +30,15 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Services
 
         BundledProductMapping SaveBundledProduct(BundledProductMapping bundledProduct);
 
-        void DeleteBundledProduct(int Id);
+        void DeleteBundledProduct(int id);
 
         BundledProductMapping FindBundledProduct(IList<BundledProductMapping> source, int productId);
 
-        BundledProductMapping GetReferenceProductById(int Id);
+        BundledProductMapping GetReferenceProductById(int id);
 
         CustomerBundleMapping SaveCustomerBundle(CustomerBundleMapping selectedBundle);
 
-        void DeleteCustomerBundle(int Id);
+        void DeleteCustomerBundle(int id);
 
         void DeleteCustomerBundleByCustomerGuid(Guid customerGuid);
 
