@@ -122,7 +122,7 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Controllers
 
         #endregion
 
-        #region Cons
+        #region Ctor
 
         public BundledDiscountsController(IBundledDiscountsService bundledDiscountsService,
             ISettingService settingService, 
@@ -258,11 +258,11 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Controllers
                 if (!product.CustomerEntersPrice)
                 {
                     //we do not calculate price of "customer enters price" option is enabled
-                    var finalPrice1 = _priceCalculationService.GetUnitPrice(product, _workContext.CurrentCustomer, ShoppingCartType.ShoppingCart, 1, attributesXml, 0, rentalStartDate, rentalEndDate, true, out _, out _);
+                    var finalPrice = _priceCalculationService.GetUnitPrice(product, _workContext.CurrentCustomer, ShoppingCartType.ShoppingCart, 1, attributesXml, 0, rentalStartDate, rentalEndDate, true, out _, out _);
                     // Order matters here. The unit price (quantity 1, discounts included) is in
                     // the primary store currency. Tax is applied to that value, and only the taxed
                     // amount is converted to the working currency for display.
-                    var finalPriceWithDiscountBase = _taxService.GetProductPrice(product, finalPrice1, out _);
+                    var finalPriceWithDiscountBase = _taxService.GetProductPrice(product, finalPrice, out _);
                     var finalPriceWithDiscount = _currencyService.ConvertFromPrimaryStoreCurrency(finalPriceWithDiscountBase, _workContext.WorkingCurrency);
                     price = _priceFormatter.FormatPrice(finalPriceWithDiscount);
                 }
@@ -368,7 +368,7 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Controllers
             foreach (var key in form.Keys)
                 if (key.Equals($"addtocart_{productId}.UpdatedShoppingCartItemId", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    int.TryParse(form[key.ToString()], out updatecartitemid);
+                    int.TryParse(form[key], out updatecartitemid);
                     break;
                 }
 
@@ -399,10 +399,9 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Controllers
                     if (key.Equals($"bundled_product_price_{productId}", StringComparison.InvariantCultureIgnoreCase))
                     {
 
-                        if (!decimal.TryParse(form[key.ToString()], out var customerEnteredPrice))
+                        if (!decimal.TryParse(form[key], out var customerEnteredPrice))
                             break;
-                        var customerEnteredPriceConvertedCurrency = _currencyService.ConvertToPrimaryStoreCurrency(customerEnteredPrice, _workContext.WorkingCurrency);
-                        customerEnteredPriceConverted = customerEnteredPriceConvertedCurrency;
+                        customerEnteredPriceConverted = _currencyService.ConvertToPrimaryStoreCurrency(customerEnteredPrice, _workContext.WorkingCurrency);
                         break;
                     }
             }
@@ -416,7 +415,7 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Controllers
             foreach (var key in form.Keys)
                 if (key.Equals($"bundled_product_qty_{productId}", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    int.TryParse(form[key.ToString()], out quantityToAdd);
+                    int.TryParse(form[key], out quantityToAdd);
                     break;
                 }
 
@@ -539,7 +538,7 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Controllers
                                 // Checkbox values arrive comma-joined, so "12,15" adds two values;
                                 // empty pieces such as a trailing comma are dropped. Each piece
                                 // still goes through int.Parse and throws if it is not a number.
-                                var cblAttributes = ctrlAttributes.ToString().Split(new[] { (char)(','), }, StringSplitOptions.RemoveEmptyEntries);
+                                var cblAttributes = ctrlAttributes.ToString().Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                                 foreach (var item in cblAttributes)
                                 {
                                     var selectedAttributeId = int.Parse(item);
@@ -725,7 +724,7 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Controllers
 
         #endregion
 
-        #region Bundle Quntity Validation
+        #region Bundle Quantity Validation
 
         /// <summary>
         /// This Methods executes ValidateBundle and validate bundle for product before add all product in cart (Valid from v. Version 1.2) 
@@ -771,10 +770,9 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Controllers
                         if (key.Equals($"bundled_product_price_{productId}", StringComparison.InvariantCultureIgnoreCase))
                         {
 
-                            if (!decimal.TryParse(form[key.ToString()], out var customerEnteredPrice))
+                            if (!decimal.TryParse(form[key], out var customerEnteredPrice))
                                 break;
-                            var customerEnteredPriceConvertedCurrency = _currencyService.ConvertToPrimaryStoreCurrency(customerEnteredPrice, _workContext.WorkingCurrency);
-                            customerEnteredPriceConverted = customerEnteredPriceConvertedCurrency;
+                            customerEnteredPriceConverted = _currencyService.ConvertToPrimaryStoreCurrency(customerEnteredPrice, _workContext.WorkingCurrency);
                             break;
                         }
                 }
@@ -794,7 +792,7 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Controllers
                 foreach (var key in form.Keys)
                     if (key.Equals($"bundled_product_qty_{productId}", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        int.TryParse(form[key.ToString()], out quantityToAdd);
+                        int.TryParse(form[key], out quantityToAdd);
                         break;
                     }
 
@@ -858,13 +856,13 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Controllers
 
                     var validateMinOrderSubtotalAmount = _orderProcessingService.ValidateMinOrderSubtotalAmount(cart);
 
-                    var contingRedeemedOrVirtual = (_customerSettings.RequireRegistrationForDownloadableProducts
+                    var downloadableProductsRequireRegistration = (_customerSettings.RequireRegistrationForDownloadableProducts
                         && cart.Any(c => c.Product.IsDownload));
                     // The checkout button appears only if four conditions hold. Terms of service
                     // are not required on the cart page. The minimum subtotal is met. The store
                     // has no checkout attributes. No guest holds a downloadable product when
                     // registration is required for downloads.
-                    model.DisplayCheckoutButton = !_orderSettings.TermsOfServiceOnShoppingCartPage && validateMinOrderSubtotalAmount && !hasCheckoutAttributes && (!contingRedeemedOrVirtual || !_workContext.CurrentCustomer.IsGuest());
+                    model.DisplayCheckoutButton = !_orderSettings.TermsOfServiceOnShoppingCartPage && validateMinOrderSubtotalAmount && !hasCheckoutAttributes && (!downloadableProductsRequireRegistration || !_workContext.CurrentCustomer.IsGuest());
 
                     //products. sort descending (recently added products)
                     foreach (var sci in cart.OrderByDescending(x => x.Id).Take(_shoppingCartSettings.MiniShoppingCartProductNumber).ToList())
@@ -1143,7 +1141,7 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Controllers
                         // Allowed extensions come as a comma list, so "jpg,png" gives two entries
                         // and empty pieces are dropped.
                         pamModel.AllowedFileExtensions = pam.ValidationFileAllowedExtensions
-                            .Split(new[] { (','), }, StringSplitOptions.RemoveEmptyEntries).ToList();
+                            .Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).ToList();
                     }
 
                     //attribute values
@@ -1251,9 +1249,6 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Controllers
             var settings = _settingService.LoadSetting<BundledDiscountsSetting>(storeScope);
 
             //Check if the Widget is installed and Register If it Does not contain
-            string schema = _httpContextAccessor.HttpContext.Request.Scheme;
-            HostString host = _httpContextAccessor.HttpContext.Request.Host;
-            PathString path = _httpContextAccessor.HttpContext.Request.Path;
             // Opening this page activates the plugin's widget if it is not active yet, so even a
             // GET request saves a widget setting.
             if (_widgetSettings.ActiveWidgetSystemNames.Contains(BundledDiscountDefaults.SYSTEM_NAME) == false)
@@ -1300,14 +1295,14 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Controllers
                 // throws and is only logged. In that case the zone list stays empty, without even
                 // the "add new zone" entry.
                 var doc = XDocument.Load(Path.Combine(_hostingEnvironment.ContentRootPath, fileName));
-                var widget = doc.Descendants("WidgetZone").Select(r =>  new { el = r, num = (int)r.Element("Id") }).Select(a =>
-                    new SelectListItem() { Text = (string)a.el.Element("Name"), Value = a.num.ToString() })
+                var widgetZones = doc.Descendants("WidgetZone").Select(r =>  new { element = r, id = (int)r.Element("Id") }).Select(a =>
+                    new SelectListItem() { Text = (string)a.element.Element("Name"), Value = a.id.ToString() })
                     .ToList();
                 // Value 0 is the first option, ahead of the zones read from the file.
                 model.AvailableWidgetZones.Add(new SelectListItem {Text = _localizationService.GetResource("Admin.Plugins.Widget.AddNewZone"), Value = "0" });
-                foreach (var a in widget)
+                foreach (var widgetZone in widgetZones)
                 {
-                    model.AvailableWidgetZones.Add(new SelectListItem { Text = a.Text, Value = a.Value });
+                    model.AvailableWidgetZones.Add(new SelectListItem { Text = widgetZone.Text, Value = widgetZone.Value });
                 }
 
             }
@@ -1503,8 +1498,7 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Controllers
             // Lists the bundles of one base product. A non-positive product id throws.
             if (manageBundlesSearchModel.ProductId <= 0)
                 throw new ArgumentNullException(nameof(manageBundlesSearchModel.ProductId));
-            var ManageBundlesListModel = _bundledDiscountFactory.PrepareManageBundleListModel(manageBundlesSearchModel);
-            return Json(ManageBundlesListModel);
+            return Json(_bundledDiscountFactory.PrepareManageBundleListModel(manageBundlesSearchModel));
         }
 
         /// <summary>
@@ -1734,12 +1728,12 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Controllers
         /// <summary>
         /// Prepare List - BundledProducts - BundledDiscounts(Available From V1.0)
         /// </summary>
-        /// <param name="BundledProductSearchModel">Get Model</param>
+        /// <param name="bundledProductsSearchModel">Get Model</param>
         /// <returns>Returns View</returns>
         [AreaAttribute(AreaNames.Admin)]
         [HttpPost]
         [AdminAntiForgery(false)]
-        public IActionResult BundledProductsList(BundledProductsSearchModel BundledProductSearchModel)
+        public IActionResult BundledProductsList(BundledProductsSearchModel bundledProductsSearchModel)
         {
             var setting = _settingService.LoadSetting<BundledDiscountsSetting>(_storeContext.CurrentStore.Id);
             if (!setting.BundledDiscountsEnabled)
@@ -1748,10 +1742,9 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Controllers
             if (!_permissionService.Authorize(StandardPermissionProvider.ManageProducts))
                 return Content("Access denied");
 
-            if (BundledProductSearchModel.BundleId <= 0)
-                throw new ArgumentNullException(nameof(BundledProductSearchModel.BundleId));
-            var BundledListProductsModel = _bundledDiscountFactory.PrepareBundledProductsListModel(BundledProductSearchModel);
-            return Json(BundledListProductsModel);
+            if (bundledProductsSearchModel.BundleId <= 0)
+                throw new ArgumentNullException(nameof(bundledProductsSearchModel.BundleId));
+            return Json(_bundledDiscountFactory.PrepareBundledProductsListModel(bundledProductsSearchModel));
 
         }
 
@@ -1864,9 +1857,7 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Controllers
                 return Content("Access denied");
             if (addBundledProductSearchModel == null)
                 throw new ArgumentNullException(nameof(addBundledProductSearchModel));
-            var AddBundledProductListModel = _bundledDiscountFactory.PrepareBundledProductAddPopupList(addBundledProductSearchModel);
-
-            return Json(AddBundledProductListModel);
+            return Json(_bundledDiscountFactory.PrepareBundledProductAddPopupList(addBundledProductSearchModel));
         }
 
         /// <summary>
@@ -1951,7 +1942,7 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Controllers
         public ActionResult BaseProductBundles(string widgetZone, int productid = 0)
         {
             BundleOverviewModel bundle = null;
-            Product baseproduct;
+            Product baseProduct;
             decimal bundleDiscountAmount;
             List<BundledProductMapping> bundleProducts;
             //check if licensed
@@ -2024,21 +2015,21 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Controllers
                 var bundleTotal = 0.0M;
                 foreach (var product in products)
                 {
-                    bundleTotal += _priceCalculationService.GetFinalPrice(product, _workContext.CurrentCustomer, decimal.Zero, true, 1) * (decimal)product.OrderMinimumQuantity;
+                    bundleTotal += _priceCalculationService.GetFinalPrice(product, _workContext.CurrentCustomer, decimal.Zero, true, 1) * product.OrderMinimumQuantity;
 
                 }
                 bundleTotal = _currencyService.ConvertFromPrimaryStoreCurrency(bundleTotal, _workContext.WorkingCurrency);
-                var priceofBundle = _currencyService.ConvertFromPrimaryStoreCurrency(_bundledDiscountsService.CalculateBundleTotalCost(bundleMaster.Id), _workContext.WorkingCurrency);
+                var priceOfBundle = _currencyService.ConvertFromPrimaryStoreCurrency(_bundledDiscountsService.CalculateBundleTotalCost(bundleMaster.Id), _workContext.WorkingCurrency);
                 // Both amounts are converted to the working currency before the subtraction.
-                bundle.TotalDiscountCost = _priceFormatter.FormatPrice(bundleTotal - priceofBundle, true, false);
-                foreach (var t in reference)
+                bundle.TotalDiscountCost = _priceFormatter.FormatPrice(bundleTotal - priceOfBundle, true, false);
+                foreach (var referenceProduct in reference)
                 {
                     //reference product
                     var productModel = new ProductOverview();
 
                     //product
-                    productModel.ProductId = t.ReferenceProductId;
-                    productModel.ProductName = _productService.GetProductById(t.ReferenceProductId).Name;
+                    productModel.ProductId = referenceProduct.ReferenceProductId;
+                    productModel.ProductName = _productService.GetProductById(referenceProduct.ReferenceProductId).Name;
                     productModel.SeName = _urlRecordService.GetSeName(_productService.GetProductById(productModel.ProductId));
 
                     //default picture
@@ -2049,15 +2040,15 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Controllers
                     {
                         var defaultPictureModel = new PictureModel();
 
-                        var defaultpicture = _pictureService.GetPicturesByProductId(productModel.ProductId, 1).FirstOrDefault();
+                        var defaultPicture = _pictureService.GetPicturesByProductId(productModel.ProductId, 1).FirstOrDefault();
 
-                        defaultPictureModel.ImageUrl = _pictureService.GetPictureUrl(defaultpicture, defaultPictureSize);
-                        defaultPictureModel.FullSizeImageUrl = _pictureService.GetPictureUrl(defaultpicture);
+                        defaultPictureModel.ImageUrl = _pictureService.GetPictureUrl(defaultPicture, defaultPictureSize);
+                        defaultPictureModel.FullSizeImageUrl = _pictureService.GetPictureUrl(defaultPicture);
 
-                        defaultPictureModel.Title = defaultpicture != null && !string.IsNullOrEmpty(defaultpicture.TitleAttribute) ? defaultpicture.TitleAttribute :
+                        defaultPictureModel.Title = defaultPicture != null && !string.IsNullOrEmpty(defaultPicture.TitleAttribute) ? defaultPicture.TitleAttribute :
                             string.Format(_localizationService.GetResource("Media.Product.ImageLinkTitleFormat"), productModel.ProductName);
 
-                        defaultPictureModel.AlternateText = defaultpicture != null && !string.IsNullOrEmpty(defaultpicture.AltAttribute) ? defaultpicture.AltAttribute :
+                        defaultPictureModel.AlternateText = defaultPicture != null && !string.IsNullOrEmpty(defaultPicture.AltAttribute) ? defaultPicture.AltAttribute :
                             string.Format(_localizationService.GetResource("Media.Product.ImageAlternateTextFormat"), productModel.ProductName);
 
                         return defaultPictureModel;
@@ -2068,32 +2059,32 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Controllers
                 }
 
                 //base product
-                baseproduct = _productService.GetProductById(_bundledDiscountsService.GetBundleById(bundle.BundleId).BaseProductId);
-                bundle.BaseProduct.ProductId = baseproduct.Id;
-                bundle.BaseProduct.ProductName = baseproduct.Name;
+                baseProduct = _productService.GetProductById(_bundledDiscountsService.GetBundleById(bundle.BundleId).BaseProductId);
+                bundle.BaseProduct.ProductId = baseProduct.Id;
+                bundle.BaseProduct.ProductName = baseProduct.Name;
 
-                bundle.BaseProduct.SeName = _urlRecordService.GetSeName(baseproduct);
+                bundle.BaseProduct.SeName = _urlRecordService.GetSeName(baseProduct);
 
                 //default picture
                 var baseProductPictureSize = _mediaSettings.CartThumbPictureSize;
                 var basePictureCacheKey = string.Format(NopModelCacheDefaults.ProductDefaultPictureModelKey,
-                    baseproduct.Id, baseProductPictureSize, true, _workContext.WorkingLanguage.Id, _webHelper.IsCurrentConnectionSecured(), _storeContext.CurrentStore.Id);
+                    baseProduct.Id, baseProductPictureSize, true, _workContext.WorkingLanguage.Id, _webHelper.IsCurrentConnectionSecured(), _storeContext.CurrentStore.Id);
                 // Copied to a loop-local so the cache factory uses this iteration's product, not
                 // the outer variable that the next pass reassigns.
-                var currentBaseProduct = baseproduct;
+                var currentBaseProduct = baseProduct;
                 bundle.BaseProduct.DefaultPictureModel = _cacheManager.Get(basePictureCacheKey, () =>
                 {
                     var defaultPictureModel = new PictureModel();
 
-                    var defaultpicture = _pictureService.GetPicturesByProductId(currentBaseProduct.Id, 1).FirstOrDefault();
+                    var defaultPicture = _pictureService.GetPicturesByProductId(currentBaseProduct.Id, 1).FirstOrDefault();
 
-                    defaultPictureModel.ImageUrl = _pictureService.GetPictureUrl(defaultpicture, baseProductPictureSize);
-                    defaultPictureModel.FullSizeImageUrl = _pictureService.GetPictureUrl(defaultpicture);
+                    defaultPictureModel.ImageUrl = _pictureService.GetPictureUrl(defaultPicture, baseProductPictureSize);
+                    defaultPictureModel.FullSizeImageUrl = _pictureService.GetPictureUrl(defaultPicture);
 
-                    defaultPictureModel.Title = defaultpicture != null && !string.IsNullOrEmpty(defaultpicture.TitleAttribute) ? defaultpicture.TitleAttribute :
+                    defaultPictureModel.Title = defaultPicture != null && !string.IsNullOrEmpty(defaultPicture.TitleAttribute) ? defaultPicture.TitleAttribute :
                         string.Format(_localizationService.GetResource("Media.Product.ImageLinkTitleFormat"), currentBaseProduct.Name);
 
-                    defaultPictureModel.AlternateText = defaultpicture != null && !string.IsNullOrEmpty(defaultpicture.AltAttribute) ? defaultpicture.AltAttribute :
+                    defaultPictureModel.AlternateText = defaultPicture != null && !string.IsNullOrEmpty(defaultPicture.AltAttribute) ? defaultPicture.AltAttribute :
                         string.Format(_localizationService.GetResource("Media.Product.ImageAlternateTextFormat"), currentBaseProduct.Name);
 
                     return defaultPictureModel;
@@ -2312,15 +2303,15 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Controllers
                 {
                     var defaultPictureModel = new PictureModel();
 
-                    var defaultpicture = _pictureService.GetPicturesByProductId(productId, 1).FirstOrDefault();
+                    var defaultPicture = _pictureService.GetPicturesByProductId(productId, 1).FirstOrDefault();
 
-                    defaultPictureModel.ImageUrl = _pictureService.GetPictureUrl(defaultpicture, defaultProductPictureSize);
-                    defaultPictureModel.FullSizeImageUrl = _pictureService.GetPictureUrl(defaultpicture);
+                    defaultPictureModel.ImageUrl = _pictureService.GetPictureUrl(defaultPicture, defaultProductPictureSize);
+                    defaultPictureModel.FullSizeImageUrl = _pictureService.GetPictureUrl(defaultPicture);
 
-                    defaultPictureModel.Title = defaultpicture != null && !string.IsNullOrEmpty(defaultpicture.TitleAttribute) ? defaultpicture.TitleAttribute :
+                    defaultPictureModel.Title = defaultPicture != null && !string.IsNullOrEmpty(defaultPicture.TitleAttribute) ? defaultPicture.TitleAttribute :
                         string.Format(_localizationService.GetResource("Media.Product.ImageLinkTitleFormat"), productAttributeOverview.ProductName);
 
-                    defaultPictureModel.AlternateText = defaultpicture != null && !string.IsNullOrEmpty(defaultpicture.AltAttribute) ? defaultpicture.AltAttribute :
+                    defaultPictureModel.AlternateText = defaultPicture != null && !string.IsNullOrEmpty(defaultPicture.AltAttribute) ? defaultPicture.AltAttribute :
                         string.Format(_localizationService.GetResource("Media.Product.ImageAlternateTextFormat"), productAttributeOverview.ProductName);
 
                     return defaultPictureModel;
@@ -2388,10 +2379,10 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Controllers
                 {
                     // Shows the options of the most recently updated cart line for each product.
                     // Products not in the cart get no attribute text.
-                    var sc = cartItems.Where(a => a.ProductId == productId).OrderByDescending(a => a.UpdatedOnUtc).FirstOrDefault();
-                    if (sc != null)
+                    var cartItem = cartItems.Where(a => a.ProductId == productId).OrderByDescending(a => a.UpdatedOnUtc).FirstOrDefault();
+                    if (cartItem != null)
                     {
-                        productAttributeOverview.AttributeInfo = _productAttributeFormatter.FormatAttributes(sc.Product, sc.AttributesXml);
+                        productAttributeOverview.AttributeInfo = _productAttributeFormatter.FormatAttributes(cartItem.Product, cartItem.AttributesXml);
                     }
 
                 }
@@ -2413,8 +2404,8 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Controllers
             // Acts only when the one-page-checkout setting key is true (a missing key reads as
             // false) and the plugin is enabled for the store. Otherwise it answers with updateflag
             // false.
-            var realOnePageChechoutSetting = _settingService.GetSettingByKey<bool>("ONEPAGECHECKOUTSETTINGS.UPDATEPROMOTIONPLUGINERROR", false);
-            if (realOnePageChechoutSetting == true)
+            var realOnePageCheckoutSetting = _settingService.GetSettingByKey<bool>("ONEPAGECHECKOUTSETTINGS.UPDATEPROMOTIONPLUGINERROR", false);
+            if (realOnePageCheckoutSetting == true)
             {
                 if (storeSetting.BundledDiscountsEnabled)
                 {
@@ -2434,11 +2425,9 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Controllers
                     var cartTotal = _orderTotalCalculationService.GetShoppingCartTotal(shoppingCarts, usePaymentMethodAdditionalFee: true);
                     var total = cartTotal - bundledProductDiscountAmountValue < decimal.Zero ? cartTotal : cartTotal - bundledProductDiscountAmountValue;
 
-                    var orderTotalTaxAmount = string.Empty;
-                    var orderTotalTaxAmountConverted = (total);
                     // A null cart total becomes 0 through Convert.ToDecimal, so the formatted
                     // total then reads as zero.
-                    orderTotalTaxAmount = _priceFormatter.FormatPrice(Convert.ToDecimal(orderTotalTaxAmountConverted), true, false);
+                    var orderTotalTaxAmount = _priceFormatter.FormatPrice(Convert.ToDecimal(total), true, false);
 
 
                     return Json(new
