@@ -218,10 +218,10 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Components
                         decimal.Zero, startDate, endDate, true,
                         out decimal _, out List<DiscountForCaching> _);
                     //use calculated (with discount) price for unit price
-                    var discountAmount = _taxService.GetProductPrice(product, finalPrice, out _);
+                    var finalPriceWithDiscountBase = _taxService.GetProductPrice(product, finalPrice, out _);
                     // Tax is applied in primary store currency first, then the result is converted
                     // to the working currency for display.
-                    var finalPriceInCustomerCurrency = _currencyService.ConvertFromPrimaryStoreCurrency(discountAmount, _workContext.WorkingCurrency);
+                    var finalPriceInCustomerCurrency = _currencyService.ConvertFromPrimaryStoreCurrency(finalPriceWithDiscountBase, _workContext.WorkingCurrency);
                     unitPrice = _priceFormatter.FormatPrice(finalPriceInCustomerCurrency);
                 }
             }
@@ -272,8 +272,8 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Components
             // Reference products come first and the base product is appended last. ValidateBundle,
             // BundleHasAttributes and PrepareProductAttributes build the list the same way, so
             // they all see the same products in the same order.
-            List<BundledProductMapping> reference_Products = _bundledDiscountsService.GetAllReferenceProductsByBundleId(bundleId);
-            List<int> productIds = reference_Products.Select(a => a.ReferenceProductId).ToList();
+            List<BundledProductMapping> referenceProducts = _bundledDiscountsService.GetAllReferenceProductsByBundleId(bundleId);
+            List<int> productIds = referenceProducts.Select(a => a.ReferenceProductId).ToList();
             productIds.Add(_bundledDiscountsService.GetBundleById(bundleId).BaseProductId);
             // The cart's warnings are gathered and returned; a product that is not simple (null)
             // is skipped.
@@ -656,8 +656,8 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Components
 
             var errors = new List<string>();
 
-            List<BundledProductMapping> reference_Products = _bundledDiscountsService.GetAllReferenceProductsByBundleId(bundleId);
-            List<int> productIds = reference_Products.Select(a => a.ReferenceProductId).ToList();
+            List<BundledProductMapping> referenceProducts = _bundledDiscountsService.GetAllReferenceProductsByBundleId(bundleId);
+            List<int> productIds = referenceProducts.Select(a => a.ReferenceProductId).ToList();
             productIds.Add(_bundledDiscountsService.GetBundleById(bundleId).BaseProductId);
             foreach (var productId in productIds)
             {
@@ -733,11 +733,10 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Components
                 if (cart.Any())
                 {
                     //subtotal
-                    var include_tax = _workContext.TaxDisplayType == TaxDisplayType.IncludingTax && !_taxSettings.ForceTaxExclusionFromOrderSubtotal;
+                    var includeTax = _workContext.TaxDisplayType == TaxDisplayType.IncludingTax && !_taxSettings.ForceTaxExclusionFromOrderSubtotal;
                     // Tax is included only when the customer sees prices including tax and the
                     // subtotal is not forced to exclude it.
-                    _orderTotalCalculationService.GetShoppingCartSubTotal(cart, include_tax, out var _, out var _, out decimal subTotalAmount, out var _);
-                    var subtotalBase = subTotalAmount;
+                    _orderTotalCalculationService.GetShoppingCartSubTotal(cart, includeTax, out var _, out var _, out decimal subtotalBase, out var _);
                     var subtotal = _currencyService.ConvertFromPrimaryStoreCurrency(subtotalBase, _workContext.WorkingCurrency);
                     model.SubTotal = _priceFormatter.FormatPrice(subtotal);
 
@@ -845,14 +844,11 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Components
             if (bundleId <= 0)
                 throw new ArgumentNullException("BundleId can not be negative or zero.");
 
-            int productId;
-            List<BundledProductMapping> reference_Products = _bundledDiscountsService.GetAllReferenceProductsByBundleId(bundleId);
-            List<int> productIds = reference_Products.Select(a => a.ReferenceProductId).ToList();
+            List<BundledProductMapping> referenceProducts = _bundledDiscountsService.GetAllReferenceProductsByBundleId(bundleId);
+            List<int> productIds = referenceProducts.Select(a => a.ReferenceProductId).ToList();
             productIds.Add(_bundledDiscountsService.GetBundleById(bundleId).BaseProductId);
-            foreach (var product_Id in productIds)
+            foreach (var productId in productIds)
             {
-                productId = product_Id;
-
                 //is rental?
                 if (_productService.GetProductById(productId).IsRental)
                     return true;
@@ -882,8 +878,8 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Components
             bundleProductAttributeModel.DiscountAmount = bundleMaster.DiscountAmount;
             bundleProductAttributeModel.UsePercentage = bundleMaster.UsePercentage;
 
-            List<BundledProductMapping> reference_Products = _bundledDiscountsService.GetAllReferenceProductsByBundleId(bundleId);
-            List<int> productIds = reference_Products.Select(a => a.ReferenceProductId).ToList();
+            List<BundledProductMapping> referenceProducts = _bundledDiscountsService.GetAllReferenceProductsByBundleId(bundleId);
+            List<int> productIds = referenceProducts.Select(a => a.ReferenceProductId).ToList();
             productIds.Add(_bundledDiscountsService.GetBundleById(bundleId).BaseProductId);
             foreach (var productId in productIds)
             {
@@ -927,34 +923,31 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Components
                         // comparisons below use these base values, so display rounding does not
                         // affect them.
                         var oldPriceBase = _taxService.GetProductPrice(product, product.OldPrice, out _);
-                        // This price is calculated without discounts.
-                        var presetPriceBase = _taxService.GetProductPrice(product, _priceCalculationService.GetFinalPrice(product, _workContext.CurrentCustomer, decimal.Zero, false), out _);
-                        // Despite the variable name, this price is calculated with discounts
-                        // included.
-                        var finalPriceWithoutDiscountBase = _taxService.GetProductPrice(product, _priceCalculationService.GetFinalPrice(product, _workContext.CurrentCustomer, decimal.Zero, true), out _);
+                        var finalPriceWithoutDiscountBase = _taxService.GetProductPrice(product, _priceCalculationService.GetFinalPrice(product, _workContext.CurrentCustomer, decimal.Zero, false), out _);
+                        var finalPriceWithDiscountBase = _taxService.GetProductPrice(product, _priceCalculationService.GetFinalPrice(product, _workContext.CurrentCustomer, decimal.Zero, true), out _);
 
                         var oldPrice = _currencyService.ConvertFromPrimaryStoreCurrency(oldPriceBase, _workContext.WorkingCurrency);
-                        var presetPrice = _currencyService.ConvertFromPrimaryStoreCurrency(presetPriceBase, _workContext.WorkingCurrency);
                         var finalPriceWithoutDiscount = _currencyService.ConvertFromPrimaryStoreCurrency(finalPriceWithoutDiscountBase, _workContext.WorkingCurrency);
+                        var finalPriceWithDiscount = _currencyService.ConvertFromPrimaryStoreCurrency(finalPriceWithDiscountBase, _workContext.WorkingCurrency);
 
                         // The old price is shown only when it is positive and differs from the
                         // current price.
-                        if (presetPriceBase != oldPriceBase && oldPriceBase > decimal.Zero)
+                        if (finalPriceWithoutDiscountBase != oldPriceBase && oldPriceBase > decimal.Zero)
                             productAttributeOverview.ProductPrice.OldPrice = _priceFormatter.FormatPrice(oldPrice);
 
-                        productAttributeOverview.ProductPrice.Price = _priceFormatter.FormatPrice(presetPrice);
+                        productAttributeOverview.ProductPrice.Price = _priceFormatter.FormatPrice(finalPriceWithoutDiscount);
 
                         // Example: a price of 50 that becomes 45 with discounts shows Price 50 and
                         // PriceWithDiscount 45. PriceValue is 45 either way.
-                        if (presetPriceBase != finalPriceWithoutDiscountBase)
-                            productAttributeOverview.ProductPrice.PriceWithDiscount = _priceFormatter.FormatPrice(finalPriceWithoutDiscount);
+                        if (finalPriceWithoutDiscountBase != finalPriceWithDiscountBase)
+                            productAttributeOverview.ProductPrice.PriceWithDiscount = _priceFormatter.FormatPrice(finalPriceWithDiscount);
 
-                        productAttributeOverview.ProductPrice.PriceValue = finalPriceWithoutDiscount;
+                        productAttributeOverview.ProductPrice.PriceValue = finalPriceWithDiscount;
 
                         productAttributeOverview.ProductPrice.DisplayTaxShippingInfo = _catalogSettings.DisplayTaxShippingInfoProductDetailsPage
                             && product.IsShipEnabled && !product.IsFreeShipping;
 
-                        productAttributeOverview.ProductPrice.BasePricePAngV = _priceFormatter.FormatBasePrice(product, finalPriceWithoutDiscountBase);
+                        productAttributeOverview.ProductPrice.BasePricePAngV = _priceFormatter.FormatBasePrice(product, finalPriceWithDiscountBase);
 
                         productAttributeOverview.ProductPrice.CurrencyCode = _workContext.WorkingCurrency.CurrencyCode;
 
@@ -962,7 +955,7 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Components
                         {
                             //rental product
                             productAttributeOverview.ProductPrice.IsRental = true;
-                            var priceStr = _priceFormatter.FormatPrice(finalPriceWithoutDiscount);
+                            var priceStr = _priceFormatter.FormatPrice(finalPriceWithDiscount);
                             productAttributeOverview.ProductPrice.RentalPrice = _priceFormatter.FormatRentalProductPeriod(product, priceStr);
                         }
                     }
@@ -1096,8 +1089,6 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Components
             var bundledDiscountsSetting =
             _settingService.LoadSetting<BundledDiscountsSetting>(_storeContext.CurrentStore.Id);
 
-            var routeData = base.Url.ActionContext.RouteData;
-
             #region License
 
             var licenseImplementer = new global::DalmeRen.Core.LicenseImplementer();
@@ -1141,12 +1132,12 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Components
                 // before display. A percentage needs no conversion.
                 if (!bundle.UsePercentage)
                 {
-                    decimal discountAmountBase = _currencyService.ConvertFromPrimaryStoreCurrency(discountAmount, _workContext.WorkingCurrency);
+                    decimal discountAmountConverted = _currencyService.ConvertFromPrimaryStoreCurrency(discountAmount, _workContext.WorkingCurrency);
                     // This overwrites the raw value set above. For fixed discounts the grid
                     // therefore gets the converted amount, while percentage bundles keep the raw
                     // percentage number.
-                    bundleOverview.BundleDiscountAmount = discountAmountBase;
-                    bundleOverview.DiscountAmount = _priceFormatter.FormatPrice(discountAmountBase, true, false);//In viewing we need formatted price
+                    bundleOverview.BundleDiscountAmount = discountAmountConverted;
+                    bundleOverview.DiscountAmount = _priceFormatter.FormatPrice(discountAmountConverted, true, false);//In viewing we need formatted price
 
                 }
                 else
@@ -1159,43 +1150,43 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Components
                 #endregion Discount Amount on PD Page
 
                 //add reference products
-                List<BundledProductMapping> reference_Products = _bundledDiscountsService.GetAllReferenceProductsByBundleId(bundle.Id);
+                List<BundledProductMapping> referenceProducts = _bundledDiscountsService.GetAllReferenceProductsByBundleId(bundle.Id);
                 // The list-level flag becomes true if any active bundle has at least one reference
                 // product.
-                if (reference_Products.Any())
+                if (referenceProducts.Any())
                 {
                     bundleOverviewList.HasReferenceProducts = true;
                 }
 
-                var tempreference_Products = _bundledDiscountsService.GetAllReferenceProductsByBundleId(bundle.Id);
-                var productsListByIds = _productService.GetProductsByIds(tempreference_Products.Select(_ => _.ReferenceProductId).ToArray());
+                var bundleProducts = _bundledDiscountsService.GetAllReferenceProductsByBundleId(bundle.Id);
+                var productsListByIds = _productService.GetProductsByIds(bundleProducts.Select(_ => _.ReferenceProductId).ToArray());
                 // The base product is appended so the summed price covers every item in the
                 // bundle, not just the reference products.
                 productsListByIds.Add(_productService.GetProductById(bundle.BaseProductId));
 
-                decimal discountedPrice = decimal.Zero;
+                decimal bundleTotal = decimal.Zero;
 
                 // Undiscounted total of the bundle, before the bundle discount. For each product
                 // it takes the final price with its ordinary discounts, multiplied by that
                 // product's minimum order quantity. Example: a reference product at 10 with
                 // minimum 1 plus a base product at 25 with minimum 2 gives 10*1 + 25*2 = 60, in
                 // primary store currency.
-                foreach (var temp in productsListByIds)
-                    discountedPrice += (_priceCalculationService.GetFinalPrice(temp, _workContext.CurrentCustomer, decimal.Zero, true)
-                                           * temp.OrderMinimumQuantity);
+                foreach (var product in productsListByIds)
+                    bundleTotal += (_priceCalculationService.GetFinalPrice(product, _workContext.CurrentCustomer, decimal.Zero, true)
+                                           * product.OrderMinimumQuantity);
 
-                discountedPrice = _currencyService.ConvertFromPrimaryStoreCurrency(discountedPrice, _workContext.WorkingCurrency);
+                bundleTotal = _currencyService.ConvertFromPrimaryStoreCurrency(bundleTotal, _workContext.WorkingCurrency);
                 // The bundle total comes back in primary store currency and is converted so it
-                // matches discountedPrice.
+                // matches bundleTotal.
                 decimal totalCost = _currencyService.ConvertFromPrimaryStoreCurrency(_bundledDiscountsService.CalculateBundleTotalCost(bundle.Id), _workContext.WorkingCurrency);
                 // Shown as the bundle saving. Both operands are converted to the working currency
                 // first, so the subtraction happens in one currency. Example: 60 - 48 = 12.
-                bundleOverview.TotalDiscountCost = _priceFormatter.FormatPrice(discountedPrice - totalCost, true, false);
+                bundleOverview.TotalDiscountCost = _priceFormatter.FormatPrice(bundleTotal - totalCost, true, false);
 
-                foreach (BundledProductMapping product_Mapping in reference_Products)
+                foreach (BundledProductMapping productMapping in referenceProducts)
                 {
                     ProductOverview productOverview = new ProductOverview();
-                    productOverview.ProductId = product_Mapping.ReferenceProductId;
+                    productOverview.ProductId = productMapping.ReferenceProductId;
                     productOverview.ProductName = _productService.GetProductById(productOverview.ProductId).Name;
                     productOverview.SeName = _urlRecordService.GetSeName(_productService.GetProductById(productOverview.ProductId));
 
@@ -1218,23 +1209,23 @@ namespace Nop.Plugin.DalmeRen.BundledDiscounts.Components
                 }
 
                 //add base product
-                Product base_Product = _productService.GetProductById(_bundledDiscountsService.GetBundleById(bundleOverview.BundleId).BaseProductId);
-                bundleOverview.BaseProduct.ProductId = base_Product.Id;
-                bundleOverview.BaseProduct.ProductName = base_Product.Name;
-                bundleOverview.BaseProduct.SeName = _urlRecordService.GetSeName(base_Product);
+                Product baseProduct = _productService.GetProductById(_bundledDiscountsService.GetBundleById(bundleOverview.BundleId).BaseProductId);
+                bundleOverview.BaseProduct.ProductId = baseProduct.Id;
+                bundleOverview.BaseProduct.ProductName = baseProduct.Name;
+                bundleOverview.BaseProduct.SeName = _urlRecordService.GetSeName(baseProduct);
 
                 //picture
-                var pictureSizeTemp = _mediaSettings.CartThumbPictureSize;
-                var cacheKeyTemp = string.Format(NopModelCacheDefaults.ProductDefaultPictureModelKey, base_Product.Id, pictureSizeTemp, true, _workContext.WorkingLanguage.Id, _webHelper.IsCurrentConnectionSecured(), _storeContext.CurrentStore.Id);
-                bundleOverview.BaseProduct.DefaultPictureModel = _cacheManager.Get(cacheKeyTemp, () =>
+                var baseProductPictureSize = _mediaSettings.CartThumbPictureSize;
+                var baseProductPictureCacheKey = string.Format(NopModelCacheDefaults.ProductDefaultPictureModelKey, baseProduct.Id, baseProductPictureSize, true, _workContext.WorkingLanguage.Id, _webHelper.IsCurrentConnectionSecured(), _storeContext.CurrentStore.Id);
+                bundleOverview.BaseProduct.DefaultPictureModel = _cacheManager.Get(baseProductPictureCacheKey, () =>
                 {
-                    var picture = _pictureService.GetPicturesByProductId(base_Product.Id, 1).FirstOrDefault();
+                    var picture = _pictureService.GetPicturesByProductId(baseProduct.Id, 1).FirstOrDefault();
                     return new PictureModel
                     {
-                        ImageUrl = _pictureService.GetPictureUrl(picture, pictureSizeTemp),
+                        ImageUrl = _pictureService.GetPictureUrl(picture, baseProductPictureSize),
                         FullSizeImageUrl = _pictureService.GetPictureUrl(picture, 0),
-                        Title = picture != null && !string.IsNullOrEmpty(picture.TitleAttribute) ? picture.TitleAttribute : string.Format(_localizationService.GetResource("Media.Product.ImageLinkTitleFormat.Details"), base_Product.Name),
-                        AlternateText = picture != null && !string.IsNullOrEmpty(picture.AltAttribute) ? picture.AltAttribute : string.Format(_localizationService.GetResource("Media.Product.ImageAlternateTextFormat.Details"), base_Product.Name)
+                        Title = picture != null && !string.IsNullOrEmpty(picture.TitleAttribute) ? picture.TitleAttribute : string.Format(_localizationService.GetResource("Media.Product.ImageLinkTitleFormat.Details"), baseProduct.Name),
+                        AlternateText = picture != null && !string.IsNullOrEmpty(picture.AltAttribute) ? picture.AltAttribute : string.Format(_localizationService.GetResource("Media.Product.ImageAlternateTextFormat.Details"), baseProduct.Name)
                     };
                 });
 
