@@ -12,7 +12,6 @@ using Nop.Services.Configuration;
 using Nop.Services.Customers;
 using Nop.Services.Directory;
 using Nop.Services.Logging;
-using Nop.Web.Controllers;
 using DalmeRen.Core;
 
 namespace Nop.Plugin.DalmeRen.BundledDiscounts.ActionFilters
